@@ -1,0 +1,42 @@
+using System.Windows;
+using CylaVan.Services;
+
+namespace CylaVan.Views;
+
+/// <summary>
+/// Themed prompt for the MKV-conversion name conflict. The dialog is marshalled onto the
+/// WPF dispatcher so it can be called from a background thread. Falls back to
+/// Skip when the app is not running.
+/// </summary>
+public static class MkvConflictPrompt
+{
+    public static MkvConflictChoice Ask(string existingFileName)
+    {
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        // No Application means no UI to ask, so the conversion is skipped rather than overwriting
+        // or renaming silently.
+        if (dispatcher is null) return MkvConflictChoice.Skip;
+        // Invoke blocks the calling worker until the user answers, so the conversion cannot
+        // proceed before a choice exists. Called on the UI thread it runs inline.
+        return dispatcher.Invoke(() =>
+        {
+            var result = ThemedMessageDialog.Show(
+                System.Windows.Application.Current.MainWindow,
+                $"A different file named \"{existingFileName}\" is already in this folder.\n\n" +
+                $"Yes: replace it with the converted file\n" +
+                $"No: keep both (the converted file gets a new name)\n" +
+                $"Cancel: do not convert",
+                "Convert to MKV",
+                MessageBoxButton.YesNoCancel,
+                MessageBoxImage.Question,
+                MessageBoxResult.Cancel);
+            // Any result other than Yes or No, including closing the dialog, maps to Skip.
+            return result switch
+            {
+                MessageBoxResult.Yes => MkvConflictChoice.Replace,
+                MessageBoxResult.No => MkvConflictChoice.KeepBoth,
+                _ => MkvConflictChoice.Skip,
+            };
+        });
+    }
+}
