@@ -15,7 +15,7 @@ public sealed class MovieMenuBuilder : ContextMenuBuilderBase<MovieCardViewModel
     /// Items are yielded lazily, so the folder scan only runs when the caller enumerates this far.
     /// The selection is unused; every action targets only the clicked card.
     /// </summary>
-    protected override IEnumerable<(MenuGroup Group, System.Windows.Controls.MenuItem Item)>
+    protected override IEnumerable<(MenuGroup, System.Windows.Controls.MenuItem?)>
         BuildItems(MovieCardViewModel target, IReadOnlyList<MovieCardViewModel> selection)
     {
         // Captured once; "Open in Explorer" reads FolderPath from this entry when clicked.

@@ -34,7 +34,7 @@ public sealed class MusicAlbumMenuBuilder : ContextMenuBuilderBase<MusicAlbumCar
         _togglePin = togglePin;
     }
 
-    protected override IEnumerable<(MenuGroup Group, System.Windows.Controls.MenuItem Item)> BuildItems(
+    protected override IEnumerable<(MenuGroup, System.Windows.Controls.MenuItem?)> BuildItems(
         MusicAlbumCardViewModel target,
         IReadOnlyList<MusicAlbumCardViewModel> selection)
     {

@@ -25,7 +25,7 @@ public sealed class MusicArtistMenuBuilder : ContextMenuBuilderBase<MusicArtistC
         _delete = delete;
     }
 
-    protected override IEnumerable<(MenuGroup Group, System.Windows.Controls.MenuItem Item)> BuildItems(
+    protected override IEnumerable<(MenuGroup, System.Windows.Controls.MenuItem?)> BuildItems(
         MusicArtistCardViewModel target,
         IReadOnlyList<MusicArtistCardViewModel> selection)
     {

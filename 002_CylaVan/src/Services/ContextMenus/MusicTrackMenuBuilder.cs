@@ -20,7 +20,7 @@ public sealed class MusicTrackMenuBuilder : ContextMenuBuilderBase<MusicTrackRow
         _batchEdit = batchEdit;
     }
 
-    protected override IEnumerable<(MenuGroup Group, System.Windows.Controls.MenuItem Item)> BuildItems(
+    protected override IEnumerable<(MenuGroup, System.Windows.Controls.MenuItem?)> BuildItems(
         MusicTrackRowViewModel target,
         IReadOnlyList<MusicTrackRowViewModel> selection)
     {

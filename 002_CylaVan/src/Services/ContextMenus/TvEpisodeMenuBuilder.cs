@@ -29,7 +29,7 @@ public sealed class TvEpisodeMenuBuilder : ContextMenuBuilderBase<TvEpisodeRowVi
         _getSeriesFolder = getSeriesFolder;
     }
 
-    protected override IEnumerable<(MenuGroup group, MenuItem item)> BuildItems(
+    protected override IEnumerable<(MenuGroup, MenuItem?)> BuildItems(
         TvEpisodeRowViewModel target, IReadOnlyList<TvEpisodeRowViewModel> selection)
     {
         // ── Identity (single-select only) ────────────────────────────────────

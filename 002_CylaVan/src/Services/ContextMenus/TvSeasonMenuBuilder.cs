@@ -14,7 +14,7 @@ public sealed class TvSeasonMenuBuilder : ContextMenuBuilderBase<TvSeasonCardVie
     /// Every item acts on the right-clicked target only. Items are produced lazily, when the base
     /// class enumerates them.
     /// </summary>
-    protected override IEnumerable<(MenuGroup Group, MenuItem? Item)> BuildItems(
+    protected override IEnumerable<(MenuGroup, MenuItem?)> BuildItems(
         TvSeasonCardViewModel target, IReadOnlyList<TvSeasonCardViewModel> selection)
     {
         // A null delegate removes the item from the menu entirely rather than showing it disabled.

@@ -1,0 +1,10 @@
+using System.Windows;
+
+namespace CylaVan;
+
+/// <summary>
+/// The program's start.
+/// </summary>
+public partial class App : Application
+{
+}
