@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Documents;
-using CylaVan.Infrastructure;
 using CylaVan.Services;
 
 namespace CylaVan.Models

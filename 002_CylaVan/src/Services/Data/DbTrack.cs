@@ -1,0 +1,17 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace CylaVan.Services.Data;
+
+/// <summary>
+/// One audio file of an album. It is matched to its album by folder, and removed with its library
+/// folder on either path.
+/// </summary>
+[Table("Tracks")]
+public class DbTrack
+{
+    [Key]
+    public int Id { get; set; }
+    public string? FolderPath { get; set; }
+    public string? FilePath { get; set; }
+}
