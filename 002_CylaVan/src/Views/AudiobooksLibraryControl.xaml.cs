@@ -420,12 +420,12 @@ namespace CylaVan.Views
             if (!empty) return;
 
             var key = EmptyStateResolver.Resolve(
-                selectedFilterKey: "audiobooks",
-                filterMediaType: "audiobook",
+                medium: "audiobooks",
+                singularNoun: "audiobook",
                 libraryFolders: LibraryFolders.For(_settings.Libraries, "Audiobook"),
                 isLoading: _loading,
-                searchFilter: _vm.SearchText,
-                exists: _reach.Exists);
+                searchText: _vm.SearchText,
+                folderExists: _reach.Exists);
             AuthorsEmptyState.Apply(key);
         }
 
@@ -916,9 +916,9 @@ namespace CylaVan.Views
             // The offline badge is fixed when the card is built. A change in reachability
             // therefore needs a full PopulateBookCards to show up.
             LibraryBadges.AddTo(cover, LibraryBadges.KindsFor(
-                isAudiobook: true,
-                hasUnmatched: false,
-                hasDuplicates: false,
+                identified: true,
+                upgradeLocked: false,
+                managedManually: false,
                 offline: _reach.IsOffline(book.FolderPath)));
 
             Grid.SetRow(cover, 0);

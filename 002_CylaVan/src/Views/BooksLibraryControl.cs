@@ -283,10 +283,10 @@ namespace CylaVan.Views
                 AuthorsEmptyState.Apply(EmptyStateResolver.Resolve(
                     medium: "books",
                     singularNoun: "book",
-                    libraryRoot: LibraryFolders.For(_settings.Libraries, "Book"),
+                    libraryFolders: LibraryFolders.For(_settings.Libraries, "Book"),
                     isLoading: _loading,
                     searchText: _vm.SearchText,
-                    pathExists: _reach.Exists));
+                    folderExists: _reach.Exists));
         }
 
         /// <summary>
@@ -783,7 +783,7 @@ namespace CylaVan.Views
             _ = LoadBookCoverAsync(book);
             // Badge kinds are fixed when the card is built. A later change in reachability shows
             // only after the cards are rebuilt.
-            LibraryBadges.AddTo(coverGrid, LibraryBadges.KindsFor(managed: true, scanning: false, stub: false, offline: _reach.IsOffline(book.FolderPath)));
+            LibraryBadges.AddTo(coverGrid, LibraryBadges.KindsFor(identified: true, upgradeLocked: false, managedManually: false, offline: _reach.IsOffline(book.FolderPath)));
 
             Grid.SetRow(coverGrid, 0);
             stack.Children.Add(coverGrid);

@@ -726,7 +726,7 @@ namespace CylaVan.Views
             }
 
             // The picker is modal and owned by this window.
-            var picker = new ArtPickerDialog("Series Cover", candidates, true)
+            var picker = new ArtPickerDialog("Series Cover", candidates)
             {
                 Owner = this
             };
@@ -806,7 +806,7 @@ namespace CylaVan.Views
             }
 
             StatusText.Text = "";
-            var picker = new ArtPickerDialog("Series Cover", candidates, true)
+            var picker = new ArtPickerDialog("Series Cover", candidates)
             {
                 Owner = this
             };

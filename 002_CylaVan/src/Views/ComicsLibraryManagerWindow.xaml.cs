@@ -859,10 +859,10 @@ public partial class ComicsLibraryManagerWindow : UserControl
             coverGrid.Children.Add(statusBadge);
         }
 
-        // Provider-reachability badge
+        // Offline badge
         LibraryBadges.AddTo(coverGrid, LibraryBadges.KindsFor(
-            collected: true, upgradeFlagged: false, seriesEnded: false,
-            providerOffline: _reach.IsOffline(series.FolderPath)));
+            identified: true, upgradeLocked: false, managedManually: false,
+            offline: _reach.IsOffline(series.FolderPath)));
 
         Grid.SetRow(coverGrid, 0);
         grid.Children.Add(coverGrid);
@@ -2053,7 +2053,7 @@ public partial class ComicsLibraryManagerWindow : UserControl
         var isEmpty = _vm!.Publishers.Count == 0 && _vm.CurrentLevel == LibraryLevel.Publishers;
         PublisherEmptyState.Visibility = isEmpty ? Visibility.Visible : Visibility.Collapsed;
         if (isEmpty) PublisherEmptyState.Apply(EmptyStateResolver.Resolve(
-            "comics", "comic", CylaVan.Services.LibraryFolders.For(_settings.Libraries, "Comic"), _vm.IsLoading, providerReachable: null,
+            "comics", "comic", CylaVan.Services.LibraryFolders.For(_settings.Libraries, "Comic"), _vm.IsLoading,
             folderExists: _reach.Exists));
         PublisherGridScroll.Visibility = !isEmpty && _vm.IsGridModePublishers ? Visibility.Visible : Visibility.Collapsed;
         PublisherListView.Visibility = !isEmpty && !_vm.IsGridModePublishers ? Visibility.Visible : Visibility.Collapsed;

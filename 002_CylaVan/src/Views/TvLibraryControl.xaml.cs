@@ -312,7 +312,7 @@ public partial class TvLibraryControl : UserControl
 
         var preview = episodes.Select(e => new PreviewRow {
             DisplayName = e.Source.EpisodeCode + " — " + e.Source.Title,
-            PathOrDetail = string.Join(", ", dlg.ChangedFields.Select(f => f.Key + " → " + f.Value))
+            PathOrDetail = string.Join(", ", dlg.ChangedFields.Select(f => f.FieldKey + " → " + f.NewValue))
         }).ToList();
 
         var confirmDlg = new CascadingActionConfirmDialog(
@@ -324,8 +324,8 @@ public partial class TvLibraryControl : UserControl
         foreach (var ep in episodes)
             foreach (var f in dlg.ChangedFields)
             {
-                var fieldKey = f.Key;
-                var val = f.Value;
+                var fieldKey = f.FieldKey;
+                var val = f.NewValue;
                 // Only Rating is applied. A value that fails to parse is skipped for every
                 // episode, and the other fields are passed as null.
                 if (fieldKey == "Rating" && double.TryParse(val, out var parsed))

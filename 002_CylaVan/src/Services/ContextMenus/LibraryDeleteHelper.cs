@@ -92,7 +92,7 @@ public sealed class LibraryDeleteHelper
         }
 
         var dlg = new CascadingActionConfirmDialog(dialogTitle, previewRows,
-            offerFileDelete: true, yesLabel: "Remove from Library") { Owner = owner };
+            true, "Remove from Library") { Owner = owner };
         // Both a true dialog result and Confirmed are required; closing the window any other way
         // cancels with nothing removed.
         if (dlg.ShowDialog() != true || !dlg.Confirmed) return false;
