@@ -3,6 +3,7 @@ using System.Windows.Threading;
 using CylaVan.Models;
 using CylaVan.Services;
 using CylaVan.Services.Data;
+using CylaVan.Views;
 
 namespace CylaVan;
 
@@ -44,7 +45,6 @@ public partial class App : Application
         };
 
         Initialize();
-        if (NamingConventionService.MigratePlexEditions(Settings)) Settings.Save();
         MainWindow = new MainWindow(Settings);
         MainWindow.Show();
     }

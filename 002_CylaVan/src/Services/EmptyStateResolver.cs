@@ -16,7 +16,7 @@ public static class EmptyStateResolver
     /// <param name="isLoading">True while the list is still being loaded.</param>
     /// <param name="searchText">The search box's text, if the list has one.</param>
     /// <param name="folderExists">Tells whether a folder can be reached; Directory.Exists when not given.</param>
-    public static EmptyState Resolve(string medium, string singularNoun, IEnumerable<string> libraryFolders,
+    public static EmptyState Resolve(string medium, string singularNoun, IEnumerable<LibraryFolder> libraryFolders,
         bool isLoading, string? searchText = null, Func<string, bool>? folderExists = null)
     {
         if (isLoading)
@@ -25,7 +25,7 @@ public static class EmptyStateResolver
             return new EmptyState($"No {medium} match \"{searchText.Trim()}\"",
                 "Check the spelling, or clear the search to see everything.", true);
 
-        var folders = libraryFolders.ToList();
+        var folders = libraryFolders.Select(f => f.Path).ToList();
         if (folders.Count == 0)
             return new EmptyState($"No {singularNoun} library folder yet",
                 $"Add a {singularNoun} library folder in Settings → Libraries.", false);
