@@ -2,35 +2,17 @@ using System.Windows;
 using System.Windows.Threading;
 using CylaVan.Models;
 using CylaVan.Services;
-using CylaVan.Services.Data;
 using CylaVan.Views;
 
 namespace CylaVan;
 
 /// <summary>
-/// The program's start: loads the settings, creates the database, hooks the unhandled-error policy and
-/// opens MainWindow.
+/// The WPF application: the theme (App.xaml), the unhandled-error hooks, and the start, which sets up
+/// <see cref="App"/> and opens MainWindow.
 /// </summary>
-public partial class App : Application
+public partial class DesktopApp : Application
 {
-    public static AppSettings Settings { get; private set; } = new();
-    public static MediaDbContextFactory DbFactory { get; private set; } = null!;
-
     private readonly UnhandledErrorPolicy _errorPolicy = new();
-
-    public static string DatabasePath => Path.Combine(AppSettings.AppDataFolder, "media.db");
-
-    /// <summary>
-    /// Loads settings.json and opens (creating when new) the SQLite database in AppDataFolder.
-    /// </summary>
-    public static void Initialize()
-    {
-        Directory.CreateDirectory(AppSettings.AppDataFolder);
-        Settings = AppSettings.Load();
-        DbFactory = new MediaDbContextFactory(DatabasePath);
-        using var db = DbFactory.Create();
-        db.Database.EnsureCreated();
-    }
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -44,8 +26,8 @@ public partial class App : Application
             args.SetObserved();
         };
 
-        Initialize();
-        MainWindow = new MainWindow(Settings);
+        App.Initialize();
+        MainWindow = new MainWindow(App.Settings);
         MainWindow.Show();
     }
 
