@@ -99,6 +99,9 @@ public class AppSettings
         Directory.CreateDirectory(AppDataFolder);
         AtomicFile.WriteAllText(SettingsFilePath, JsonSerializer.Serialize(this, JsonOptions));
     }
+
+    // Core: update feed
+    public string UpdateFeedUrl { get; set; } = "https://www.studio.example/cylavan/updates.json";
 }
 
 /// <summary>How big the art downloaded for posters may be, and whether it is kept beside the media.</summary>

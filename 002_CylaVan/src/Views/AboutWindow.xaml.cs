@@ -13,7 +13,7 @@ namespace CylaVan.Views;
 /// </summary>
 public partial class AboutWindow : Window
 {
-    private readonly UpdateService _updateService = new();
+    private readonly UpdateService _updateService;
     private readonly AppSettings _settings;
     private readonly string _rawVersion;
 
@@ -21,6 +21,7 @@ public partial class AboutWindow : Window
     {
         InitializeComponent();
         _settings = settings;
+        _updateService = new UpdateService(settings);
         VersionText.Text = appVersion;
         // The version text is split on spaces and only the last token is kept, with any leading
         // 'v' removed. For example, "Media Renamer v1.4.2" becomes "1.4.2". An empty string gives
