@@ -170,4 +170,36 @@ public class CoreTests : IDisposable
         Assert.Contains("1.5.1", File.ReadAllText(path));
         Assert.Equal(["CylaVan-1.5.1-setup.exe"], server.State.Recorded("updates"));
     }
+
+    [Fact]
+    public async Task LibrarySync_adds_new_folders_drops_vanished_ones_and_leaves_an_unreachable_root_alone()
+    {
+        var books = Directory.CreateDirectory(Path.Combine(_dir, "books")).FullName;
+        var comics = Directory.CreateDirectory(Path.Combine(_dir, "comics")).FullName;
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(books, "George Orwell", "1984 (1949)")).FullName, "1984.epub"), "x");
+        var series = Directory.CreateDirectory(Path.Combine(comics, "Marvel Comics", "Hawkeye (2012)")).FullName;
+        File.WriteAllText(Path.Combine(series, "#001.cbz"), "x");
+        File.WriteAllText(Path.Combine(series, "#002 - Variant.cbz"), "x");
+        var factory = NewDatabase();
+        using (var db = factory.Create())
+        {
+            db.Books.Add(new DbBook { Title = "Gone", FolderPath = Path.Combine(books, "Someone", "Gone") });
+            db.Books.Add(new DbBook { Title = "Offline", FolderPath = "/unplugged/books/A/B" });
+            db.SaveChanges();
+        }
+        var settings = new AppSettings();
+        settings.Libraries.Add(new LibrarySetting { Name = "Books", Path = books, Type = "Book" });
+        settings.Libraries.Add(new LibrarySetting { Name = "USB", Path = "/unplugged/books", Type = "Book" });
+        settings.Libraries.Add(new LibrarySetting { Name = "Comics", Path = comics, Type = "Comic" });
+
+        await new LibrarySyncService(settings, factory, _ => { }).SyncAllAsync();
+
+        using var check = factory.Create();
+        var book = Assert.Single(check.Books, b => b.Title == "1984");
+        Assert.Equal((1949, "George Orwell"), (book.ReleaseDate!.Value.Year, check.Authors.Single(a => a.Id == book.AuthorId).Name));
+        Assert.Equal(["1984", "Offline"], check.Books.Select(b => b.Title).OrderBy(t => t).ToList());
+        var row = Assert.Single(check.ComicSeries);
+        Assert.Equal(("Hawkeye", 2012, "Marvel Comics"), (row.SeriesName, row.StartYear, row.Publisher));
+        Assert.Equal(["1", "2"], check.Comics.Where(c => c.ComicSeriesId == row.Id).Select(c => c.IssueNumber!).OrderBy(n => n).ToList());
+    }
 }
