@@ -180,8 +180,8 @@ namespace CylaVan.Views
             var confirm = new CascadingActionConfirmDialog(
                 $"Apply to {parts.Count} Parts",
                 previewRows,
-                includeEmbedded: false,
-                okButtonText: $"Apply to {parts.Count} Items")
+                isDelete: false,
+                confirmLabelBase: $"Apply to {parts.Count} Items")
             {
                 Owner = Window.GetWindow(this)
             };
@@ -234,7 +234,7 @@ namespace CylaVan.Views
             };
             bool ok = await _deleteHelper.ConfirmAndDeleteAsync(
                 $"Delete Author — {author.Name}", rows,
-                removeFromDbAsync: async () =>
+                removeFromDb: async () =>
                 {
                     // Library content under the author's folder is removed first. The author row
                     // is then looked up by exact name and removed, if present.
@@ -244,9 +244,9 @@ namespace CylaVan.Views
                     if (dbAuthor != null) db.Authors.Remove(dbAuthor);
                     await db.SaveChangesAsync();
                 },
-                foldersToDelete: new[] { author.FolderPath },
+                pathsToDelete: new[] { author.FolderPath },
                 owner: Window.GetWindow(this),
-                offline: _reach.IsOffline(author.FolderPath));
+                driveOffline: _reach.IsOffline(author.FolderPath));
             // The author list is reloaded only when the delete went ahead, so cancelling leaves
             // the view untouched.
             if (ok) await ReloadAuthorsAsync();
@@ -261,7 +261,7 @@ namespace CylaVan.Views
             };
             bool ok = await _deleteHelper.ConfirmAndDeleteAsync(
                 $"Delete Book — {book.DisplayName}", rows,
-                removeFromDbAsync: async () =>
+                removeFromDb: async () =>
                 {
                     using var db = App.DbFactory.Create();
                     // The database row is matched on folder path, the same path that is deleted
@@ -269,9 +269,9 @@ namespace CylaVan.Views
                     var dbBook = await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.FirstOrDefaultAsync(db.Audiobooks, b => b.FolderPath == book.FolderPath);
                     if (dbBook != null) { db.Audiobooks.Remove(dbBook); await db.SaveChangesAsync(); }
                 },
-                foldersToDelete: new[] { book.FolderPath },
+                pathsToDelete: new[] { book.FolderPath },
                 owner: Window.GetWindow(this),
-                offline: _reach.IsOffline(book.FolderPath));
+                driveOffline: _reach.IsOffline(book.FolderPath));
             if (ok) { await _vm!.RefreshBooksAsync(); PopulateBookCards(); }
             return ok;
         }
@@ -1446,7 +1446,7 @@ namespace CylaVan.Views
                 // Each plan entry pairs a current path with its new path; the preview shows only
                 // file names, for example "old.m4b → 01 - Title.m4b".
                 var rows = plan.Select(p => new PreviewRow { DisplayName = System.IO.Path.GetFileName(p.Item1), PathOrDetail = "→ " + System.IO.Path.GetFileName(p.Item2) }).ToList();
-                var dlg = new CascadingActionConfirmDialog($"Reorganize — {entry.FolderName}", rows, includeEmbedded: false, okButtonText: $"Rename {plan.Count} item(s)") { Owner = Window.GetWindow(this) };
+                var dlg = new CascadingActionConfirmDialog($"Reorganize — {entry.FolderName}", rows, isDelete: false, confirmLabelBase: $"Rename {plan.Count} item(s)") { Owner = Window.GetWindow(this) };
                 // Both the dialog result and the Confirmed flag must be true before any file is
                 // renamed.
                 if (!dlg.ShowDialog().GetValueOrDefault() || !dlg.Confirmed) return false;
@@ -1462,7 +1462,7 @@ namespace CylaVan.Views
                 var plan = _ops.PreviewReorganizeBook(entry);
                 if (plan.Count == 0) { Info("Already organized — no changes needed."); return false; }
                 var rows = plan.Select(p => new PreviewRow { DisplayName = System.IO.Path.GetFileName(p.Item1), PathOrDetail = "→ " + System.IO.Path.GetFileName(p.Item2) }).ToList();
-                var dlg = new CascadingActionConfirmDialog($"Reorganize — {entry.Title ?? entry.FolderName}", rows, includeEmbedded: false, okButtonText: $"Rename {plan.Count} item(s)") { Owner = Window.GetWindow(this) };
+                var dlg = new CascadingActionConfirmDialog($"Reorganize — {entry.Title ?? entry.FolderName}", rows, isDelete: false, confirmLabelBase: $"Rename {plan.Count} item(s)") { Owner = Window.GetWindow(this) };
                 if (!dlg.ShowDialog().GetValueOrDefault() || !dlg.Confirmed) return false;
                 return _ops.ReorganizeBook(entry, Window.GetWindow(this));
             }

@@ -228,8 +228,8 @@ public partial class ComicsLibraryManagerWindow : UserControl
         var confirm = new CascadingActionConfirmDialog(
             $"Apply to {entries.Count} Issues",
             previewRows,
-            isDestructive: false,
-            confirmButtonText: $"Apply to {entries.Count} Items")
+            isDelete: false,
+            confirmLabelBase: $"Apply to {entries.Count} Items")
         {
             Owner = Window.GetWindow(this),
         };
@@ -286,15 +286,15 @@ public partial class ComicsLibraryManagerWindow : UserControl
 
         var ok = await _deleteHelper!.ConfirmAndDeleteAsync(
             "Delete Publisher — " + pub.Name, rows,
-            deleteDbRows: async () =>
+            removeFromDb: async () =>
             {
                 // The preview looks rows up by publisher name, but the removal goes by folder
                 // path.
                 await new LibraryContentRemover(App.DbFactory, _log).RemoveAsync(pub.FolderPath);
             },
-            filePaths: new[] { pub.FolderPath },
+            pathsToDelete: new[] { pub.FolderPath },
             owner: Window.GetWindow(this),
-            isOffline: _reach.IsOffline(pub.FolderPath));
+            driveOffline: _reach.IsOffline(pub.FolderPath));
 
         // The publisher list is reloaded only when the delete was confirmed and carried out.
         if (ok)
@@ -321,13 +321,13 @@ public partial class ComicsLibraryManagerWindow : UserControl
 
         var ok = await _deleteHelper!.ConfirmAndDeleteAsync(
             "Delete Series — " + series.SeriesName, rows,
-            deleteDbRows: async () =>
+            removeFromDb: async () =>
             {
                 await new LibraryContentRemover(App.DbFactory, _log).RemoveAsync(series.FolderPath);
             },
-            filePaths: new[] { series.FolderPath },
+            pathsToDelete: new[] { series.FolderPath },
             owner: Window.GetWindow(this),
-            isOffline: _reach.IsOffline(series.FolderPath));
+            driveOffline: _reach.IsOffline(series.FolderPath));
 
         if (ok && _vm!.SelectedPublisher != null)
         {
@@ -354,7 +354,7 @@ public partial class ComicsLibraryManagerWindow : UserControl
 
         var ok = await _deleteHelper!.ConfirmAndDeleteAsync(
             "Delete Issue — #" + entry.IssueNumber, previewRows,
-            deleteDbRows: async () =>
+            removeFromDb: async () =>
             {
                 // Entries with DbId 0 or less have no database row, so only files are handled for
                 // them.
@@ -369,9 +369,9 @@ public partial class ComicsLibraryManagerWindow : UserControl
                     }
                 }
             },
-            filePaths: filePaths,
+            pathsToDelete: filePaths,
             owner: Window.GetWindow(this),
-            isOffline: _reach.IsOffline(entry.FilePath ?? entry.FolderPath));
+            driveOffline: _reach.IsOffline(entry.FilePath ?? entry.FolderPath));
 
         if (ok && _vm!.SelectedSeries != null)
         {
@@ -2111,8 +2111,8 @@ public partial class ComicsLibraryManagerWindow : UserControl
                 PathOrDetail = "→ " + Path.GetFileName(p.NewPath),
             }).ToList();
             var dlg = new CascadingActionConfirmDialog(
-                "Reorganize — " + vm.Name, rows, isDestructive: false,
-                confirmButtonText: $"Rename {plan.Count} item(s)")
+                "Reorganize — " + vm.Name, rows, isDelete: false,
+                confirmLabelBase: $"Rename {plan.Count} item(s)")
             { Owner = Window.GetWindow(this) };
             // The method returns true only when the user confirmed and the rename itself reported
             // success.
@@ -2145,8 +2145,8 @@ public partial class ComicsLibraryManagerWindow : UserControl
                 PathOrDetail = "→ " + Path.GetFileName(p.NewPath),
             }).ToList();
             var dlg = new CascadingActionConfirmDialog(
-                "Reorganize — " + entry.SeriesName, rows, isDestructive: false,
-                confirmButtonText: $"Rename {plan.Count} item(s)")
+                "Reorganize — " + entry.SeriesName, rows, isDelete: false,
+                confirmLabelBase: $"Rename {plan.Count} item(s)")
             { Owner = Window.GetWindow(this) };
             if (dlg.ShowDialog() != true || !dlg.Confirmed) return false;
             return _ops.ReorganizeSeries(entry);
@@ -2177,8 +2177,8 @@ public partial class ComicsLibraryManagerWindow : UserControl
                 PathOrDetail = "→ " + Path.GetFileName(p.NewPath),
             }).ToList();
             var dlg = new CascadingActionConfirmDialog(
-                "Reorganize — " + entry.SeriesName + " #" + entry.IssueNumber, rows, isDestructive: false,
-                confirmButtonText: $"Rename {plan.Count} item(s)")
+                "Reorganize — " + entry.SeriesName + " #" + entry.IssueNumber, rows, isDelete: false,
+                confirmLabelBase: $"Rename {plan.Count} item(s)")
             { Owner = Window.GetWindow(this) };
             if (dlg.ShowDialog() != true || !dlg.Confirmed) return false;
             return _ops.ReorganizeIssue(entry);

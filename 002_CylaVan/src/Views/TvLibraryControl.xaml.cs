@@ -362,7 +362,7 @@ public partial class TvLibraryControl : UserControl
         var ok = await _deleteHelper.ConfirmAndDeleteAsync(
             "Remove Series — " + (entry.Title ?? entry.FolderName), items,
             async () => await _ops.RemoveAsync(entry, Window.GetWindow(this), _reach.IsOffline(entry.FolderPath)),
-            new[] { entry.FolderPath }, Window.GetWindow(this), _reach.IsOffline(entry.FolderPath), showCheckboxes: true);
+            new[] { entry.FolderPath }, Window.GetWindow(this), _reach.IsOffline(entry.FolderPath));
             if (ok) await ReloadSeriesAsync();
         return ok;
     }
