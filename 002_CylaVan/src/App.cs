@@ -1,4 +1,5 @@
 using CylaVan.Models;
+using CylaVan.Services;
 using CylaVan.Services.Data;
 
 namespace CylaVan;
@@ -11,6 +12,8 @@ public static class App
 {
     public static AppSettings Settings { get; private set; } = new();
     public static MediaDbContextFactory DbFactory { get; private set; } = null!;
+    /// <summary>The library rescan behind the Books, Audiobooks and Comics refresh buttons; MainWindow sets it.</summary>
+    public static LibrarySyncService? LibrarySync { get; set; }
 
     public static string DatabasePath => Path.Combine(AppSettings.AppDataFolder, "media.db");
 

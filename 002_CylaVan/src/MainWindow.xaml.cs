@@ -1,6 +1,9 @@
+using System.Reflection;
 using System.Windows;
+using System.Windows.Threading;
 using CylaVan.Models;
 using CylaVan.Services;
+using CylaVan.Views;
 
 namespace CylaVan;
 
@@ -12,6 +15,8 @@ public partial class MainWindow : Window
 {
     private readonly AppSettings _settings;
     private readonly LoggingService _logging;
+    private readonly LibraryContentRemover _remover;
+    private readonly OfflineLibraryPrompt _offlinePrompt;
 
     public MainWindow(AppSettings settings)
     {
@@ -19,6 +24,16 @@ public partial class MainWindow : Window
         _settings = settings;
         _logging = new LoggingService(settings, AppendLog);
         AppLog.Sink = Log;
+
+        _remover = new LibraryContentRemover(App.DbFactory, Log);
+        _offlinePrompt = new OfflineLibraryPrompt(settings, _remover, Log);
+        App.LibrarySync = new LibrarySyncService(settings, App.DbFactory, Log);
+
+        // The offline-drive check runs once the window shows, then every minute.
+        Loaded += async (_, _) => { _offlinePrompt.Armed = true; await _offlinePrompt.CheckWhenIdleAsync(); };
+        var offlineTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        offlineTimer.Tick += async (_, _) => await _offlinePrompt.CheckWhenIdleAsync();
+        offlineTimer.Start();
     }
 
     private void Log(string message) => _logging.Log(message);
@@ -31,4 +46,16 @@ public partial class MainWindow : Window
     });
 
     private void Exit_Click(object sender, RoutedEventArgs e) => Close();
+
+    private void Settings_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new SettingsWindow(_settings) { Owner = this };
+        window.ShowDialog();
+    }
+
+    private void LibraryManager_Click(object sender, RoutedEventArgs e) =>
+        new LibraryManagerWindow(_settings, _remover, _offlinePrompt) { Owner = this }.ShowDialog();
+
+    private void About_Click(object sender, RoutedEventArgs e) =>
+        new AboutWindow(_settings, "CylaVan v" + Assembly.GetExecutingAssembly().GetName().Version!.ToString(3)) { Owner = this }.ShowDialog();
 }
