@@ -9,4 +9,5 @@ public class TranscodeSettings
     public string MkvmergePath { get; set; } = "mkvmerge";
     public string SeConvPath { get; set; } = "";
     public string TesseractPath { get; set; } = "tesseract";
+    public string FfprobePath { get; set; } = "ffprobe";
 }
