@@ -134,7 +134,8 @@ public sealed class SubtitleOcrService
         if (isVobsub)
         {
             // mkvextract is only looked for in the folder of the configured mkvmerge.
-            var mkvextractPath = Path.Combine(Path.GetDirectoryName(_ts.MkvmergePath) ?? "", "mkvextract.exe");
+            var mkvextractPath = Path.Combine(Path.GetDirectoryName(_ts.MkvmergePath) ?? "",
+                OperatingSystem.IsWindows() ? "mkvextract.exe" : "mkvextract");
             if (!File.Exists(mkvextractPath))
             {
                 _log("[WARN] [SubtitleOCR] mkvextract.exe not found next to the configured mkvmerge path — needed for VobSub/DVD subtitle extraction. Reinstall MKVToolNix, or check Settings → Transcode.");
@@ -162,7 +163,7 @@ public sealed class SubtitleOcrService
         if (!extracted || !File.Exists(extractedPath))
         {
             _log($"[WARN] [SubtitleOCR] Failed to extract image subtitle stream {streamIndex}." +
-                 (string.IsNullOrEmpty(extractLastLines) ? "" : " ffmpeg: " + extractLastLines));
+                 (string.IsNullOrEmpty(extractLastLines) ? "" : (isVobsub ? " mkvextract: " : " ffmpeg: ") + extractLastLines));
             return null;
         }
 

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using CylaVan.Models;
 using CylaVan.Models.Transcode;
 using CylaVan.Services;
+using CylaVan.Services.Data;
 using CylaVan.Services.Transcode;
 using Xunit;
 
@@ -161,5 +162,25 @@ public class TranscodeTests : IDisposable
         var issue = Assert.Single(styled!.Issues);
         Assert.Equal((LibraryReportIssueKind.StyledSubtitle, 2), (issue.Kind, issue.StreamIndex));
         Assert.Equal(QualityIssueSeverity.Repairable, LibraryReportIssueIndex.ComputeSeverity(styled.Issues));
+    }
+
+    [Fact]
+    public async Task Analyzer_scan_probes_new_files_skips_unchanged_and_drops_deleted()
+    {
+        var lib = Path.Combine(_dir, "lib");
+        Directory.CreateDirectory(lib);
+        var clip = MakeClip("a.mkv");
+        File.Move(clip, Path.Combine(lib, "a.mkv"));
+        var factory = new MediaDbContextFactory(Path.Combine(_dir, "media.db"));
+        using (var db = factory.Create()) db.Database.EnsureCreated();
+        var analyzer = new TranscodeAnalyzerService(factory, _ts, _log.Add);
+        ScanRoot[] roots = [new(lib, "Movies", "Movie"), new(Path.Combine(_dir, "unplugged"), "Old", "TV")];
+
+        Assert.Equal(new ScanResult(1, 0, 0, 1, false), await analyzer.ScanAsync(roots));
+        Assert.Equal(("h264", 240), (Assert.Single(analyzer.LoadSuggestions()).VideoCodec, analyzer.LoadSuggestions()[0].HeightPx));
+        Assert.Equal(new ScanResult(0, 1, 0, 1, false), await analyzer.ScanAsync(roots));
+        File.Delete(Path.Combine(lib, "a.mkv"));
+        Assert.Equal(new ScanResult(0, 0, 1, 1, false), await analyzer.ScanAsync(roots));
+        Assert.Empty(analyzer.LoadSuggestions());
     }
 }
