@@ -53,7 +53,7 @@ public sealed class MkvmergeService
     /// <summary>
     /// Copies path to outPath keeping the video and the audio and subtitle tracks marked Keep,
     /// with their default flag, language and title as chosen. Tracks not listed are kept as they
-    /// are, so an empty list copies the whole file (the plain MKV conversion).
+    /// are, so an empty list copies the whole file.
     /// </summary>
     public async Task<bool> RemuxAsync(string path, IReadOnlyList<TrackSelection> tracks, string outPath,
         IProgress<double>? progress = null, CancellationToken ct = default)

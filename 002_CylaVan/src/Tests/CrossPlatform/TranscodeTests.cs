@@ -69,16 +69,22 @@ public class TranscodeTests : IDisposable
         Assert.Null(await Probe().ProbeAsync(path));
     }
 
+    /// <summary>Runs one job through the encode queue and returns it once it has finished.</summary>
+    private async Task<TranscodeJob> RunQueuedAsync(TranscodeJob job)
+    {
+        var queue = new TranscodeQueueManager(new AppSettings { TranscodeSettings = _ts }, _log.Add);
+        var finished = new TaskCompletionSource<TranscodeJob>();
+        queue.JobFinished += j => finished.TrySetResult(j);
+        queue.EnqueueManual(job);
+        return await finished.Task.WaitAsync(TimeSpan.FromSeconds(60));
+    }
+
     [Fact]
     public async Task NormalizeAudio_job_replaces_the_file_and_keeps_its_tracks()
     {
         var path = MakeClip("show.mp4", "mov_text");
-        var queue = new TranscodeQueueManager(new AppSettings { TranscodeSettings = _ts }, _log.Add);
-        var finished = new TaskCompletionSource<TranscodeJob>();
-        queue.JobFinished += j => finished.TrySetResult(j);
-        queue.EnqueueManual(new TranscodeJob { SourcePath = path, Type = TranscodeJobType.NormalizeAudio });
+        var job = await RunQueuedAsync(new TranscodeJob { SourcePath = path, Type = TranscodeJobType.NormalizeAudio });
 
-        var job = await finished.Task.WaitAsync(TimeSpan.FromSeconds(60));
         Assert.True(job.Status == TranscodeJobStatus.Done, job.Message + "\n" + string.Join("\n", _log));
         Assert.Equal(Path.ChangeExtension(path, ".mkv"), job.OutputPath);
         Assert.False(File.Exists(path));
@@ -90,13 +96,34 @@ public class TranscodeTests : IDisposable
     }
 
     [Fact]
+    public async Task Transcode_job_encodes_the_video_to_x265()
+    {
+        var path = MakeClip("a.mkv");
+        var job = await RunQueuedAsync(new TranscodeJob { SourcePath = path, Type = TranscodeJobType.Transcode, Profile = ContentProfileKind.Animation });
+        Assert.Equal(TranscodeJobStatus.Done, job.Status);
+        Assert.Equal("hevc", (await Probe().ProbeAsync(path))!.VideoCodec);
+    }
+
+    [Fact]
+    public async Task Remux_job_writes_the_track_editor_choices()
+    {
+        var path = MakeClip("a.mkv");
+        var job = await RunQueuedAsync(new TranscodeJob
+        {
+            SourcePath = path, Type = TranscodeJobType.Remux,
+            Tracks = [new() { StreamIndex = 1, Language = "fre", Title = "French", IsDefault = true },
+                      new() { StreamIndex = 2, IsSubtitle = true, Keep = false }],
+        });
+        Assert.Equal(TranscodeJobStatus.Done, job.Status);
+        var probe = await Probe().ProbeAsync(path);
+        Assert.Equal(("fre", "French"), (probe!.AudioTracks[0].Language, probe.AudioTracks[0].Title));
+        Assert.Empty(probe.SubtitleTracks);
+    }
+
+    [Fact]
     public async Task Queue_job_on_a_missing_file_fails()
     {
-        var queue = new TranscodeQueueManager(new AppSettings { TranscodeSettings = _ts }, _log.Add);
-        var finished = new TaskCompletionSource<TranscodeJob>();
-        queue.JobFinished += j => finished.TrySetResult(j);
-        queue.EnqueueManual(new TranscodeJob { SourcePath = Path.Combine(_dir, "gone.mkv"), Type = TranscodeJobType.Transcode });
-        var job = await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        var job = await RunQueuedAsync(new TranscodeJob { SourcePath = Path.Combine(_dir, "gone.mkv"), Type = TranscodeJobType.Transcode });
         Assert.Equal(TranscodeJobStatus.Failed, job.Status);
     }
 
@@ -182,5 +209,36 @@ public class TranscodeTests : IDisposable
         File.Delete(Path.Combine(lib, "a.mkv"));
         Assert.Equal(new ScanResult(0, 0, 1, 1, false), await analyzer.ScanAsync(roots));
         Assert.Empty(analyzer.LoadSuggestions());
+    }
+
+    [Fact]
+    public async Task ConvertToMkv_remuxes_an_mp4_and_deletes_it()
+    {
+        var mp4 = MakeClip("a.mp4", "mov_text");
+        var mkv = await new ConvertToMkvService(_ts, _log.Add).ConvertAsync(mp4);
+        Assert.Equal(Path.ChangeExtension(mp4, ".mkv"), mkv);
+        Assert.False(File.Exists(mp4));
+        var probe = await Probe().ProbeAsync(mkv!);
+        Assert.Equal((1, 1), (probe!.AudioTracks.Count, probe.SubtitleTracks.Count));
+    }
+
+    [Fact]
+    public async Task ConvertToMkv_overwrites_an_existing_mkv_only_as_the_prompt_says()
+    {
+        var mp4 = MakeClip("a.mp4", "mov_text");
+        var existing = Path.ChangeExtension(mp4, ".mkv");
+        File.WriteAllText(existing, "another file");
+        var choice = MkvConflictChoice.Skip;
+        var asked = new List<string>();
+        var svc = new ConvertToMkvService(_ts, _log.Add) { AskConflict = name => { asked.Add(name); return choice; } };
+
+        Assert.Null(await svc.ConvertAsync(mp4));
+        Assert.Equal("another file", File.ReadAllText(existing));
+        Assert.True(File.Exists(mp4));
+
+        choice = MkvConflictChoice.KeepBoth;
+        Assert.Equal(Path.Combine(_dir, "a (2).mkv"), await svc.ConvertAsync(mp4));
+        Assert.Equal("another file", File.ReadAllText(existing));
+        Assert.Equal(["a.mkv", "a.mkv"], asked);
     }
 }
