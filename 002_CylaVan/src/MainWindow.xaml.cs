@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Threading;
 using CylaVan.Models;
 using CylaVan.Services;
+using CylaVan.Services.Transcode;
 using CylaVan.Views;
 
 namespace CylaVan;
@@ -17,6 +18,7 @@ public partial class MainWindow : Window
     private readonly LoggingService _logging;
     private readonly LibraryContentRemover _remover;
     private readonly OfflineLibraryPrompt _offlinePrompt;
+    private readonly TranscodeQueueManager _encodeQueue;
 
     public MainWindow(AppSettings settings)
     {
@@ -28,6 +30,8 @@ public partial class MainWindow : Window
         _remover = new LibraryContentRemover(App.DbFactory, Log);
         _offlinePrompt = new OfflineLibraryPrompt(settings, _remover, Log);
         App.LibrarySync = new LibrarySyncService(settings, App.DbFactory, Log);
+        _encodeQueue = new TranscodeQueueManager(settings, Log);
+        Closed += (_, _) => _encodeQueue.Dispose();
 
         // The offline-drive check runs once the window shows, then every minute.
         Loaded += async (_, _) => { _offlinePrompt.Armed = true; await _offlinePrompt.CheckWhenIdleAsync(); };
@@ -55,6 +59,8 @@ public partial class MainWindow : Window
 
     private void LibraryManager_Click(object sender, RoutedEventArgs e) =>
         new LibraryManagerWindow(_settings, _remover, _offlinePrompt) { Owner = this }.ShowDialog();
+
+    private void EncodeQueue_Click(object sender, RoutedEventArgs e) => EncodeQueueWindow.ShowShared(_encodeQueue, _settings);
 
     private void About_Click(object sender, RoutedEventArgs e) =>
         new AboutWindow(_settings, "CylaVan v" + Assembly.GetExecutingAssembly().GetName().Version!.ToString(3)) { Owner = this }.ShowDialog();
