@@ -99,6 +99,25 @@ public class AppSettings
         Directory.CreateDirectory(AppDataFolder);
         AtomicFile.WriteAllText(SettingsFilePath, JsonSerializer.Serialize(this, JsonOptions));
     }
+
+    // Metadata web APIs
+    public string TvdbApiKey { get; set; } = "";
+    public string ComicVineApiKey { get; set; } = "";
+    public string TmdbBaseUrl { get; set; } = "https://api.themoviedb.org/3";
+    public string TvdbBaseUrl { get; set; } = "https://api4.thetvdb.com/v4";
+    public string FanartTvBaseUrl { get; set; } = "https://webservice.fanart.tv/v3";
+    public string DeezerBaseUrl { get; set; } = "https://api.deezer.com";
+    public string DiscogsBaseUrl { get; set; } = "https://api.discogs.com";
+    public string MusicBrainzBaseUrl { get; set; } = "https://musicbrainz.org/ws/2";
+    public string CoverArtArchiveBaseUrl { get; set; } = "https://coverartarchive.org";
+    public string OpenLibraryBaseUrl { get; set; } = "https://openlibrary.org";
+    public string OpenLibraryCoversBaseUrl { get; set; } = "https://covers.openlibrary.org";
+    public string AudibleBaseUrl { get; set; } = "https://api.audible.com";
+    public string AudnexusBaseUrl { get; set; } = "https://api.audnex.us";
+    public string MetronBaseUrl { get; set; } = "https://metron.cloud/api";
+    public string ComicVineBaseUrl { get; set; } = "https://comicvine.gamespot.com/api";
+    /// <summary>Indicia has no published address; it stays off until one is entered.</summary>
+    public string IndiciaBaseUrl { get; set; } = "";
 }
 
 /// <summary>How big the art downloaded for posters may be, and whether it is kept beside the media.</summary>

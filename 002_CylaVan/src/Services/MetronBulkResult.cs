@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Web;
-using CylaVan.Helpers;
 using CylaVan.Models.Metadata;
 
 namespace CylaVan.Services;

@@ -73,7 +73,7 @@ namespace CylaVan.Services
                 ConnectTimeout = TimeSpan.FromSeconds(8), // fail fast on unreachable host
             })
             {
-                BaseAddress = new Uri("https://metron.cloud/api/"),
+                BaseAddress = new Uri(settings.MetronBaseUrl.TrimEnd('/') + "/"),
                 Timeout = TimeSpan.FromSeconds(20) // per-attempt cap — never hang on Search
             };
             _http.DefaultRequestHeaders.UserAgent.ParseAdd("CylaVan/1.0");

@@ -15,6 +15,9 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
 {
     private readonly HttpClient _http;
     private readonly Action<string> _log;
+    // Base addresses from the settings (AppSettings.MusicBrainzBaseUrl / CoverArtArchiveBaseUrl).
+    private static string Mb => App.Settings.MusicBrainzBaseUrl.TrimEnd('/');
+    private static string Caa => App.Settings.CoverArtArchiveBaseUrl.TrimEnd('/');
 
     public MusicBrainzClient(Action<string> log)
     {
@@ -31,7 +34,7 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
         try
         {
             var encoded = Uri.EscapeDataString(name);
-            var url = $"https://musicbrainz.org/ws/2/artist/?query={encoded}&fmt=json&limit=8";
+            var url = $"{Mb}/artist/?query={encoded}&fmt=json&limit=8";
             _log($"[MusicBrainz] Artist search: {url}");
 
             var response = await _http.GetAsync(url);
@@ -91,7 +94,7 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
         var titles = new List<string>();
         try
         {
-            var url = $"https://musicbrainz.org/ws/2/release-group?artist={artistMbid}&type=album|ep&limit=100&fmt=json";
+            var url = $"{Mb}/release-group?artist={artistMbid}&type=album|ep&limit=100&fmt=json";
             _log($"[MusicBrainz] Artist release-groups: {url}");
 
             var response = await _http.GetAsync(url, ct);
@@ -238,7 +241,7 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
     {
         try
         {
-            var url = $"https://musicbrainz.org/ws/2/release-group/{mbid}?inc=genres+artist-credits&fmt=json";
+            var url = $"{Mb}/release-group/{mbid}?inc=genres+artist-credits&fmt=json";
             _log($"[MusicBrainz] Release group details: {url}");
 
             var response = await _http.GetAsync(url);
@@ -289,7 +292,7 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
                 ? $"release:\"{album}\""
                 : $"release:\"{album}\" AND artist:\"{artist}\"");
 
-            var searchUrl = $"https://musicbrainz.org/ws/2/release/?query={escapedAlbum}&fmt=json&limit=15";
+            var searchUrl = $"{Mb}/release/?query={escapedAlbum}&fmt=json&limit=15";
             _log($"[MusicBrainz] Search: {searchUrl}");
 
             var searchResponse = await _http.GetAsync(searchUrl);
@@ -383,7 +386,7 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
     {
         try
         {
-            var response = await _http.GetAsync($"https://coverartarchive.org/release/{mbid}");
+            var response = await _http.GetAsync($"{Caa}/release/{mbid}");
             if (!response.IsSuccessStatusCode)
                 return (null, null);
 
@@ -442,7 +445,7 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
         {
             ct.ThrowIfCancellationRequested();
 
-            var url = $"https://musicbrainz.org/ws/2/release-group?artist={Uri.EscapeDataString(mbid)}&fmt=json&limit={pageSize}&offset={offset}";
+            var url = $"{Mb}/release-group?artist={Uri.EscapeDataString(mbid)}&fmt=json&limit={pageSize}&offset={offset}";
             _log($"[MusicBrainz] Release groups page offset={offset}: {url}");
 
             try
@@ -531,7 +534,7 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
         try
         {
             var response = await _http.GetAsync(
-                $"https://coverartarchive.org/release-group/{mbrgid}", ct);
+                $"{Caa}/release-group/{mbrgid}", ct);
             if (!response.IsSuccessStatusCode) return null;
 
             using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));

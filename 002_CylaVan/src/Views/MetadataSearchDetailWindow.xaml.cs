@@ -153,7 +153,7 @@ public partial class MetadataSearchDetailWindow : Window
             if (!string.IsNullOrEmpty(details.Overview))
                 OverviewText.Text = details.Overview;
         }
-        var candidates = await _artAggregator.GetMoviePosterCandidatesAsync(tmdbId);
+        var candidates = await _artAggregator.GetMoviePosterCandidatesAsync(tmdbId, App.Settings.PreferredLanguageCode);
         var poster = candidates.FirstOrDefault()?.Url;
         if (!string.IsNullOrEmpty(poster))
         {
@@ -200,7 +200,7 @@ public partial class MetadataSearchDetailWindow : Window
         }
 
         // With only a TVDB id, 0 is passed as the TMDB id.
-        var candidates = await _artAggregator.GetTvPosterCandidatesAsync(tmdbId ?? 0, tvdbId);
+        var candidates = await _artAggregator.GetTvPosterCandidatesAsync(tmdbId ?? 0, tvdbId, App.Settings.PreferredLanguageCode);
         var poster = candidates.FirstOrDefault()?.Url;
         if (!string.IsNullOrEmpty(poster))
         {
@@ -354,7 +354,7 @@ public partial class MetadataSearchDetailWindow : Window
 
     private async Task LoadComicDetailsAsync()
     {
-        ComicDetails? details = await _metaService.GetComicDetailsAsync(_item.ProviderKey, _item.ProviderId);
+        ComicDetails? details = await _metaService.GetComicDetailsAsync(_item.ProviderKey, _item.ProviderId, null);
         if (details is null) return;
         ExtraLabel1.Text = "Publisher"; ExtraValue1.Text = details.Publisher ?? _item.Secondary ?? "—";
         ExtraLabel2.Text = "Started";   ExtraValue2.Text = details.StartYear?.ToString() ?? "—";
