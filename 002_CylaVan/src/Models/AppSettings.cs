@@ -99,6 +99,10 @@ public class AppSettings
         Directory.CreateDirectory(AppDataFolder);
         AtomicFile.WriteAllText(SettingsFilePath, JsonSerializer.Serialize(this, JsonOptions));
     }
+
+    // Renamer
+    /// <summary>Folder names and sort keys put a leading article last: "Office, The".</summary>
+    public bool MovePrefixesToEnd { get; set; }
 }
 
 /// <summary>How big the art downloaded for posters may be, and whether it is kept beside the media.</summary>

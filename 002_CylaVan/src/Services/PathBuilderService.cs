@@ -610,7 +610,7 @@ public class PathBuilderService
         foreach (var rule in _settings.RoutingRules.OrderBy(r => r.Priority))
         {
             var looseMatch = rule.Matches(parsed, type);
-            if (_settings.LoggingLevel >= LogLevel.Verbose)
+            if (_settings.LoggingLevel >= LoggingLevel.Full)
                 _log($"[Route] '{parsed.OriginalName}' | rule '{rule.Name}' ({rule.CriteriaSummary}) → {(looseMatch ? "MATCH" : "skip")} | audio=[{audioDiag}]");
 
             if (!looseMatch) continue;

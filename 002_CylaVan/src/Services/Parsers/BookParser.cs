@@ -1,3 +1,4 @@
+using CylaVan.Interfaces;
 using CylaVan.Models;
 using CylaVan.Models.Metadata;
 
