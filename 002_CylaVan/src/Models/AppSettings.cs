@@ -120,6 +120,9 @@ public class AppSettings
     public string ComicVineBaseUrl { get; set; } = "https://comicvine.gamespot.com/api";
     /// <summary>Indicia has no published address; it stays off until one is entered.</summary>
     public string IndiciaBaseUrl { get; set; } = "";
+    // Renamer
+    /// <summary>Folder names and sort keys put a leading article last: "Office, The".</summary>
+    public bool MovePrefixesToEnd { get; set; }
 }
 
 /// <summary>How big the art downloaded for posters may be, and whether it is kept beside the media.</summary>
