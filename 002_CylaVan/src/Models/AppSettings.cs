@@ -125,6 +125,11 @@ public class DownloaderSettings
     public string? FlareSolverrUrl { get; set; }
     public int UpgradeCooldownDays { get; set; } = 7;
     public DownloaderStrictness Strictness { get; set; } = DownloaderStrictness.Balanced;
+    // Download preferences (downloads area): what DownloaderQualityScorer scores and filters by
+    public string PreferredResolution { get; set; } = "1080p";
+    public List<string> PreferredKeywords { get; set; } = [];
+    public List<string> ExcludedKeywords { get; set; } = ["CAM", "HDCAM", "TS", "HDTS", "TELESYNC", "TELECINE"];
+    public int MinSeeders { get; set; } = 1;
 }
 
 public enum TorrentClientType
