@@ -123,6 +123,10 @@ public class AppSettings
     // Renamer
     /// <summary>Folder names and sort keys put a leading article last: "Office, The".</summary>
     public bool MovePrefixesToEnd { get; set; }
+    // Books and audiobooks
+    /// <summary>The user's own Audiobookshelf server, e.g. http://localhost:13378; authors are pushed only once it is set.</summary>
+    public string AudiobookshelfBaseUrl { get; set; } = "";
+    public string AudiobookshelfApiToken { get; set; } = "";
 }
 
 /// <summary>How big the art downloaded for posters may be, and whether it is kept beside the media.</summary>

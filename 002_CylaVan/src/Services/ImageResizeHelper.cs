@@ -86,7 +86,7 @@ public static class ImageResizeHelper
             : ex.HResult == UnixNoSpace;
     }
 
-    private static void WriteAllBytesAtomic(string destPath, byte[] bytes)
+    public static void WriteAllBytesAtomic(string destPath, byte[] bytes)
     {
         var temp = destPath + ".tmp";
         try

@@ -12,7 +12,7 @@ namespace CylaVan.Services;
 /// </summary>
 public sealed class LibrarySyncService
 {
-    private static readonly string[] BookExtensions = [".epub", ".pdf", ".mobi", ".azw", ".azw3", ".fb2", ".djvu"];
+    internal static readonly string[] BookExtensions = [".epub", ".pdf", ".mobi", ".azw", ".azw3", ".fb2", ".djvu"];
     private static readonly string[] ComicExtensions = [".cbz", ".cbr", ".cb7", ".cbt"];
     private static readonly Regex YearSuffix = new(@"\s*\((\d{4})\)\s*$");
     private static readonly Regex IssueMark = new(@"#\s*0*(\d+(?:\.\d+)?)");

@@ -210,7 +210,7 @@ namespace CylaVan.Views
                             case "Genre":    tag.Genres = new[] { value }; break;
                             case "Narrator": tag.Performers = new[] { value }; break;
                             case "Series":
-                                try { tag.Comment = value; } catch { }
+                                try { tag.Grouping = value; } catch { }
                                 break;
                         }
                     }
@@ -918,7 +918,7 @@ namespace CylaVan.Views
             LibraryBadges.AddTo(cover, LibraryBadges.KindsFor(
                 identified: true,
                 upgradeLocked: false,
-                managedManually: false,
+                managedManually: book.IsManagedManually,
                 offline: _reach.IsOffline(book.FolderPath)));
 
             Grid.SetRow(cover, 0);
@@ -1037,7 +1037,7 @@ namespace CylaVan.Views
             HideStatus();
             // The parts list comes from the freshly loaded book, so the part menu and batch edit
             // work on what is on disk.
-            _vm.SetParts(_currentBook.Parts);
+            _vm.SetParts(_currentBook?.Parts ?? []);
             PartListView.ItemsSource = _vm.Parts;
             PopulateDetail();
         }
@@ -1337,7 +1337,7 @@ namespace CylaVan.Views
             ShowStatus("Downloading selected cover…", true, false);
             var dest = Path.Combine(book.SourceEntry.FolderPath, "cover.jpg");
             var downloaded = await ArtCacheService.DownloadToFileAsync(
-                dlg.SelectedCandidate.Url, dest, maxWidth: 600, log: _log);
+                dlg.SelectedCandidate.Url, dest, resizeHeight: 600, log: _log);
             HideStatus();
             if (downloaded == null) { Info("Download failed."); return; }
 

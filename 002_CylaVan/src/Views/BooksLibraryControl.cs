@@ -783,7 +783,7 @@ namespace CylaVan.Views
             _ = LoadBookCoverAsync(book);
             // Badge kinds are fixed when the card is built. A later change in reachability shows
             // only after the cards are rebuilt.
-            LibraryBadges.AddTo(coverGrid, LibraryBadges.KindsFor(identified: true, upgradeLocked: false, managedManually: false, offline: _reach.IsOffline(book.FolderPath)));
+            LibraryBadges.AddTo(coverGrid, LibraryBadges.KindsFor(identified: true, upgradeLocked: false, managedManually: book.IsManagedManually, offline: _reach.IsOffline(book.FolderPath)));
 
             Grid.SetRow(coverGrid, 0);
             stack.Children.Add(coverGrid);
@@ -1184,7 +1184,7 @@ namespace CylaVan.Views
                 // Preview rows show only file names. Item1 is the current path and Item2 the new
                 // one.
                 var rows = renames.Select(r => new PreviewRow { DisplayName = Path.GetFileName(r.Item1), PathOrDetail = "→ " + Path.GetFileName(r.Item2) }).ToList();
-                var dialog = new CascadingActionConfirmDialog("Reorganize — " + entry.Title, rows, false, $"Rename {renames.Count} item(s)")
+                var dialog = new CascadingActionConfirmDialog("Reorganize — " + (entry.Title ?? entry.FolderName), rows, false, $"Rename {renames.Count} item(s)")
                 {
                     Owner = System.Windows.Window.GetWindow(this)
                 };
