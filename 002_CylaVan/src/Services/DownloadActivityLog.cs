@@ -4,7 +4,7 @@ namespace CylaVan.Services;
 
 /// <summary>
 /// The log of download searches and sends: each line goes to the program's log and, when file logging
-/// is on, also to logs/downloads.log, so what was searched and sent can be read back on its own.
+/// is on, also to downloads.log beside the program's log file, so what was searched and sent can be read back on its own.
 /// </summary>
 public sealed class DownloadActivityLog
 {
@@ -17,7 +17,7 @@ public sealed class DownloadActivityLog
         _log = log;
     }
 
-    public static string FilePath => Path.Combine(AppSettings.AppDataFolder, "logs", "downloads.log");
+    public string FilePath => Path.Combine(Path.GetDirectoryName(_settings.LogFilePath) ?? AppSettings.AppDataFolder, "downloads.log");
 
     public void Write(string line)
     {

@@ -16,6 +16,9 @@ public sealed class DownloadSearchService
     private readonly PluginManager _plugins;
     private readonly AppSettings _settings;
     private readonly UsenetSearchService? _usenet;
+    /// <summary>Kept between sends so its login session is reused; rebuilt when the URL or account changes.</summary>
+    private QBittorrentClient? _qbt;
+    private string _qbtKey = "";
 
     public DownloadSearchService(PluginManager plugins, AppSettings settings, Action<string> log, UsenetSearchService? usenet = null)
     {
@@ -124,7 +127,13 @@ public sealed class DownloadSearchService
         var ds = Settings;
         if (ds.ActiveClient == TorrentClientType.QBittorrent && !string.IsNullOrWhiteSpace(ds.QBittorrentUrl))
         {
-            var client = new QBittorrentClient(ds, log);
+            var key = $"{ds.QBittorrentUrl}|{ds.QBittorrentUsername}|{ds.QBittorrentPassword}";
+            if (_qbt == null || key != _qbtKey)
+            {
+                _qbt = new QBittorrentClient(ds, log);
+                _qbtKey = key;
+            }
+            var client = _qbt;
             try
             {
                 if (await client.LoginAsync())
