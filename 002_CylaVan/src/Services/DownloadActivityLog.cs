@@ -4,7 +4,8 @@ namespace CylaVan.Services;
 
 /// <summary>
 /// The log of download searches and sends: each line goes to the program's log and, when file logging
-/// is on, also to downloads.log beside the program's log file, so what was searched and sent can be read back on its own.
+/// is on, also to downloads.log beside the program's log file, so what was searched and sent can be
+/// read back on its own.
 /// </summary>
 public sealed class DownloadActivityLog
 {
