@@ -3,7 +3,9 @@ using System.Windows;
 using System.Windows.Threading;
 using CylaVan.Models;
 using CylaVan.Services;
+using CylaVan.Services.DownloadQueue;
 using CylaVan.Services.Transcode;
+using CylaVan.Services.Usenet;
 using CylaVan.Views;
 
 namespace CylaVan;
@@ -19,6 +21,12 @@ public partial class MainWindow : Window
     private readonly LibraryContentRemover _remover;
     private readonly OfflineLibraryPrompt _offlinePrompt;
     private readonly TranscodeQueueManager _encodeQueue;
+    private readonly ToastService _toast;
+    private readonly PluginManager _plugins;
+    private readonly UsenetSearchService _usenet;
+    private readonly DownloadSearchService _downloadSearch;
+    private readonly DownloadQueueService _downloadQueue;
+    private readonly WantListService _wantList;
 
     public MainWindow(AppSettings settings)
     {
@@ -32,6 +40,15 @@ public partial class MainWindow : Window
         App.LibrarySync = new LibrarySyncService(settings, App.DbFactory, Log);
         _encodeQueue = new TranscodeQueueManager(settings, Log);
         Closed += (_, _) => _encodeQueue.Dispose();
+        _toast = new ToastService(this);
+
+        _plugins = new PluginManager(Log);
+        _usenet = new UsenetSearchService(settings, Log);
+        _downloadSearch = new DownloadSearchService(_plugins, settings, Log, _usenet);
+        _downloadQueue = new DownloadQueueService(settings, Log);
+        _wantList = new WantListService(Log);
+        // Loaded on the UI thread: an untrusted plugin DLL is asked about in a dialog.
+        Loaded += (_, _) => _plugins.LoadAllPlugins(_settings);
 
         // The offline-drive check runs once the window shows, then every minute.
         Loaded += async (_, _) => { _offlinePrompt.Armed = true; await _offlinePrompt.CheckWhenIdleAsync(); };
@@ -54,6 +71,7 @@ public partial class MainWindow : Window
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
         var window = new SettingsWindow(_settings) { Owner = this };
+        window.PluginsTab.Content = new PluginSettingsPanel(_plugins, _settings);
         window.ShowDialog();
     }
 
@@ -61,6 +79,9 @@ public partial class MainWindow : Window
         new LibraryManagerWindow(_settings, _remover, _offlinePrompt) { Owner = this }.ShowDialog();
 
     private void EncodeQueue_Click(object sender, RoutedEventArgs e) => EncodeQueueWindow.ShowShared(_encodeQueue, _settings);
+
+    private void DownloadSearch_Click(object sender, RoutedEventArgs e) =>
+        new DownloadSearchWindow(_downloadSearch, _settings, _usenet, wantList: _wantList, toast: _toast) { Owner = this }.Show();
 
     private void About_Click(object sender, RoutedEventArgs e) =>
         new AboutWindow(_settings, "CylaVan v" + Assembly.GetExecutingAssembly().GetName().Version!.ToString(3)) { Owner = this }.ShowDialog();
