@@ -18,12 +18,14 @@ public sealed class ComicVineMetadataProvider : IComicMetadataProvider, ICanProv
     private const string IssueFields = "id,issue_number,name,cover_date,image";
 
     private readonly AppSettings _settings;
+    private readonly MediaDbContextFactory _db;
     private readonly Action<string> _log;
     private readonly HttpClient _http = WebJson.CreateClient();
 
-    public ComicVineMetadataProvider(AppSettings settings, Action<string> log)
+    public ComicVineMetadataProvider(AppSettings settings, MediaDbContextFactory db, Action<string> log)
     {
         _settings = settings;
+        _db = db;
         _log = log;
     }
 
@@ -146,7 +148,7 @@ public sealed class ComicVineMetadataProvider : IComicMetadataProvider, ICanProv
             _log($"[ComicVine] Refresh of volume {volumeId} got nothing; cache left as it was");
             return;
         }
-        using var db = App.DbFactory.Create();
+        using var db = _db.Create();
         var series = await db.ComicVineSeries.FirstOrDefaultAsync(s => s.VolumeId == volumeId, ct);
         if (series is null) db.ComicVineSeries.Add(series = new DbComicVineSeries { VolumeId = volumeId });
         series.SeriesName = bulk.SeriesName;

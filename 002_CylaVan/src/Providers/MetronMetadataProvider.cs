@@ -15,11 +15,13 @@ namespace CylaVan.Providers;
 public sealed class MetronMetadataProvider : IComicMetadataProvider, ICanProvideComicArt
 {
     private readonly MetronClient _client;
+    private readonly MediaDbContextFactory _db;
     private readonly Action<string> _log;
 
-    public MetronMetadataProvider(MetronClient client, Action<string> log)
+    public MetronMetadataProvider(MetronClient client, MediaDbContextFactory db, Action<string> log)
     {
         _client = client;
+        _db = db;
         _log = log;
     }
 
@@ -50,7 +52,7 @@ public sealed class MetronMetadataProvider : IComicMetadataProvider, ICanProvide
             _log($"[Metron] Refresh of series {metronSeriesId} got nothing; cache left as it was");
             return;
         }
-        using var db = App.DbFactory.Create();
+        using var db = _db.Create();
         var series = await db.MetronSeries.FirstOrDefaultAsync(s => s.MetronSeriesId == metronSeriesId, ct);
         if (series is null) db.MetronSeries.Add(series = new DbMetronSeries { MetronSeriesId = metronSeriesId });
         series.SeriesName = bulk.SeriesName;
@@ -96,7 +98,7 @@ public sealed class MetronMetadataProvider : IComicMetadataProvider, ICanProvide
     /// </summary>
     public async Task<ComicDetails?> EnrichWithFullDetailsAsync(int metronIssueId, CancellationToken ct = default)
     {
-        using var db = App.DbFactory.Create();
+        using var db = _db.Create();
         var row = await db.MetronIssues.FirstOrDefaultAsync(i => i.MetronIssueId == metronIssueId, ct);
         if (row is null)
         {

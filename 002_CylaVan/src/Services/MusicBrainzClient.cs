@@ -15,13 +15,19 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
 {
     private readonly HttpClient _http;
     private readonly Action<string> _log;
-    // Base addresses from the settings (AppSettings.MusicBrainzBaseUrl / CoverArtArchiveBaseUrl).
-    private static string Mb => App.Settings.MusicBrainzBaseUrl.TrimEnd('/');
-    private static string Caa => App.Settings.CoverArtArchiveBaseUrl.TrimEnd('/');
+    // Base addresses from the settings (AppSettings.MusicBrainzBaseUrl / CoverArtArchiveBaseUrl);
+    // without settings the program's (App.Settings), read in its own method so that a caller
+    // passing settings never loads the WPF App type.
+    private readonly AppSettings _settings;
+    private string Mb => _settings.MusicBrainzBaseUrl.TrimEnd('/');
+    private string Caa => _settings.CoverArtArchiveBaseUrl.TrimEnd('/');
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static AppSettings ProgramSettings() => App.Settings;
 
-    public MusicBrainzClient(Action<string> log)
+    public MusicBrainzClient(Action<string> log, AppSettings? settings = null)
     {
         _log = log;
+        _settings = settings ?? ProgramSettings();
         // The 30-second timeout applies to each request made through this shared client.
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         // MusicBrainz expects every client to send an identifying User-Agent.

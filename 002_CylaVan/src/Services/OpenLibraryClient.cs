@@ -15,14 +15,19 @@ namespace CylaVan.Services;
 public sealed class OpenLibraryClient : IBookMetadataProvider, ICanProvideBookArt, IDisposable
 {
     private readonly Action<string> _log;
+    private readonly AppSettings _settings;
     private readonly HttpClient _http = WebJson.CreateClient();
 
-    public OpenLibraryClient(Action<string> log)
+    /// <summary>Without settings it reads the program's (App.Settings).</summary>
+    public OpenLibraryClient(Action<string> log, AppSettings? settings = null)
     {
         _log = log;
+        _settings = settings ?? ProgramSettings();
     }
 
-    private static AppSettings Settings => App.Settings;
+    // Kept in its own method so that a caller passing settings never loads the WPF App type.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static AppSettings ProgramSettings() => App.Settings;
 
     public string ProviderKey => "openlibrary";
     public string DisplayName => "Open Library";
@@ -133,8 +138,8 @@ public sealed class OpenLibraryClient : IBookMetadataProvider, ICanProvideBookAr
     }
 
     /// <summary>A covers URL, e.g. kind "isbn", key "9780..." size "L" → .../b/isbn/9780...-L.jpg.</summary>
-    private static string CoverUrl(string kind, string key, string size, string what = "b")
-        => WebJson.Url(Settings.OpenLibraryCoversBaseUrl, $"{what}/{kind}/{Uri.EscapeDataString(key)}-{size}.jpg");
+    private string CoverUrl(string kind, string key, string size, string what = "b")
+        => WebJson.Url(_settings.OpenLibraryCoversBaseUrl, $"{what}/{kind}/{Uri.EscapeDataString(key)}-{size}.jpg");
 
     /// <summary>Descriptions and bios come either as a string or as {"type": ..., "value": ...}.</summary>
     private static string? TextOf(JsonElement? e) => e switch
@@ -145,7 +150,7 @@ public sealed class OpenLibraryClient : IBookMetadataProvider, ICanProvideBookAr
     };
 
     private Task<T?> GetAsync<T>(string path, CancellationToken ct = default)
-        => WebJson.GetAsync<T>(_http, WebJson.Url(Settings.OpenLibraryBaseUrl, path), WebJson.SnakeCase, _log, "OpenLibrary", ct);
+        => WebJson.GetAsync<T>(_http, WebJson.Url(_settings.OpenLibraryBaseUrl, path), WebJson.SnakeCase, _log, "OpenLibrary", ct);
 
     public void Dispose() => _http.Dispose();
 
@@ -191,8 +196,8 @@ public sealed class OpenLibraryClient : IBookMetadataProvider, ICanProvideBookAr
 
     private sealed class OlEdition
     {
-        public List<string>? Isbn13 { get; set; }
-        public List<string>? Isbn10 { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("isbn_13")] public List<string>? Isbn13 { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("isbn_10")] public List<string>? Isbn10 { get; set; }
         public List<string>? Publishers { get; set; }
         public string? PublishDate { get; set; }
     }

@@ -12,14 +12,16 @@ namespace CylaVan.Services;
 /// </summary>
 public sealed class WantListService
 {
+    private readonly MediaDbContextFactory _db;
     private readonly Action<string> _log;
 
     public ObservableCollection<WantListItem> Items { get; } = [];
 
-    public WantListService(Action<string> log)
+    public WantListService(MediaDbContextFactory factory, Action<string> log)
     {
+        _db = factory;
         _log = log;
-        using var db = App.DbFactory.Create();
+        using var db = _db.Create();
         foreach (var row in db.WantListItems.OrderBy(r => r.DateAdded).ToList())
             Items.Add(FromRow(row));
     }
@@ -115,7 +117,7 @@ public sealed class WantListService
 
     private bool Add(WantListItem item)
     {
-        using var db = App.DbFactory.Create();
+        using var db = _db.Create();
         db.WantListItems.Add(ToRow(item, new DbWantListItem { Id = item.Id }));
         db.SaveChanges();
         Items.Add(item);
@@ -128,7 +130,7 @@ public sealed class WantListService
     /// <summary>Writes an edited item (type, acquired, search terms...) back to its row.</summary>
     public void Save(WantListItem item)
     {
-        using var db = App.DbFactory.Create();
+        using var db = _db.Create();
         var row = db.WantListItems.Find(item.Id);
         if (row is null) return;
         ToRow(item, row);
@@ -137,7 +139,7 @@ public sealed class WantListService
 
     public void Remove(WantListItem item)
     {
-        using var db = App.DbFactory.Create();
+        using var db = _db.Create();
         var row = db.WantListItems.Find(item.Id);
         if (row is not null)
         {
@@ -159,7 +161,7 @@ public sealed class WantListService
         var done = Items.Where(i => i.IsAcquired).ToList();
         if (done.Count == 0) return;
         var ids = done.Select(i => i.Id).ToList();
-        using var db = App.DbFactory.Create();
+        using var db = _db.Create();
         db.WantListItems.RemoveRange(db.WantListItems.Where(r => ids.Contains(r.Id)).ToList());
         db.SaveChanges();
         foreach (var i in done) Items.Remove(i);
