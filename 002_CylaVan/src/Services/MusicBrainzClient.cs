@@ -17,7 +17,7 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
     private readonly Action<string> _log;
     // Base addresses from the settings (AppSettings.MusicBrainzBaseUrl / CoverArtArchiveBaseUrl);
     // without settings the program's (App.Settings), read in its own method so that a caller
-    // passing settings never loads the WPF App type.
+    // passing settings never touches App.
     private readonly AppSettings _settings;
     private string Mb => _settings.MusicBrainzBaseUrl.TrimEnd('/');
     private string Caa => _settings.CoverArtArchiveBaseUrl.TrimEnd('/');

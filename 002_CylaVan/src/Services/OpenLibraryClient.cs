@@ -25,7 +25,7 @@ public sealed class OpenLibraryClient : IBookMetadataProvider, ICanProvideBookAr
         _settings = settings ?? ProgramSettings();
     }
 
-    // Kept in its own method so that a caller passing settings never loads the WPF App type.
+    // Kept in its own method so that a caller passing settings never touches App.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static AppSettings ProgramSettings() => App.Settings;
 

@@ -117,6 +117,7 @@ public partial class MetadataSearchWindow : Window {
         SearchButton.IsEnabled = false;
         try {
             var results = await SearchAllProvidersAsync(query, secondary, SelectedContentType, ct);
+            ct.ThrowIfCancellationRequested();
 
             // Cleared again so the list holds only this run's items, even if rows were added
             // during the await.
