@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
 using CylaVan.Models;
+using CylaVan.Providers;
 using CylaVan.Services;
 using CylaVan.Services.DownloadQueue;
 using CylaVan.Services.Transcode;
@@ -27,6 +28,16 @@ public partial class MainWindow : Window
     private readonly DownloadSearchService _downloadSearch;
     private readonly DownloadQueueService _downloadQueue;
     private readonly WantListService _wantList;
+    private readonly TmdbClient _tmdb;
+    private readonly TvdbClient _tvdb;
+    private readonly DeezerClient _deezer;
+    private readonly OpenLibraryClient _openLibrary;
+    private readonly MusicBrainzClient _musicBrainz;
+    private readonly DiscogsClient _discogs;
+    private readonly MetadataProviderRegistry _registry;
+    private readonly ArtCacheService _artCache;
+    private readonly ArtAggregatorService _artAggregator;
+    private readonly MetadataEnrichmentService _enrichment;
 
     public MainWindow(AppSettings settings)
     {
@@ -46,7 +57,26 @@ public partial class MainWindow : Window
         _usenet = new UsenetSearchService(settings, Log);
         _downloadSearch = new DownloadSearchService(_plugins, settings, Log, _usenet);
         _downloadQueue = new DownloadQueueService(settings, Log);
-        _wantList = new WantListService(Log);
+        _wantList = new WantListService(App.DbFactory, Log);
+
+        // Metadata: the clients and providers, the registry that orders them, art and enrichment.
+        _tmdb = new TmdbClient(settings, Log);
+        _tvdb = new TvdbClient(settings, Log);
+        _deezer = new DeezerClient(settings, Log);
+        _openLibrary = new OpenLibraryClient(Log, settings);
+        _musicBrainz = new MusicBrainzClient(Log, settings);
+        _discogs = new DiscogsClient(settings, Log);
+        var audiobooks = new AudiobookMetadataProvider(settings, Log);
+        var metron = new MetronMetadataProvider(new MetronClient(settings, Log, new ComicApiRateLimiter()), App.DbFactory, Log);
+        var comicVine = new ComicVineMetadataProvider(settings, App.DbFactory, Log);
+        var indicia = new IndiciaMetadataProvider(new IndiciaClient(settings, Log), Log);
+        _registry = new MetadataProviderRegistry(
+            new Interfaces.IMetadataProvider[] { _tmdb, _tvdb, _deezer, _openLibrary, audiobooks, indicia, comicVine, metron }, Log);
+        _artCache = new ArtCacheService(_tmdb, settings, Log, _toast);
+        var fanart = new FanartTvClient(settings.FanartTvApiKey, settings, Log);
+        _artAggregator = new ArtAggregatorService([_deezer], [_musicBrainz, _deezer], [_tmdb, fanart], [_tmdb, fanart],
+            [_openLibrary], [audiobooks], [comicVine, metron], Log);
+        _enrichment = new MetadataEnrichmentService(_tmdb, _tvdb, Log);
         // Loaded on the UI thread: an untrusted plugin DLL is asked about in a dialog.
         Loaded += (_, _) => _plugins.LoadAllPlugins(_settings);
 
