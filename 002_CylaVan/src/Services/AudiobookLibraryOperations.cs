@@ -180,9 +180,16 @@ public sealed class AudiobookLibraryOperations
     /// </summary>
     public AudiobookProposal? FetchProposal(AudiobookLoadResult book, Window? owner)
     {
-        var details = owner != null ? PickDetails(owner, book) : Task.Run(() => BestMatchAsync(book)).GetAwaiter().GetResult();
-        if (details == null) return null;
-        return new AudiobookProposal
+        if (owner == null) return BestProposal(book);
+        return PickDetails(owner, book) is { } details ? Proposal(details) : null;
+    }
+
+    /// <summary>The proposal from the first match of the provider search; null when there is none.</summary>
+    internal AudiobookProposal? BestProposal(AudiobookLoadResult book) =>
+        Task.Run(() => BestMatchAsync(book)).GetAwaiter().GetResult() is { } details ? Proposal(details) : null;
+
+    private static AudiobookProposal Proposal(AudiobookDetails details) =>
+        new AudiobookProposal
         {
             Title = details.Title,
             Author = details.Author,
@@ -194,7 +201,6 @@ public sealed class AudiobookLibraryOperations
             Asin = details.Asin,
             Overview = DescriptionText.CleanOrNull(details.Overview)
         };
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private AudiobookDetails? PickDetails(Window owner, AudiobookLoadResult book)
@@ -377,11 +383,14 @@ public sealed class AudiobookLibraryOperations
         BooksOf(author).SelectMany(b => Plan(b).Moves).ToList();
 
     /// <summary>Reorganizes each book of the author; false when any could not be moved.</summary>
-    public bool ReorganizeAuthor(AudiobookAuthorEntry author, Window? owner)
+    public bool ReorganizeAuthor(AudiobookAuthorEntry author, Window? owner) => Reorganize(author, Warning(owner));
+
+    /// <summary>ReorganizeAuthor; warn tells the user why a book stays where it is.</summary>
+    internal bool Reorganize(AudiobookAuthorEntry author, Action<string>? warn)
     {
         var ok = true;
         foreach (var book in BooksOf(author))
-            ok &= ReorganizeBook(book, owner);
+            ok &= Reorganize(book, warn);
         return ok;
     }
 
@@ -393,7 +402,13 @@ public sealed class AudiobookLibraryOperations
     public IList<(string From, string To)> PreviewReorganizeBook(AudiobookLibraryEntry entry) => Plan(entry).Moves;
 
     /// <summary>Does the renames of PreviewReorganizeBook and moves the row with the folder.</summary>
-    public bool ReorganizeBook(AudiobookLibraryEntry entry, Window? owner)
+    public bool ReorganizeBook(AudiobookLibraryEntry entry, Window? owner) => Reorganize(entry, Warning(owner));
+
+    private static Action<string>? Warning(Window? owner) =>
+        owner == null ? null : message => BookFolderFiles.Warn(owner, message, "Reorganize");
+
+    /// <summary>ReorganizeBook; warn tells the user why the book stays where it is.</summary>
+    internal bool Reorganize(AudiobookLibraryEntry entry, Action<string>? warn)
     {
         var (root, target, moves) = Plan(entry);
         if (moves.Count == 0 || root == null || target == null) return true;
@@ -402,7 +417,7 @@ public sealed class AudiobookLibraryOperations
         {
             var message = $"\"{target}\" already exists, so the audiobook was not moved.";
             _log("[Audiobooks] " + message);
-            if (owner != null) BookFolderFiles.Warn(owner, message, "Reorganize");
+            warn?.Invoke(message);
             return false;
         }
         BookFolderFiles.MoveFolder(entry.FolderPath, target, root);

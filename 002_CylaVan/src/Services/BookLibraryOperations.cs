@@ -146,27 +146,29 @@ public sealed class BookLibraryOperations
     /// </summary>
     public async Task<BookProposal?> FetchProposalAsync(BookLoadResult book, Window? owner)
     {
-        string key, id;
-        BookCandidate? candidate = null;
-        if (owner != null)
+        if (owner == null) return await BestProposalAsync(book);
+        var picked = PickMatch(owner, book);
+        if (picked == null) return null;
+        return await ProposalAsync(picked.ProviderKey, picked.ProviderId,
+            new BookCandidate { Title = picked.Title, Author = picked.Creator, Year = picked.Year });
+    }
+
+    /// <summary>The proposal from the first match of the provider search; null when there is none.</summary>
+    internal async Task<BookProposal?> BestProposalAsync(BookLoadResult book)
+    {
+        var candidates = await _metadata.SearchBookAsync(book.Title, Text(book.Author));
+        if (candidates.Count == 0)
         {
-            var picked = PickMatch(owner, book);
-            if (picked == null) return null;
-            (key, id) = (picked.ProviderKey, picked.ProviderId);
-            candidate = new BookCandidate { Title = picked.Title, Author = picked.Creator, Year = picked.Year };
+            _log($"[Books] No provider found \"{book.Title}\"");
+            return null;
         }
-        else
-        {
-            var candidates = await _metadata.SearchBookAsync(book.Title, Text(book.Author));
-            if (candidates.Count == 0)
-            {
-                _log($"[Books] No provider found \"{book.Title}\"");
-                return null;
-            }
-            candidate = candidates[0];
-            (key, id) = (candidate.ProviderKey, candidate.ProviderId);
-        }
-        var details = await _metadata.GetBookDetailsAsync(key, id);
+        return await ProposalAsync(candidates[0].ProviderKey, candidates[0].ProviderId, candidates[0]);
+    }
+
+    /// <summary>The match's details from its provider; what the match itself says where they are missing.</summary>
+    private async Task<BookProposal> ProposalAsync(string providerKey, string providerId, BookCandidate candidate)
+    {
+        var details = await _metadata.GetBookDetailsAsync(providerKey, providerId);
         var overview = details?.Description ?? candidate.Overview;
         return new BookProposal
         {
@@ -303,7 +305,11 @@ public sealed class BookLibraryOperations
     public IList<(string From, string To)> PreviewReorganize(BookLibraryEntry entry) => Plan(entry).Moves;
 
     /// <summary>Does the renames of PreviewReorganize and moves the row with the folder.</summary>
-    public bool ReorganizeEntry(BookLibraryEntry entry, Window? owner)
+    public bool ReorganizeEntry(BookLibraryEntry entry, Window? owner) =>
+        Reorganize(entry, owner == null ? null : message => BookFolderFiles.Warn(owner, message, "Reorganize"));
+
+    /// <summary>ReorganizeEntry; warn tells the user why a book stays where it is.</summary>
+    internal bool Reorganize(BookLibraryEntry entry, Action<string>? warn)
     {
         var (root, target, moves) = Plan(entry);
         if (moves.Count == 0 || root == null || target == null) return true;
@@ -312,7 +318,7 @@ public sealed class BookLibraryOperations
         {
             var message = $"\"{target}\" already exists, so the book was not moved.";
             _log("[Books] " + message);
-            if (owner != null) BookFolderFiles.Warn(owner, message, "Reorganize");
+            warn?.Invoke(message);
             return false;
         }
         BookFolderFiles.MoveFolder(entry.FolderPath, target, root);
