@@ -103,6 +103,8 @@ public class AppSettings
     // Renamer
     /// <summary>Folder names and sort keys put a leading article last: "Office, The".</summary>
     public bool MovePrefixesToEnd { get; set; }
+    /// <summary>The renamer copies files into the library and leaves the originals, instead of moving them.</summary>
+    public bool RenamerCopyFiles { get; set; }
 }
 
 /// <summary>How big the art downloaded for posters may be, and whether it is kept beside the media.</summary>
