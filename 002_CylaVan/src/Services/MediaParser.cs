@@ -19,9 +19,9 @@ public sealed class MediaParser
     private static readonly string[] BookExtensions = [".epub", ".mobi", ".azw", ".azw3", ".pdf", ".fb2", ".djvu"];
     private static readonly string[] ComicExtensions = [".cbz", ".cbr", ".cb7", ".cbt"];
 
-    /// <summary>SxxEyy, 1x02, "Season 1 Episode 2" or an air date: the marks of a TV episode name.</summary>
+    /// <summary>SxxEyy, 1x02 or "Season 1 Episode 2": the marks of a TV episode name.</summary>
     private static readonly Regex TvMarker = new(
-        @"(?:^|[^a-z0-9])(?:s\d{1,2}[ ._-]?e\d{1,3}|\d{1,2}x\d{2,3}|season[ ._-]?\d{1,2}[ ._-]*episode[ ._-]?\d{1,3}|(?:19|20)\d{2}[ ._-]\d{2}[ ._-]\d{2})(?:[^0-9]|$)",
+        @"(?:^|[^a-z0-9])(?:s\d{1,2}[ ._-]?e\d{1,3}|\d{1,2}x\d{2,3}|season[ ._-]?\d{1,2}[ ._-]*episode[ ._-]?\d{1,3})(?:[^0-9]|$)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>

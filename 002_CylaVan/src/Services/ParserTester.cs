@@ -105,7 +105,7 @@ namespace CylaVan.Services
             var earlyParen = Regex.Match(current, @"\((19\d{2}|20\d{2})\)");
             if (earlyParen.Success)
             {
-                var result = current[..current.IndexOf('(')].Trim();
+                var result = current[..earlyParen.Index].Trim();
                 steps.Add("Found parenthesized year -> result: " + result);
                 return steps.ToArray();
             }

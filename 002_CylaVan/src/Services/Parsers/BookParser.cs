@@ -191,7 +191,7 @@ public sealed class BookParser : IContentTypeParser
                     _log($"[Parser] No ProviderId on best candidate — skipping details fetch");
                 }
 
-                result.DebugInfo ??= $"Book API: \"{best.Title}\" ({best.Year})";
+                if (string.IsNullOrEmpty(result.DebugInfo)) result.DebugInfo = $"Book API: \"{best.Title}\" ({best.Year})";
             }
             else
             {
