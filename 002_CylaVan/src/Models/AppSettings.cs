@@ -100,6 +100,9 @@ public class AppSettings
         AtomicFile.WriteAllText(SettingsFilePath, JsonSerializer.Serialize(this, JsonOptions));
     }
 
+    // Core: update feed
+    public string UpdateFeedUrl { get; set; } = "https://www.studio.example/cylavan/updates.json";
+
     // Renamer
     /// <summary>Folder names and sort keys put a leading article last: "Office, The".</summary>
     public bool MovePrefixesToEnd { get; set; }

@@ -20,7 +20,7 @@ public sealed class RenamerTests : IDisposable
     public RenamerTests()
     {
         AppSettings.AppDataFolder = Path.Combine(_root, "app");
-        try { new TvShowMergeService(Log).ResolveFolderOwnerAsync(1, null, "/x").GetAwaiter().GetResult(); } catch (Exception e) { throw new Exception("PROBE " + e.GetType() + ": " + e.Message); }
+        App.Initialize();
     }
 
     public void Dispose()
