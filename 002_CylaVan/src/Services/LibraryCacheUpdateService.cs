@@ -67,7 +67,7 @@ public sealed class LibraryCacheUpdateService
             else if (parsed.ContentType == ContentType.Comic &&
                      parsed is ParsedComicMedia comic)
                 await _comicOps.UpsertAsync(comic, newPath);
-            else if (parsed.ContentType == ContentType.Book ||
+            else if (parsed.ContentType is ContentType.Book or ContentType.Music or ContentType.Audiobook ||
                      parsed.ContentType == ContentType.Manga ||
                      parsed.ContentType == ContentType.Bluray)
             {
