@@ -103,11 +103,6 @@ public class AppSettings
     // Core: update feed
     public string UpdateFeedUrl { get; set; } = "https://www.studio.example/cylavan/updates.json";
 
-    // Renamer
-    /// <summary>Folder names and sort keys put a leading article last: "Office, The".</summary>
-    public bool MovePrefixesToEnd { get; set; }
-    /// <summary>The renamer copies files into the library and leaves the originals, instead of moving them.</summary>
-    public bool RenamerCopyFiles { get; set; }
     // Metadata web APIs
     public string TvdbApiKey { get; set; } = "";
     public string ComicVineApiKey { get; set; } = "";
@@ -126,9 +121,12 @@ public class AppSettings
     public string ComicVineBaseUrl { get; set; } = "https://comicvine.gamespot.com/api";
     /// <summary>Indicia has no published address; it stays off until one is entered.</summary>
     public string IndiciaBaseUrl { get; set; } = "";
+
     // Renamer
     /// <summary>Folder names and sort keys put a leading article last: "Office, The".</summary>
     public bool MovePrefixesToEnd { get; set; }
+    /// <summary>The renamer copies files into the library and leaves the originals, instead of moving them.</summary>
+    public bool RenamerCopyFiles { get; set; }
 }
 
 /// <summary>How big the art downloaded for posters may be, and whether it is kept beside the media.</summary>
