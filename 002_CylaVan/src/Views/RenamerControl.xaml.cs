@@ -18,7 +18,6 @@ namespace CylaVan.Views;
 /// </summary>
 public partial class RenamerControl : UserControl
 {
-    private readonly AppSettings _settings;
     private readonly MediaParser _parser;
     private readonly RenameService _renamer;
     private readonly ParserTester _tester;
@@ -32,7 +31,6 @@ public partial class RenamerControl : UserControl
                           MetadataService metadata, RenameHistoryService history, Action<string> log)
     {
         InitializeComponent();
-        _settings = settings;
         _parser = parser;
         _renamer = renamer;
         _tester = tester;
