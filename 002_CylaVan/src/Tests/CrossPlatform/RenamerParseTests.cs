@@ -120,6 +120,8 @@ public sealed class RenamerParseTests : IAsyncLifetime
         var show = Assert.Single(db.TvShows.Include(s => s.Episodes));
         Assert.Equal((1396, Path.Combine(Lib("TV"), "Breaking Bad (2008)")), (show.TmdbId, show.FolderPath));
         Assert.Equal(("Felina", expected), (show.Episodes.Single().Title, show.Episodes.Single().FilePath));
+        var nfo = NfoReaderService.Read(Path.Combine(show.FolderPath!, "tvshow.nfo"));
+        Assert.Equal(("Breaking Bad", 1396), (nfo?.Title, nfo?.TmdbId));
     }
 
     [Fact]
