@@ -8,14 +8,15 @@ namespace CylaVan.Views;
 
 /// <summary>
 /// The plugins page of the settings: one card per discovered plugin with its enable switch and the
-/// config fields its GetConfigSchema asks for. Apply writes them into AppSettings.Plugins and reloads
-/// the plugins; the host saves the settings.
+/// config fields its GetConfigSchema asks for. When the dialog hosting it closes with OK, Apply writes
+/// them into AppSettings.Plugins, saves the settings and reloads the plugins; Cancel leaves them.
 /// </summary>
 public partial class PluginSettingsPanel : UserControl
 {
     private readonly PluginManager _plugins;
     private readonly AppSettings _settings;
     private readonly List<PluginEditor> _editors = [];
+    private Window? _host;
 
     /// <summary>The controls of one plugin's card, read back by Apply.</summary>
     private sealed record PluginEditor(string PluginId, CheckBox Enabled, List<(ConfigField Field, Control Input)> Fields);
@@ -25,8 +26,19 @@ public partial class PluginSettingsPanel : UserControl
         InitializeComponent();
         _plugins = plugins;
         _settings = settings;
-        FolderText.Text = $"Plugins are loaded from {PluginManager.PluginsDirectory}. Changes apply when the settings are saved.";
+        FolderText.Text = $"Plugins are loaded from {PluginManager.PluginsDirectory}. Changes apply when the settings are saved with OK.";
         BuildCards();
+
+        // Loaded comes again each time the tab is shown, so the host is hooked once.
+        Loaded += (_, _) =>
+        {
+            if (_host != null || Window.GetWindow(this) is not { } host) return;
+            _host = host;
+            host.Closing += (_, _) =>
+            {
+                if (host.DialogResult == true) Apply();
+            };
+        };
     }
 
     private void BuildCards()
@@ -92,8 +104,8 @@ public partial class PluginSettingsPanel : UserControl
     }
 
     /// <summary>
-    /// Writes each plugin's switch and field values into AppSettings.Plugins, then reloads the plugins
-    /// so the new config is used at once. The host saves the settings afterwards.
+    /// Writes each plugin's switch and field values into AppSettings.Plugins, saves the settings and
+    /// reloads the plugins so the new config is used at once.
     /// </summary>
     public void Apply()
     {
@@ -112,6 +124,7 @@ public partial class PluginSettingsPanel : UserControl
             }
             _settings.Plugins[editor.PluginId] = new PluginConfig { Enabled = editor.Enabled.IsChecked == true, Config = config };
         }
+        _settings.Save();
         _plugins.LoadAllPlugins(_settings);
         BuildCards();
     }
