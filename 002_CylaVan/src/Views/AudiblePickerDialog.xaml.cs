@@ -16,9 +16,9 @@ public partial class AudiblePickerDialog : Window
     private readonly MetadataService _metaService;
     private readonly Action<string> _log;
 
-    // Both 10-char alphanumeric (Audible format). Detect this pattern →
-    // skip search and hit Audnexus directly.
-    private static readonly Regex AsinPattern = new(@"^[A-Z0-9]{10}$", RegexOptions.IgnoreCase);
+    // Both 10-char alphanumeric with a digit (Audible format), so a one-word title such as
+    // "Foundation" is still searched. Detect this pattern → skip search and hit Audnexus directly.
+    private static readonly Regex AsinPattern = new(@"^(?=.*\d)[A-Z0-9]{10}$", RegexOptions.IgnoreCase);
 
     // Picker's chosen result, set when the user clicks Select. Holds the
     // full Audnexus/Audible-enriched details so FileScanner can apply them
