@@ -5,6 +5,7 @@ using CylaVan.Models;
 using CylaVan.Providers;
 using CylaVan.Services;
 using CylaVan.Services.DownloadQueue;
+using CylaVan.Services.NamingConventions;
 using CylaVan.Services.Transcode;
 using CylaVan.Services.Usenet;
 using CylaVan.Views;
@@ -38,6 +39,7 @@ public partial class MainWindow : Window
     private readonly ArtCacheService _artCache;
     private readonly ArtAggregatorService _artAggregator;
     private readonly MetadataEnrichmentService _enrichment;
+    private readonly NamingConventionService _naming;
 
     public MainWindow(AppSettings settings)
     {
@@ -77,6 +79,10 @@ public partial class MainWindow : Window
         _artAggregator = new ArtAggregatorService([_deezer], [_musicBrainz, _deezer], [_tmdb, fanart], [_tmdb, fanart],
             [_openLibrary], [audiobooks], [comicVine, metron], Log);
         _enrichment = new MetadataEnrichmentService(_tmdb, _tvdb, Log);
+
+        // The renamer: naming templates.
+        _naming = new NamingConventionService(settings, Log);
+        if (NamingConventionService.MigratePlexEditions(settings)) settings.Save();
         // Loaded on the UI thread: an untrusted plugin DLL is asked about in a dialog.
         Loaded += (_, _) => _plugins.LoadAllPlugins(_settings);
 
@@ -107,6 +113,9 @@ public partial class MainWindow : Window
 
     private void LibraryManager_Click(object sender, RoutedEventArgs e) =>
         new LibraryManagerWindow(_settings, _remover, _offlinePrompt) { Owner = this }.ShowDialog();
+
+    private void NamingTemplates_Click(object sender, RoutedEventArgs e) =>
+        new NamingTemplateEditorWindow(_settings, _naming) { Owner = this }.ShowDialog();
 
     private void EncodeQueue_Click(object sender, RoutedEventArgs e) => EncodeQueueWindow.ShowShared(_encodeQueue, _settings);
 
