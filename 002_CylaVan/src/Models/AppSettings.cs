@@ -99,6 +99,14 @@ public class AppSettings
         Directory.CreateDirectory(AppDataFolder);
         AtomicFile.WriteAllText(SettingsFilePath, JsonSerializer.Serialize(this, JsonOptions));
     }
+
+    // Web player
+    public bool WebServerEnabled { get; set; }
+    /// <summary>The address the web player listens on; 0.0.0.0 opens it to the LAN.</summary>
+    public string WebServerAddress { get; set; } = "127.0.0.1";
+    public int WebServerPort { get; set; } = 8484;
+    /// <summary>The old single web password's hash; imported as the "admin" account while no accounts exist.</summary>
+    public string? WebAdminPasswordHash { get; set; }
 }
 
 /// <summary>How big the art downloaded for posters may be, and whether it is kept beside the media.</summary>

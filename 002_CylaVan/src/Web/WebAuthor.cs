@@ -6,10 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Threading;
-using CylaVan.Contracts;
-using CylaVan.Explorer;
-using CylaVan.Navidrome;
-using CylaVan.Plex;
 
 namespace CylaVan.Web;
 
