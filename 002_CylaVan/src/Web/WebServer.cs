@@ -106,8 +106,9 @@ public sealed class WebServer : IAsyncDisposable
     private void Map(WebApplication app)
     {
         app.MapGet("/", () => Results.Content(WebPage.Html, "text/html; charset=utf-8"));
-        app.MapPost("/api/login", LoginAsync);
-        app.MapPost("/api/logout", LogoutAsync);
+        // Typed as Func so the answer is written; a bare method group would bind as a RequestDelegate and drop it.
+        app.MapPost("/api/login", (Func<HttpContext, Task<IResult>>)LoginAsync);
+        app.MapPost("/api/logout", (Func<HttpContext, Task<IResult>>)LogoutAsync);
 
         Api(app, "GET", "/api/me", false, (_, who) =>
             Task.FromResult(Results.Json(new { who.Username, Role = who.Role.ToString(), who.MeetsPasswordPolicy })));

@@ -1,0 +1,183 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using CylaVan.Models;
+using CylaVan.Services.Data;
+using CylaVan.Web;
+using CylaVan.Web.Security;
+using Xunit;
+
+namespace CylaVan.Tests.CrossPlatform;
+
+/// <summary>
+/// The web player run as MainWindow runs it: the server on 127.0.0.1 at a free port over a temporary
+/// database and library folder, reached through HTTP with a cookie-keeping client.
+/// </summary>
+public sealed class WebServerTests : IAsyncLifetime
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("cylavan-web-").FullName;
+    private string Library => Path.Combine(_root, "library");
+    private MediaDbContextFactory _factory = null!;
+    private AppSettings _settings = null!;
+    private WebAccountService _accounts = null!;
+    private WebServer _server = null!;
+    private HttpClient _http = null!;
+
+    public async Task InitializeAsync()
+    {
+        AppSettings.AppDataFolder = Path.Combine(_root, "appdata");
+        Directory.CreateDirectory(AppSettings.AppDataFolder);
+        _factory = new MediaDbContextFactory(Path.Combine(AppSettings.AppDataFolder, "media.db"));
+        using (var db = _factory.Create()) db.Database.EnsureCreated();
+
+        var show = Path.Combine(Library, "TV", "Show");
+        Directory.CreateDirectory(Path.Combine(show, "Season 01"));
+        File.WriteAllBytes(Path.Combine(show, "Season 01", "Show S01E01.mkv"), [0, 1, 2, 3, 4, 5, 6, 7, 8, 9]);
+        var film = Path.Combine(Library, "Movies", "Film (2020)");
+        Directory.CreateDirectory(film);
+        File.WriteAllBytes(Path.Combine(film, "Film (2020).mkv"), [1, 2, 3]);
+        using (var db = _factory.Create())
+        {
+            var row = new DbTvShow { Title = "Show", FolderPath = show };
+            db.TvShows.Add(row);
+            db.SaveChanges();
+            db.TvEpisodes.Add(new DbTvEpisode { ShowId = row.Id, Season = 1, Episode = 1, Title = "Pilot",
+                FilePath = Path.Combine(show, "Season 01", "Show S01E01.mkv"), FileSizeBytes = 10 });
+            db.Movies.Add(new DbMovie { Title = "Film", FolderPath = film, FileSizeBytes = 3 });
+            db.SaveChanges();
+        }
+
+        _settings = new AppSettings
+        {
+            Libraries =
+            [
+                new LibrarySetting { Name = "TV", Path = Path.Combine(Library, "TV"), Type = "TV" },
+                new LibrarySetting { Name = "Movies", Path = Path.Combine(Library, "Movies"), Type = "Movie" },
+            ],
+            WebServerEnabled = true,
+            WebServerAddress = "127.0.0.1",
+            WebServerPort = 0,
+        };
+        _accounts = new WebAccountService(_factory);
+        _server = new WebServer(_settings, _factory, _ => { });
+        await _server.ApplySettingsAsync();
+        _http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
+            { BaseAddress = new Uri(_server.Url!) };
+    }
+
+    public async Task DisposeAsync()
+    {
+        _http.Dispose();
+        await _server.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_root, true);
+    }
+
+    private Task<HttpResponseMessage> SignInAsync(string user, string password)
+        => _http.PostAsJsonAsync("/api/login", new { username = user, password, remember = false });
+
+    private async Task<JsonElement> GetJsonAsync(string url)
+    {
+        var response = await _http.GetAsync(url);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    [Fact]
+    public async Task Signed_in_account_gets_the_tv_and_movie_lists_of_the_libraries()
+    {
+        await _accounts.CreateAsync("alice", "correct-horse-1", WebRole.Admin);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _http.GetAsync("/api/tv")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.OK, (await SignInAsync("alice", "correct-horse-1")).StatusCode);
+
+        var tv = Assert.Single((await GetJsonAsync("/api/tv")).EnumerateArray());
+        Assert.Equal("Show", tv.GetProperty("name").GetString());
+        Assert.Equal(1, tv.GetProperty("seasons").GetInt32());
+        var season = Assert.Single((await GetJsonAsync("/api/tv/seasons?name=Show")).EnumerateArray());
+        Assert.Equal("Show S01E01.mkv", season.GetProperty("episodes")[0].GetProperty("name").GetString());
+        var movie = Assert.Single((await GetJsonAsync("/api/movies")).EnumerateArray());
+        Assert.Equal("Film", movie.GetProperty("name").GetString());
+
+        await _http.PostAsync("/api/logout", null);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _http.GetAsync("/api/movies")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Wrong_password_and_disabled_account_are_refused_and_recorded()
+    {
+        await _accounts.CreateAsync("alice", "correct-horse-1", WebRole.Admin);
+        var bob = await _accounts.CreateAsync("bob", "battery-staple-2", WebRole.User);
+        await _accounts.SetDisabledAsync(bob.Id, true);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await SignInAsync("alice", "wrong-password")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await SignInAsync("bob", "battery-staple-2")).StatusCode);
+
+        using var db = _factory.Create();
+        var logins = db.WebActivity.Where(a => a.Action == "login").OrderBy(a => a.Id).ToList();
+        Assert.Equal(["alice", "bob"], logins.Select(a => a.Username));
+        Assert.All(logins, a => Assert.False(a.Allowed));
+        Assert.Empty(db.WebSessions);
+    }
+
+    [Fact]
+    public async Task Files_are_served_with_ranges_only_under_a_library_root()
+    {
+        await _accounts.CreateAsync("alice", "correct-horse-1", WebRole.Admin);
+        await SignInAsync("alice", "correct-horse-1");
+        File.WriteAllText(Path.Combine(_root, "secret.txt"), "secret");
+
+        var escape = Path.Combine(Library, "TV", "..", "..", "secret.txt");
+        var refused = await _http.GetAsync("/api/file?path=" + Uri.EscapeDataString(escape));
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+
+        var episode = Path.Combine(Library, "TV", "Show", "Season 01", "Show S01E01.mkv");
+        var request = new HttpRequestMessage(HttpMethod.Get, "/api/file?path=" + Uri.EscapeDataString(episode));
+        request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(2, 5);
+        var served = await _http.SendAsync(request);
+        Assert.Equal(HttpStatusCode.PartialContent, served.StatusCode);
+        Assert.Equal([2, 3, 4, 5], await served.Content.ReadAsByteArrayAsync());
+
+        using var db = _factory.Create();
+        var files = db.WebActivity.Where(a => a.Action == "GET /api/file").OrderBy(a => a.Id).ToList();
+        Assert.Equal([false, true], files.Select(a => a.Allowed));
+    }
+
+    [Fact]
+    public async Task Last_enabled_admin_cannot_be_demoted_disabled_or_deleted()
+    {
+        var alice = await _accounts.CreateAsync("alice", "correct-horse-1", WebRole.Admin);
+        var bob = await _accounts.CreateAsync("bob", "battery-staple-2", WebRole.User);
+
+        await Assert.ThrowsAsync<WebAccountException>(() => _accounts.SetRoleAsync(alice.Id, WebRole.User));
+        await Assert.ThrowsAsync<WebAccountException>(() => _accounts.SetDisabledAsync(alice.Id, true));
+        await Assert.ThrowsAsync<WebAccountException>(() => _accounts.DeleteAsync(alice.Id));
+
+        await _accounts.SetRoleAsync(bob.Id, WebRole.Admin);
+        await _accounts.DeleteAsync(alice.Id);
+        Assert.Equal(["bob"], (await _accounts.ListAsync()).Select(a => a.Username));
+    }
+
+    [Fact]
+    public async Task Short_password_is_refused()
+    {
+        var ex = await Assert.ThrowsAsync<WebAccountException>(() => _accounts.CreateAsync("alice", "short", WebRole.Admin));
+        Assert.Equal(PasswordPolicy.CheckPassword("short"), ex.Message);
+        Assert.Empty(await _accounts.ListAsync());
+    }
+
+    [Fact]
+    public void Nzb_link_id_resolves_only_while_it_lives()
+    {
+        var now = new DateTime(2025, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        var store = new NzbLinkStore(() => now);
+        var id = store.Register("http://indexer/api?t=get&id=1&apikey=k");
+
+        Assert.StartsWith(NzbLinkStore.Prefix, id);
+        Assert.DoesNotContain("apikey", id);
+        now += NzbLinkStore.Lifetime;
+        Assert.Equal("http://indexer/api?t=get&id=1&apikey=k", store.Resolve(id));
+        now += TimeSpan.FromSeconds(1);
+        Assert.Null(store.Resolve(id));
+    }
+}
