@@ -107,6 +107,29 @@ public class AppSettings
     public int WebServerPort { get; set; } = 8484;
     /// <summary>The old single web password's hash; imported as the "admin" account while no accounts exist.</summary>
     public string? WebAdminPasswordHash { get; set; }
+    // Core: update feed
+    public string UpdateFeedUrl { get; set; } = "https://www.studio.example/cylavan/updates.json";
+    // Metadata web APIs
+    public string TvdbApiKey { get; set; } = "";
+    public string ComicVineApiKey { get; set; } = "";
+    public string TmdbBaseUrl { get; set; } = "https://api.themoviedb.org/3";
+    public string TvdbBaseUrl { get; set; } = "https://api4.thetvdb.com/v4";
+    public string FanartTvBaseUrl { get; set; } = "https://webservice.fanart.tv/v3";
+    public string DeezerBaseUrl { get; set; } = "https://api.deezer.com";
+    public string DiscogsBaseUrl { get; set; } = "https://api.discogs.com";
+    public string MusicBrainzBaseUrl { get; set; } = "https://musicbrainz.org/ws/2";
+    public string CoverArtArchiveBaseUrl { get; set; } = "https://coverartarchive.org";
+    public string OpenLibraryBaseUrl { get; set; } = "https://openlibrary.org";
+    public string OpenLibraryCoversBaseUrl { get; set; } = "https://covers.openlibrary.org";
+    public string AudibleBaseUrl { get; set; } = "https://api.audible.com";
+    public string AudnexusBaseUrl { get; set; } = "https://api.audnex.us";
+    public string MetronBaseUrl { get; set; } = "https://metron.cloud/api";
+    public string ComicVineBaseUrl { get; set; } = "https://comicvine.gamespot.com/api";
+    /// <summary>Indicia has no published address; it stays off until one is entered.</summary>
+    public string IndiciaBaseUrl { get; set; } = "";
+    // Renamer
+    /// <summary>Folder names and sort keys put a leading article last: "Office, The".</summary>
+    public bool MovePrefixesToEnd { get; set; }
 }
 
 /// <summary>How big the art downloaded for posters may be, and whether it is kept beside the media.</summary>
@@ -133,6 +156,11 @@ public class DownloaderSettings
     public string? FlareSolverrUrl { get; set; }
     public int UpgradeCooldownDays { get; set; } = 7;
     public DownloaderStrictness Strictness { get; set; } = DownloaderStrictness.Balanced;
+    // Download preferences (downloads area): what DownloaderQualityScorer scores and filters by
+    public string PreferredResolution { get; set; } = "1080p";
+    public List<string> PreferredKeywords { get; set; } = [];
+    public List<string> ExcludedKeywords { get; set; } = ["CAM", "HDCAM", "TS", "HDTS", "TELESYNC", "TELECINE"];
+    public int MinSeeders { get; set; } = 1;
 }
 
 public enum TorrentClientType
