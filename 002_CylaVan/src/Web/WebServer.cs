@@ -1,7 +1,10 @@
 using System.Text.Json;
 using CylaVan.Models;
 using CylaVan.Services;
+using CylaVan.Plugins;
 using CylaVan.Services.Data;
+using CylaVan.Services.DownloadQueue;
+using CylaVan.Services.Usenet;
 using CylaVan.Web.Security;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -14,8 +17,9 @@ namespace CylaVan.Web;
 /// <summary>
 /// The LAN web player: a Kestrel server inside the program, listening on the address and port of the
 /// settings while they enable it. It serves one page, sign-in and sign-out with a session cookie, the
-/// library lists, a library's files for the player (with ranges), upcoming episodes, and writes each API
-/// request's outcome to the WebActivity table.
+/// library lists, a library's files for the player (with ranges), upcoming episodes, the download queue,
+/// and for Admins the NZB search (each link handed out as an NzbLinkStore id) and queueing through the
+/// Usenet client. Each API request's outcome is written to the WebActivity table.
 /// </summary>
 public sealed class WebServer : IAsyncDisposable
 {
@@ -29,13 +33,18 @@ public sealed class WebServer : IAsyncDisposable
     private readonly WebAccountService _accounts;
     private readonly TokenService _tokens;
     private readonly EpisodeCalendarQueryService _calendar;
+    private readonly DownloadQueueService _queue;
+    private readonly DownloadSearchService _downloadSearch;
+    private readonly UsenetSearchService _usenet;
+    private readonly NzbLinkStore _nzbLinks = new();
     private readonly LibraryReachabilityCache _reachability = new();
     private WebApplication? _app;
 
     /// <summary>The address the server answers on while it runs (with the port Kestrel chose when the setting is 0), else null.</summary>
     public string? Url { get; private set; }
 
-    public WebServer(AppSettings settings, MediaDbContextFactory factory, Action<string> log)
+    public WebServer(AppSettings settings, MediaDbContextFactory factory, Action<string> log,
+        DownloadSearchService downloadSearch, UsenetSearchService usenet)
     {
         _settings = settings;
         _factory = factory;
@@ -43,6 +52,9 @@ public sealed class WebServer : IAsyncDisposable
         _accounts = new WebAccountService(factory);
         _tokens = new TokenService(factory);
         _calendar = new EpisodeCalendarQueryService(factory, log);
+        _queue = new DownloadQueueService(settings, log);
+        _downloadSearch = downloadSearch;
+        _usenet = usenet;
     }
 
     /// <summary>
@@ -128,6 +140,9 @@ public sealed class WebServer : IAsyncDisposable
         Api(app, "GET", "/api/upcoming", false, async (_, _) =>
             Results.Json((await _calendar.GetUpcomingEpisodesAsync())
                 .Select(e => new { e.ShowTitle, e.Season, e.Episode, e.EpisodeTitle, e.AirDate })));
+        Api(app, "GET", "/api/queue", false, async (ctx, _) => Results.Json(await _queue.GetQueueAsync(ctx.RequestAborted)));
+        Api(app, "GET", "/api/search", true, SearchAsync);
+        Api(app, "POST", "/api/nzb/queue", true, QueueNzbAsync);
     }
 
     /// <summary>
@@ -182,6 +197,48 @@ public sealed class WebServer : IAsyncDisposable
         ctx.Response.Cookies.Delete(CookieName);
         await RecordAsync(ctx, who?.Username ?? "", who?.Id, "logout", null, true, audit: true);
         return Results.Ok();
+    }
+
+    /// <summary>
+    /// Searches the download providers as the download search window does and returns the NZB results,
+    /// preferred and best-scored first, each link replaced by an NzbLinkStore id.
+    /// </summary>
+    private async Task<IResult> SearchAsync(HttpContext ctx, WebAccountInfo who)
+    {
+        var query = ctx.Request.Query["q"].ToString().Trim();
+        if (query.Length == 0) return Error(400, "Type what to search for.");
+        var contentType = ctx.Request.Query["type"].ToString() is { Length: > 0 } t ? t : null;
+        List<DownloadResult> raw;
+        try { raw = await _downloadSearch.SearchAsync(query, ctx.RequestAborted, contentType); }
+        catch (InvalidOperationException ex) { return Error(502, ex.Message); }
+
+        var (_, nzbs) = _downloadSearch.ConvertBatch(raw, _settings.DownloaderSettings, contentType);
+        var settings = _downloadSearch.Settings;
+        new DownloaderQualityScorer(settings).ApplyPreferenceFilter(nzbs, _downloadSearch.TorrentLog.AsAction());
+        IEnumerable<DownloadResultViewModel> shown = nzbs;
+        if (settings.Strictness == DownloaderStrictness.Strict)
+            shown = shown.Where(r => r.IsPreferred && r.MatchBadge is "Green" or "Amber");
+        return Results.Json(shown
+            .OrderByDescending(r => settings.Strictness != DownloaderStrictness.Loose && r.IsPreferred)
+            .ThenByDescending(r => r.QualityScore)
+            .Select(r => new { r.Title, r.Size, r.Source, r.Resolution, r.QualityScore, r.MatchBadge, Id = _nzbLinks.Register(r.MagnetUri) })
+            .ToList());
+    }
+
+    private sealed record QueueNzbRequest(string? Id, string? Name);
+
+    /// <summary>Queues the NZB behind an id from the search on the Usenet client; an expired or unknown id is refused with 410.</summary>
+    private async Task<IResult> QueueNzbAsync(HttpContext ctx, WebAccountInfo who)
+    {
+        QueueNzbRequest? req;
+        try { req = await ctx.Request.ReadFromJsonAsync<QueueNzbRequest>(ctx.RequestAborted); }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException) { req = null; }
+        var link = _nzbLinks.Resolve(req?.Id);
+        if (link == null) return Error(410, "That result has expired; search again.");
+        var name = string.IsNullOrWhiteSpace(req!.Name) ? "download" : req.Name.Trim();
+        var (ok, error) = await _usenet.QueueNzbAsync(link, name, ctx.RequestAborted);
+        _log($"[WEB-AUDIT] {(ok ? "Queued" : "Queue failed")}: NZB \"{name}\" by \"{who.Username}\" from {Address(ctx)}");
+        return ok ? Results.Json(new { queued = name }) : Error(502, error);
     }
 
     /// <summary>The account of the request's session cookie, or null when there is none, it has ended or the account is disabled.</summary>

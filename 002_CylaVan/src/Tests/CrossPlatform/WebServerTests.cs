@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using CylaVan.Models;
+using CylaVan.Services;
 using CylaVan.Services.Data;
+using CylaVan.Services.Usenet;
 using CylaVan.Web;
 using CylaVan.Web.Security;
 using Xunit;
@@ -59,7 +61,8 @@ public sealed class WebServerTests : IAsyncLifetime
             WebServerPort = 0,
         };
         _accounts = new WebAccountService(_factory);
-        _server = new WebServer(_settings, _factory, _ => { });
+        _server = new WebServer(_settings, _factory, _ => { },
+            new DownloadSearchService(new PluginManager(_ => { }), _settings, _ => { }), new UsenetSearchService(_settings, _ => { }));
         await _server.ApplySettingsAsync();
         _http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
             { BaseAddress = new Uri(_server.Url!) };
@@ -164,6 +167,23 @@ public sealed class WebServerTests : IAsyncLifetime
         var ex = await Assert.ThrowsAsync<WebAccountException>(() => _accounts.CreateAsync("alice", "short", WebRole.Admin));
         Assert.Equal(PasswordPolicy.CheckPassword("short"), ex.Message);
         Assert.Empty(await _accounts.ListAsync());
+    }
+
+    [Fact]
+    public async Task A_user_is_refused_the_nzb_search_and_an_unknown_nzb_id_is_not_queued()
+    {
+        await _accounts.CreateAsync("alice", "correct-horse-1", WebRole.Admin);
+        await _accounts.CreateAsync("bob", "battery-staple-2", WebRole.User);
+
+        await SignInAsync("bob", "battery-staple-2");
+        Assert.Equal(HttpStatusCode.Forbidden, (await _http.GetAsync("/api/search?q=Quiet")).StatusCode);
+        await SignInAsync("alice", "correct-horse-1");
+        var queued = await _http.PostAsJsonAsync("/api/nzb/queue", new { id = "nzb:00000000000000000000000000000000", name = "x" });
+        Assert.Equal(HttpStatusCode.Gone, queued.StatusCode);
+
+        using var db = _factory.Create();
+        var search = db.WebActivity.Single(a => a.Action == "GET /api/search");
+        Assert.Equal(("bob", false), (search.Username, search.Allowed));
     }
 
     [Fact]
