@@ -2,8 +2,11 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
 using CylaVan.Models;
+using CylaVan.Providers;
 using CylaVan.Services;
+using CylaVan.Services.DownloadQueue;
 using CylaVan.Services.Transcode;
+using CylaVan.Services.Usenet;
 using CylaVan.Views;
 
 namespace CylaVan;
@@ -19,6 +22,22 @@ public partial class MainWindow : Window
     private readonly LibraryContentRemover _remover;
     private readonly OfflineLibraryPrompt _offlinePrompt;
     private readonly TranscodeQueueManager _encodeQueue;
+    private readonly ToastService _toast;
+    private readonly PluginManager _plugins;
+    private readonly UsenetSearchService _usenet;
+    private readonly DownloadSearchService _downloadSearch;
+    private readonly DownloadQueueService _downloadQueue;
+    private readonly WantListService _wantList;
+    private readonly TmdbClient _tmdb;
+    private readonly TvdbClient _tvdb;
+    private readonly DeezerClient _deezer;
+    private readonly OpenLibraryClient _openLibrary;
+    private readonly MusicBrainzClient _musicBrainz;
+    private readonly DiscogsClient _discogs;
+    private readonly MetadataProviderRegistry _registry;
+    private readonly ArtCacheService _artCache;
+    private readonly ArtAggregatorService _artAggregator;
+    private readonly MetadataEnrichmentService _enrichment;
 
     public MainWindow(AppSettings settings)
     {
@@ -32,6 +51,34 @@ public partial class MainWindow : Window
         App.LibrarySync = new LibrarySyncService(settings, App.DbFactory, Log);
         _encodeQueue = new TranscodeQueueManager(settings, Log);
         Closed += (_, _) => _encodeQueue.Dispose();
+        _toast = new ToastService(this);
+
+        _plugins = new PluginManager(Log);
+        _usenet = new UsenetSearchService(settings, Log);
+        _downloadSearch = new DownloadSearchService(_plugins, settings, Log, _usenet);
+        _downloadQueue = new DownloadQueueService(settings, Log);
+        _wantList = new WantListService(App.DbFactory, Log);
+
+        // Metadata: the clients and providers, the registry that orders them, art and enrichment.
+        _tmdb = new TmdbClient(settings, Log);
+        _tvdb = new TvdbClient(settings, Log);
+        _deezer = new DeezerClient(settings, Log);
+        _openLibrary = new OpenLibraryClient(Log, settings);
+        _musicBrainz = new MusicBrainzClient(Log, settings);
+        _discogs = new DiscogsClient(settings, Log);
+        var audiobooks = new AudiobookMetadataProvider(settings, Log);
+        var metron = new MetronMetadataProvider(new MetronClient(settings, Log, new ComicApiRateLimiter()), App.DbFactory, Log);
+        var comicVine = new ComicVineMetadataProvider(settings, App.DbFactory, Log);
+        var indicia = new IndiciaMetadataProvider(new IndiciaClient(settings, Log), Log);
+        _registry = new MetadataProviderRegistry(
+            new Interfaces.IMetadataProvider[] { _tmdb, _tvdb, _deezer, _openLibrary, audiobooks, indicia, comicVine, metron }, Log);
+        _artCache = new ArtCacheService(_tmdb, settings, Log, _toast);
+        var fanart = new FanartTvClient(settings.FanartTvApiKey, settings, Log);
+        _artAggregator = new ArtAggregatorService([_deezer], [_musicBrainz, _deezer], [_tmdb, fanart], [_tmdb, fanart],
+            [_openLibrary], [audiobooks], [comicVine, metron], Log);
+        _enrichment = new MetadataEnrichmentService(_tmdb, _tvdb, Log);
+        // Loaded on the UI thread: an untrusted plugin DLL is asked about in a dialog.
+        Loaded += (_, _) => _plugins.LoadAllPlugins(_settings);
 
         // The offline-drive check runs once the window shows, then every minute.
         Loaded += async (_, _) => { _offlinePrompt.Armed = true; await _offlinePrompt.CheckWhenIdleAsync(); };
@@ -54,6 +101,7 @@ public partial class MainWindow : Window
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
         var window = new SettingsWindow(_settings) { Owner = this };
+        window.PluginsTab.Content = new PluginSettingsPanel(_plugins, _settings);
         window.ShowDialog();
     }
 
@@ -61,6 +109,9 @@ public partial class MainWindow : Window
         new LibraryManagerWindow(_settings, _remover, _offlinePrompt) { Owner = this }.ShowDialog();
 
     private void EncodeQueue_Click(object sender, RoutedEventArgs e) => EncodeQueueWindow.ShowShared(_encodeQueue, _settings);
+
+    private void DownloadSearch_Click(object sender, RoutedEventArgs e) =>
+        new DownloadSearchWindow(_downloadSearch, _settings, _usenet, wantList: _wantList, toast: _toast) { Owner = this }.Show();
 
     private void About_Click(object sender, RoutedEventArgs e) =>
         new AboutWindow(_settings, "CylaVan v" + Assembly.GetExecutingAssembly().GetName().Version!.ToString(3)) { Owner = this }.ShowDialog();
