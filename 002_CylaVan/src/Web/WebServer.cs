@@ -44,7 +44,7 @@ public sealed class WebServer : IAsyncDisposable
     public string? Url { get; private set; }
 
     public WebServer(AppSettings settings, MediaDbContextFactory factory, Action<string> log,
-        DownloadSearchService downloadSearch, UsenetSearchService usenet)
+        DownloadSearchService downloadSearch, UsenetSearchService usenet, DownloadQueueService queue)
     {
         _settings = settings;
         _factory = factory;
@@ -52,7 +52,7 @@ public sealed class WebServer : IAsyncDisposable
         _accounts = new WebAccountService(factory);
         _tokens = new TokenService(factory);
         _calendar = new EpisodeCalendarQueryService(factory, log);
-        _queue = new DownloadQueueService(settings, log);
+        _queue = queue;
         _downloadSearch = downloadSearch;
         _usenet = usenet;
     }

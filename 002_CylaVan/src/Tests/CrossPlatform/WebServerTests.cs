@@ -1,11 +1,14 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text.Json;
 using CylaVan.Models;
 using CylaVan.Services;
 using CylaVan.Services.Data;
+using CylaVan.Services.DownloadQueue;
 using CylaVan.Services.Usenet;
 using CylaVan.Web;
+using CylaVan.StandIn;
 using CylaVan.Web.Security;
 using Xunit;
 
@@ -13,8 +16,14 @@ namespace CylaVan.Tests.CrossPlatform;
 
 /// <summary>
 /// The web player run as MainWindow runs it: the server on 127.0.0.1 at a free port over a temporary
-/// database and library folder, reached through HTTP with a cookie-keeping client.
+/// database and library folder, reached through HTTP with a cookie-keeping client. The NZB test places the
+/// Newznab plugin in the program's plugins folder, which the download tests also use, so this class runs
+/// apart from the others.
 /// </summary>
+[CollectionDefinition("Plugins folder", DisableParallelization = true)]
+public sealed class PluginsFolderCollection;
+
+[Collection("Plugins folder")]
 public sealed class WebServerTests : IAsyncLifetime
 {
     private readonly string _root = Directory.CreateTempSubdirectory("cylavan-web-").FullName;
@@ -22,6 +31,7 @@ public sealed class WebServerTests : IAsyncLifetime
     private MediaDbContextFactory _factory = null!;
     private AppSettings _settings = null!;
     private WebAccountService _accounts = null!;
+    private readonly PluginManager _plugins = new(_ => { });
     private WebServer _server = null!;
     private HttpClient _http = null!;
 
@@ -62,7 +72,8 @@ public sealed class WebServerTests : IAsyncLifetime
         };
         _accounts = new WebAccountService(_factory);
         _server = new WebServer(_settings, _factory, _ => { },
-            new DownloadSearchService(new PluginManager(_ => { }), _settings, _ => { }), new UsenetSearchService(_settings, _ => { }));
+            new DownloadSearchService(_plugins, _settings, _ => { }), new UsenetSearchService(_settings, _ => { }),
+            new DownloadQueueService(_settings, _ => { }));
         await _server.ApplySettingsAsync();
         _http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
             { BaseAddress = new Uri(_server.Url!) };
@@ -184,6 +195,45 @@ public sealed class WebServerTests : IAsyncLifetime
         using var db = _factory.Create();
         var search = db.WebActivity.Single(a => a.Action == "GET /api/search");
         Assert.Equal(("bob", false), (search.Username, search.Allowed));
+    }
+
+    [Fact]
+    public async Task Nzb_search_hands_out_ids_and_queues_the_link_behind_one()
+    {
+        await using var standIn = await StandInServer.StartAsync();
+        var plugin = Path.Combine(PluginManager.PluginsDirectory, "CylaVanNewznab.dll");
+        Directory.CreateDirectory(PluginManager.PluginsDirectory);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "newznab", "CylaVanNewznab.dll"), plugin, overwrite: true);
+        try
+        {
+            _settings.TrustedPluginHashes.Add(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(plugin))));
+            _settings.Plugins["NewznabDownloadPlugin"] = new PluginConfig
+            {
+                Enabled = true,
+                Config = { ["Name"] = "Stand-in", ["ApiEndpoint"] = standIn.Url("newznab"), ["ApiKey"] = "standin-newznab-key" }
+            };
+            _plugins.LoadAllPlugins(_settings);
+        }
+        finally { File.Delete(plugin); }
+        var address = new Uri(standIn.BaseUrl);
+        _settings.UsenetSettings.Client = new UsenetClientConfig
+            { ClientType = UsenetClientType.NzbGet, Host = address.Host, Port = address.Port, Username = "nzbget", Password = "standin-pass" };
+        await _accounts.CreateAsync("alice", "correct-horse-1", WebRole.Admin);
+        await SignInAsync("alice", "correct-horse-1");
+
+        var response = await _http.GetAsync("/api/search?q=" + Uri.EscapeDataString("Quiet Field 2023") + "&type=Movie");
+        var body = await response.Content.ReadAsStringAsync();
+        var results = JsonDocument.Parse(body).RootElement.EnumerateArray().ToList();
+        Assert.Equal(3, results.Count);
+        Assert.DoesNotContain("standin-newznab-key", body);
+        var best = results[0];
+        Assert.Contains("BluRay", best.GetProperty("title").GetString());
+        Assert.StartsWith(NzbLinkStore.Prefix, best.GetProperty("id").GetString());
+
+        var queued = await _http.PostAsJsonAsync("/api/nzb/queue", new { id = best.GetProperty("id").GetString(), name = best.GetProperty("title").GetString() });
+        Assert.Equal(HttpStatusCode.OK, queued.StatusCode);
+        var sent = Assert.Single(standIn.State.Recorded("jsonrpc"));
+        Assert.Contains("t=get&id=qf2023a", JsonDocument.Parse(sent).RootElement.GetProperty("content").GetString());
     }
 
     [Fact]
