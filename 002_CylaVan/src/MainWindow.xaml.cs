@@ -9,6 +9,8 @@ using CylaVan.Services.NamingConventions;
 using CylaVan.Services.Transcode;
 using CylaVan.Services.Usenet;
 using CylaVan.Views;
+using CylaVan.Web;
+using CylaVan.Web.Security;
 
 namespace CylaVan;
 
@@ -29,6 +31,7 @@ public partial class MainWindow : Window
     private readonly DownloadSearchService _downloadSearch;
     private readonly DownloadQueueService _downloadQueue;
     private readonly WantListService _wantList;
+    private readonly WebServer _webServer;
     private readonly TmdbClient _tmdb;
     private readonly TvdbClient _tvdb;
     private readonly DeezerClient _deezer;
@@ -83,6 +86,10 @@ public partial class MainWindow : Window
         // The renamer: naming templates.
         _naming = new NamingConventionService(settings, Log);
         if (NamingConventionService.MigratePlexEditions(settings)) settings.Save();
+        // The LAN web player starts when the settings enable it.
+        _webServer = new WebServer(settings, App.DbFactory, Log, _downloadSearch, _usenet, _downloadQueue);
+        Loaded += async (_, _) => await _webServer.ApplySettingsAsync();
+        Closed += async (_, _) => await _webServer.DisposeAsync();
         // Loaded on the UI thread: an untrusted plugin DLL is asked about in a dialog.
         Loaded += (_, _) => _plugins.LoadAllPlugins(_settings);
 
@@ -104,11 +111,13 @@ public partial class MainWindow : Window
 
     private void Exit_Click(object sender, RoutedEventArgs e) => Close();
 
-    private void Settings_Click(object sender, RoutedEventArgs e)
+    private async void Settings_Click(object sender, RoutedEventArgs e)
     {
         var window = new SettingsWindow(_settings) { Owner = this };
         window.PluginsTab.Content = new PluginSettingsPanel(_plugins, _settings);
-        window.ShowDialog();
+        window.WebTab.Content = new WebSettingsPanel(_settings, new WebAccountService(App.DbFactory));
+        // The web player restarts on the new address and port.
+        if (window.ShowDialog() == true) await _webServer.ApplySettingsAsync();
     }
 
     private void LibraryManager_Click(object sender, RoutedEventArgs e) =>

@@ -147,6 +147,7 @@ public partial class SettingsWindow : Window
             return;
         }
 
+        if ((WebTab.Content as WebSettingsPanel)?.Apply() is { } webError) { Refuse(7, webError); return; }
         var s = _settings;
         // The list is refilled in place: services hold on to it.
         s.Libraries.Clear();
