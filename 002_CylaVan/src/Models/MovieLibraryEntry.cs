@@ -125,13 +125,14 @@ namespace CylaVan.Models
             var folder = m.FolderPath ?? "";
             var poster = Services.ArtFileNames.FindVideoPoster(folder);
             // Zero or negative year, zero rating and zero runtime become null, which marks them as
-            // unknown. TvdbId is not filled from the row.
+            // unknown.
             return new MovieLibraryEntry
             {
                 DbId = m.Id,
                 FolderPath = folder,
                 FolderName = Path.GetFileName(folder.TrimEnd('\\', '/')),
                 _tmdbId = m.TmdbId,
+                _tvdbId = m.TvdbId,
                 _title = m.Title,
                 _year = m.ReleaseYear is > 0 and var y ? y : null,
                 _edition = m.Edition,

@@ -369,12 +369,12 @@ public sealed class MovieParser : IContentTypeParser
 
     private static bool DetectLeftoverJunk(string title)
     {
-        var tokens = Regex.Split(title.ToLowerInvariant(), @"[^a-z0-9]+")
+        var tokens = Regex.Split(title.ToLowerInvariant(), @"\s+")
                           .Where(t => !string.IsNullOrWhiteSpace(t))
                           .ToArray();
         foreach (var token in tokens)
         {
-            if (!Regex.IsMatch(token, @"^[a-z0-9]+$")) return true;
+            if (!Regex.IsMatch(token, @"^[\p{L}\p{N}'’&:,.!?-]+$")) return true;
         }
         return false;
     }
