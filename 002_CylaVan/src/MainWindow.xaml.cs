@@ -1,11 +1,13 @@
 using System.Reflection;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
 using CylaVan.Models;
 using CylaVan.Providers;
 using CylaVan.Services;
 using CylaVan.Services.DownloadQueue;
 using CylaVan.Services.NamingConventions;
+using CylaVan.Services.Parsers;
 using CylaVan.Services.Transcode;
 using CylaVan.Services.Usenet;
 using CylaVan.Views;
@@ -43,6 +45,8 @@ public partial class MainWindow : Window
     private readonly ArtAggregatorService _artAggregator;
     private readonly MetadataEnrichmentService _enrichment;
     private readonly NamingConventionService _naming;
+    private readonly MediaParser _parser;
+    private readonly PathBuilderService _pathBuilder;
 
     public MainWindow(AppSettings settings)
     {
@@ -86,6 +90,14 @@ public partial class MainWindow : Window
         // The renamer: naming templates.
         _naming = new NamingConventionService(settings, Log);
         if (NamingConventionService.MigratePlexEditions(settings)) settings.Save();
+        _parser = new MediaParser(settings, [new ComicParser(settings, Log)], Log);
+        _pathBuilder = new PathBuilderService(settings, _parser, new DirectoryCacheService(), _naming, Log);
+
+        // The library tabs.
+        LibraryTabs.Items.Add(new TabItem { Header = "Movies",
+            Content = new MovieLibraryControl(settings, _tmdb, _tvdb, _pathBuilder, _artCache, Log, _artAggregator, _encodeQueue) });
+        // The background edition check: edition links follow the files on disk.
+        Loaded += (_, _) => _ = Task.Run(() => MovieEditionLinks.ReconcileAll(App.DbFactory));
         // The LAN web player starts when the settings enable it.
         _webServer = new WebServer(settings, App.DbFactory, Log, _downloadSearch, _usenet, _downloadQueue);
         Loaded += async (_, _) => await _webServer.ApplySettingsAsync();
