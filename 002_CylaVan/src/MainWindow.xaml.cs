@@ -1,13 +1,18 @@
 using System.Reflection;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
 using CylaVan.Models;
 using CylaVan.Providers;
 using CylaVan.Services;
 using CylaVan.Services.DownloadQueue;
+using CylaVan.Services.NamingConventions;
+using CylaVan.Services.Parsers;
 using CylaVan.Services.Transcode;
 using CylaVan.Services.Usenet;
 using CylaVan.Views;
+using CylaVan.Web;
+using CylaVan.Web.Security;
 
 namespace CylaVan;
 
@@ -28,6 +33,7 @@ public partial class MainWindow : Window
     private readonly DownloadSearchService _downloadSearch;
     private readonly DownloadQueueService _downloadQueue;
     private readonly WantListService _wantList;
+    private readonly WebServer _webServer;
     private readonly TmdbClient _tmdb;
     private readonly TvdbClient _tvdb;
     private readonly DeezerClient _deezer;
@@ -38,6 +44,9 @@ public partial class MainWindow : Window
     private readonly ArtCacheService _artCache;
     private readonly ArtAggregatorService _artAggregator;
     private readonly MetadataEnrichmentService _enrichment;
+    private readonly NamingConventionService _naming;
+    private readonly MediaParser _parser;
+    private readonly PathBuilderService _pathBuilder;
 
     public MainWindow(AppSettings settings)
     {
@@ -77,6 +86,22 @@ public partial class MainWindow : Window
         _artAggregator = new ArtAggregatorService([_deezer], [_musicBrainz, _deezer], [_tmdb, fanart], [_tmdb, fanart],
             [_openLibrary], [audiobooks], [comicVine, metron], Log);
         _enrichment = new MetadataEnrichmentService(_tmdb, _tvdb, Log);
+
+        // The renamer: naming templates.
+        _naming = new NamingConventionService(settings, Log);
+        if (NamingConventionService.MigratePlexEditions(settings)) settings.Save();
+        _parser = new MediaParser(settings, [new ComicParser(settings, Log)], Log);
+        _pathBuilder = new PathBuilderService(settings, _parser, new DirectoryCacheService(), _naming, Log);
+
+        // The library tabs.
+        LibraryTabs.Items.Add(new TabItem { Header = "Movies",
+            Content = new MovieLibraryControl(settings, _tmdb, _tvdb, _pathBuilder, _artCache, Log, _artAggregator, _encodeQueue) });
+        // The background edition check: edition links follow the files on disk.
+        Loaded += (_, _) => _ = Task.Run(() => MovieEditionLinks.ReconcileAll(App.DbFactory));
+        // The LAN web player starts when the settings enable it.
+        _webServer = new WebServer(settings, App.DbFactory, Log, _downloadSearch, _usenet, _downloadQueue);
+        Loaded += async (_, _) => await _webServer.ApplySettingsAsync();
+        Closed += async (_, _) => await _webServer.DisposeAsync();
         // Loaded on the UI thread: an untrusted plugin DLL is asked about in a dialog.
         Loaded += (_, _) => _plugins.LoadAllPlugins(_settings);
 
@@ -98,15 +123,20 @@ public partial class MainWindow : Window
 
     private void Exit_Click(object sender, RoutedEventArgs e) => Close();
 
-    private void Settings_Click(object sender, RoutedEventArgs e)
+    private async void Settings_Click(object sender, RoutedEventArgs e)
     {
         var window = new SettingsWindow(_settings) { Owner = this };
         window.PluginsTab.Content = new PluginSettingsPanel(_plugins, _settings);
-        window.ShowDialog();
+        window.WebTab.Content = new WebSettingsPanel(_settings, new WebAccountService(App.DbFactory));
+        // The web player restarts on the new address and port.
+        if (window.ShowDialog() == true) await _webServer.ApplySettingsAsync();
     }
 
     private void LibraryManager_Click(object sender, RoutedEventArgs e) =>
         new LibraryManagerWindow(_settings, _remover, _offlinePrompt) { Owner = this }.ShowDialog();
+
+    private void NamingTemplates_Click(object sender, RoutedEventArgs e) =>
+        new NamingTemplateEditorWindow(_settings, _naming) { Owner = this }.ShowDialog();
 
     private void EncodeQueue_Click(object sender, RoutedEventArgs e) => EncodeQueueWindow.ShowShared(_encodeQueue, _settings);
 

@@ -9,7 +9,7 @@ namespace CylaVan.Views;
 /// <summary>
 /// Edits the settings the jobs read: libraries, API keys and accounts, preferred providers, the
 /// downloader, the Usenet client, the transcode programs and the log. OK writes the boxes back to the
-/// settings and saves them; Cancel leaves the settings as they were. PluginsTab and WebTab are empty until
+/// settings and saves them; Cancel leaves the settings as they were. PluginsTab, WebTab and AudiobookshelfTab are empty until
 /// their owner sets their Content; an empty one is not shown.
 /// </summary>
 public partial class SettingsWindow : Window
@@ -79,6 +79,7 @@ public partial class SettingsWindow : Window
         {
             PluginsTab.Visibility = PluginsTab.Content == null ? Visibility.Collapsed : Visibility.Visible;
             WebTab.Visibility = WebTab.Content == null ? Visibility.Collapsed : Visibility.Visible;
+            AudiobookshelfTab.Visibility = AudiobookshelfTab.Content == null ? Visibility.Collapsed : Visibility.Visible;
         };
     }
 
@@ -147,6 +148,7 @@ public partial class SettingsWindow : Window
             return;
         }
 
+        if ((WebTab.Content as WebSettingsPanel)?.Apply() is { } webError) { Refuse(7, webError); return; }
         var s = _settings;
         // The list is refilled in place: services hold on to it.
         s.Libraries.Clear();
