@@ -9,8 +9,8 @@ namespace CylaVan.Views;
 /// <summary>
 /// Edits the settings the jobs read: libraries, API keys and accounts, preferred providers, the
 /// downloader, the Usenet client, the transcode programs and the log. OK writes the boxes back to the
-/// settings and saves them; Cancel leaves the settings as they were. PluginsTab, WebTab and AudiobookshelfTab are empty until
-/// their owner sets their Content; an empty one is not shown.
+/// settings and saves them; Cancel leaves the settings as they were. PluginsTab, WebTab and
+/// AudiobookshelfTab are empty until their owner sets their Content; an empty one is not shown.
 /// </summary>
 public partial class SettingsWindow : Window
 {
