@@ -30,6 +30,18 @@ public static class LibraryReportIssueIndex
         Changed?.Invoke();
     }
 
+    /// <summary>
+    /// The worst severity among the assessed files under a folder (the TV cards' glow); None when
+    /// none was assessed.
+    /// </summary>
+    public static QualityIssueSeverity WorstUnder(string folder)
+    {
+        List<QualityIssueSeverity> found;
+        lock (_byPath) found = _byPath.Where(kv => LibraryPaths.IsUnderRoot(kv.Key, folder)).Select(kv => kv.Value).ToList();
+        if (found.Contains(QualityIssueSeverity.Repairable)) return QualityIssueSeverity.Repairable;
+        return found.Contains(QualityIssueSeverity.ManualOnly) ? QualityIssueSeverity.ManualOnly : QualityIssueSeverity.None;
+    }
+
     /// <summary>None for a file that was never assessed.</summary>
     public static QualityIssueSeverity Get(string path)
     {

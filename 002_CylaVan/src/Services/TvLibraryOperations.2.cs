@@ -164,7 +164,7 @@ public partial class TvLibraryOperations : IDisposable
                 {
                     // These queries run synchronously inside Select and must finish before fdb is
                     // disposed, which the ToList below ensures.
-                    var dbCast = fdb.EpisodeCastMembers.Where(c => c.EpisodeId == ep.Id).OrderBy(c => c.Order).ToList();
+                    var dbCast = fdb.EpisodeCastMembers.Where(c => c.EpisodeId == ep.Id).OrderBy(c => c.BillingOrder).ToList();
                     var dbCrew = fdb.EpisodeCrewMembers.Where(c => c.EpisodeId == ep.Id).ToList();
                     return (ep, dbCast, dbCrew);
                 }).ToList();

@@ -1,8 +1,6 @@
 using CylaVan.Models;
 using CylaVan.Services;
-using CylaVan.Services.Art;
 using CylaVan.Services.Data;
-using CylaVan.Services.Organiser;
 using Microsoft.EntityFrameworkCore;
 using System.IO;
 using System.Net.Http;
@@ -102,7 +100,7 @@ public partial class TvLibraryOperations : IDisposable
                 }
 
                 // Best-effort poster fetch.
-                await _artCache.DownloadSeasonPosterAsync(show.TmdbId, seasonNum, entry.FolderPath, show.TvdbId);
+                if (_artCache != null) await _artCache.DownloadSeasonPosterAsync(show.TmdbId, seasonNum, entry.FolderPath, show.TvdbId);
                 // Spaces successive seasons' external metadata and poster requests 150 ms apart;
                 // cancellation during the wait ends the loop.
                 await Task.Delay(150, ct);

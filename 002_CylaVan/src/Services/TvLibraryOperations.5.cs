@@ -9,9 +9,6 @@ using System.Windows;
 using TmdbClient = CylaVan.TmdbClient;
 
 // Aliases for types in the CylaVan.Models / Services.Data namespaces.
-using IdentifyTvResult = CylaVan.Models.IdentifyTvResult;
-using TvSearchResult   = CylaVan.Models.TvSearchResult;
-using TmdbTvShowDetails = CylaVan.Models.TmdbTvShowDetails;
 using TvLibraryEntry   = CylaVan.Models.TvLibraryEntry;
 using TvdbTvMatch      = CylaVan.Models.TvdbTvMatch;
 using TvdbTvDetails    = CylaVan.Models.TvdbTvDetails;
@@ -81,7 +78,7 @@ public partial class TvLibraryOperations : IDisposable
             if (show.IsIdentified)
             {
                 await PersistTvShowToDbAsync(show);
-                await BackfillEpisodeDetailsAsync(show);
+                await BackfillEpisodeDetailAsync(show);
                 // Download all artwork for this show.
                 await DownloadAllArtAsync(show);
                 done++;

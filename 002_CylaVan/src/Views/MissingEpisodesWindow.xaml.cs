@@ -31,6 +31,8 @@ public partial class MissingEpisodesWindow : Window
     private CancellationTokenSource?              _cts;
     private CancellationTokenSource?              _downloadCts;
     private List<MissingEpisodeItem>              _lastResults = [];
+    /// <summary>Series whose suspicious batch was turned down this session (MissingEpisodeBatchGuard).</summary>
+    private readonly HashSet<string>              _declinedBatches = new(StringComparer.OrdinalIgnoreCase);
 
     // Auto-pick threshold for series identification
     private const double AutoPickThreshold = 0.85;
@@ -227,10 +229,18 @@ public partial class MissingEpisodesWindow : Window
 
         try
         {
+            List<DbTvShow> shows;
+            using (var db = App.DbFactory.Create())
+                shows = db.TvShows.Include(s => s.Episodes).Where(s => s.TmdbId != null || s.TvdbId != null).ToList();
+            // Batches that look like misnamed files rather than gaps are searched only when confirmed.
+            var toSearch = MissingEpisodeBatchGuard.Resolve(_lastResults, shows, batch => ThemedMessageDialog.Show(this,
+                $"{batch.MissingCount} of {batch.AiredCount} aired episodes of '{batch.SeriesTitle}' look missing. That is unusually many; the files may be named differently.\n\nSearch for all of them anyway?",
+                "Download All", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes, _declinedBatches);
             var (queued, skipped) = await _downloadSearch.RunDownloadAllAsync(
-                _lastResults, progress, _downloadCts.Token);
+                toSearch, progress, _downloadCts.Token);
 
             SummaryText.Text = $"Download All complete — {queued} queued, {skipped} skipped (no suitable result)";
+            StatusText.Text  = "Done.";
         }
         catch (OperationCanceledException)
         {
@@ -244,7 +254,6 @@ public partial class MissingEpisodesWindow : Window
         {
             DownloadAllButton.IsEnabled    = true;
             CancelDownloadButton.IsEnabled = false;
-            StatusText.Text                = "Done.";
         }
     }
 
@@ -375,7 +384,10 @@ public partial class MissingEpisodesWindow : Window
                 // neither id set are identified again.
                 var existing = db.TvShows.FirstOrDefault(s => s.FolderPath == dir);
                 if (existing != null && (existing.TmdbId != null || existing.TvdbId != null))
+                {
+                    await TvLibraryOperations.AddEpisodeListAsync(_settings, _tmdb, _tvdb, existing.Id, ct);
                     continue;
+                }
             }
 
             // The counter counts all top-level folders, including ones skipped as already
@@ -410,7 +422,7 @@ public partial class MissingEpisodesWindow : Window
                 using var db = App.DbFactory.Create();
                 var existing = db.TvShows.FirstOrDefault(s => s.FolderPath == dir);
                 if (existing == null)
-                    db.TvShows.Add(new DbTvShow { Title = entry.Title ?? "", TmdbId = entry.TmdbId, TvdbId = entry.TvdbId, FolderPath = dir, LastUpdated = DateTime.UtcNow });
+                    db.TvShows.Add(existing = new DbTvShow { Title = entry.Title ?? "", TmdbId = entry.TmdbId, TvdbId = entry.TvdbId, FolderPath = dir, LastUpdated = DateTime.UtcNow });
                 else
                 {
                     existing.Title       = entry.Title ?? "";
@@ -419,6 +431,8 @@ public partial class MissingEpisodesWindow : Window
                     existing.LastUpdated = DateTime.UtcNow;
                 }
                 db.SaveChanges();
+                // Without episode rows the scanner skips the show, so it would report nothing.
+                await TvLibraryOperations.AddEpisodeListAsync(_settings, _tmdb, _tvdb, existing.Id, ct);
             }
         }
     }

@@ -201,9 +201,9 @@ public partial class TvLibraryControl : UserControl
                 s.Source.PosterPath = dest;
                 _ = LoadSeasonCoverAsync(s);
             },
-            Reorganize:      async s => { if (_vm.SelectedSeries != null) await ReorganizeWithPreviewAsync(_vm.SelectedSeries.SourceEntry, s.Season); },
-            ExportNfo:       async s => { if (_vm.SelectedSeries != null) await _ops.ExportNfoAsync(_vm.SelectedSeries.SourceEntry, Window.GetWindow(this)); },
-            NormalizeAudio:  s => {
+            ReorganizeFiles: async s => { if (_vm.SelectedSeries != null) await ReorganizeWithPreviewAsync(_vm.SelectedSeries.SourceEntry, s.Season); },
+            ExportNfo:       async s => { if (_vm.SelectedSeries != null) await _ops.ExportNfoAsync(_vm.SelectedSeries.SourceEntry, Window.GetWindow(this), s.Season); },
+            NormalizeSeasonAudio: s => {
                 if (_encodeQueue == null || string.IsNullOrEmpty(s.SeasonFolderPath) || !Directory.Exists(s.SeasonFolderPath)) return;
                 // Only files directly in the season folder are queued. Extensions are matched
                 // case-insensitively against VideoExtensions.
@@ -220,9 +220,9 @@ public partial class TvLibraryControl : UserControl
                 if (r2 == MessageBoxResult.Yes) EncodeQueueWindow.ShowShared(_encodeQueue, _settings);
             },
             TranscodeSeason: s => _ops.TranscodeSeason(s.SeasonFolderPath, s.SeasonLabel, Window.GetWindow(this)),
-            DownloadMissing: async s => { if (_vm.SelectedSeries != null) await _ops.DownloadMissingAsync(_vm.SelectedSeries.SourceEntry, Window.GetWindow(this), new Progress<string>(m => ShowStatus(m, true, false))); },
-            DownloadPack:    s => { if (_vm.SelectedSeries != null) _ops.DownloadSeasonPack(_vm.SelectedSeries.SourceEntry, Window.GetWindow(this)); },
-            RenameFiles:     s => {
+            DownloadMissingSeason: async s => { if (_vm.SelectedSeries != null) await _ops.DownloadMissingAsync(_vm.SelectedSeries.SourceEntry, Window.GetWindow(this), new Progress<string>(m => ShowStatus(m, true, false)), s.Season); },
+            DownloadSeasonPack: s => { if (_vm.SelectedSeries != null) _ops.DownloadSeasonPack(_vm.SelectedSeries.SourceEntry, Window.GetWindow(this), s.Season); },
+            RenameSeason:    s => {
                 if (_vm.SelectedSeries == null) return;
                 var (r2, sk, er) = _ops.RenameSeasonFiles(_vm.SelectedSeries.SourceEntry, s.Season, _parser);
                     // For example: "Season 1: 8 renamed, 2 skipped." Skipped and error counts
@@ -230,30 +230,30 @@ public partial class TvLibraryControl : UserControl
                     var msg = $"{s.SeasonLabel}: {r2} renamed"; if (sk > 0) msg += $", {sk} skipped"; if (er > 0) msg += $", {er} error(s)";
                     ThemedMessageDialog.Show(Window.GetWindow(this), msg + ".");
             },
-            ToggleExcluded:  (s, excluded) => {
+            SetSeasonExcluded: (s, excluded) => {
                 if (_vm.SelectedSeries != null)
                     TvLibraryOperations.SetEpisodeExclusionAsync(_wantList, _vm.SelectedSeries.SourceEntry.Title ?? "", s.Season, null, excluded);
             },
-            Delete:          DeleteSeasonAsync
+            DeleteSeason:    DeleteSeasonAsync
         ));
 
         _episodeMenuBuilder = new TvEpisodeMenuBuilder(new TvEpisodeMenuBuilder.Actions(
-            Edit:           ep => { _vm.SelectedEpisode = ep; EditEpisode_Click(null!, null!); },
-            Fetch:          async ep => { _vm.SelectedEpisode = ep; FetchEpisode_Click(null!, null!); await Task.CompletedTask; },
-            AutoFetch:      async ep => { _vm.SelectedEpisode = ep; AutoFetchEpisode_Click(null!, null!); await Task.CompletedTask; },
-            Reorganize:     async ep => { if (_vm.SelectedSeries != null) await ReorganizeWithPreviewAsync(_vm.SelectedSeries.SourceEntry, ep.Season, ep.Episode); },
-            OpenInExplorer: ep => { var fp = ep.Source.FilePath; if (!string.IsNullOrEmpty(fp) && File.Exists(fp)) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fp) { UseShellExecute = true }); },
+            EditEpisode:    ep => { _vm.SelectedEpisode = ep; EditEpisode_Click(null!, null!); },
+            FetchAndCompare: async ep => { _vm.SelectedEpisode = ep; FetchEpisode_Click(null!, null!); await Task.CompletedTask; },
+            FetchMetadata:  async ep => { _vm.SelectedEpisode = ep; AutoFetchEpisode_Click(null!, null!); await Task.CompletedTask; },
+            ReorganizeFiles: async ep => { if (_vm.SelectedSeries != null) await ReorganizeWithPreviewAsync(_vm.SelectedSeries.SourceEntry, ep.Season, ep.Episode); },
+            OpenFile:       ep => { var fp = ep.Source.FilePath; if (!string.IsNullOrEmpty(fp) && File.Exists(fp)) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fp) { UseShellExecute = true }); },
             NormalizeAudio: ep => { _vm.SelectedEpisode = ep; EpisodeNormalizeAudio_Click(null!, null!); },
-            Transcode:      ep => _ops.TranscodeEpisodeAsync(ep.Source.FilePath, Window.GetWindow(this)),
+            TranscodeEpisode: ep => _ops.TranscodeEpisodeAsync(ep.Source.FilePath, Window.GetWindow(this)),
             AssessAndRepair: async ep => { ep.QualitySeverity = await _ops.AssessAndRepairAsync(ep.Source.FilePath, Window.GetWindow(this)); },
-            Tracks:         ep => _ops.EditEpisodeTracksAsync(ep.Source.FilePath, Window.GetWindow(this)),
+            EditTracks:     ep => _ops.EditEpisodeTracksAsync(ep.Source.FilePath, Window.GetWindow(this)),
             ConvertToMkv:   ConvertEpisodeToMkvAsync,
-            ToggleExcluded: (ep, excluded) => {
+            SetExcluded:    (ep, excluded) => {
                 if (_vm.SelectedSeries != null)
                     TvLibraryOperations.SetEpisodeExclusionAsync(_wantList, _vm.SelectedSeries.SourceEntry.Title ?? "", ep.Season, ep.Episode, excluded);
             },
             Delete:         DeleteEpisodeAsync,
-            EditSelected:   selection => _ = BatchEditEpisodesAsync(selection)
+            BatchEdit:      selection => BatchEditEpisodesAsync(selection)
         ), () => _vm.SelectedSeries?.FolderPath);
     }
 
@@ -281,14 +281,9 @@ public partial class TvLibraryControl : UserControl
             "Delete " + season.SeasonLabel + " — " + (entry.Title ?? entry.FolderName),
             items,
             async () => {
-                using var db   = App.DbFactory.Create();
-                // The show row is matched by folder path. Only that season's episode rows are
-                // removed.
-                var show       = await db.TvShows.FirstOrDefaultAsync(s => s.FolderPath == entry.FolderPath);
-                if (show == null) return;
-                var eps        = await db.TvEpisodes.Where(e => e.ShowId == show.Id && e.Season == season.Season).ToListAsync();
-                db.TvEpisodes.RemoveRange(eps);
-                await db.SaveChangesAsync();
+                // The show row is matched by folder path. That season's episode rows and its
+                // season row are removed.
+                await _ops.RemoveSeasonAsync(entry, season.Season);
             },
             filesToTrash, Window.GetWindow(this));
             // Navigating to the series again rebuilds the season list without the deleted season.
@@ -940,7 +935,7 @@ public partial class TvLibraryControl : UserControl
             if (_vm.SelectedEpisode == null || _vm.SelectedSeries == null) return;
             var row = _vm.SelectedEpisode.Source;
             ShowStatus("Fetching " + row.EpisodeCode + "…", true, false);
-            var proposal = await _ops.FetchEpisodeProposalAsync(_vm.SelectedSeries.SourceEntry, row.Season, row.Episode);
+            var proposal = await _ops.GetEpisodeProposalAsync(_vm.SelectedSeries.SourceEntry, row.Season, row.Episode);
             HideStatus();
             if (proposal == null)
             {
@@ -954,7 +949,7 @@ public partial class TvLibraryControl : UserControl
             if (_vm.SelectedEpisode == null || _vm.SelectedSeries == null) return;
             var row = _vm.SelectedEpisode.Source;
             ShowStatus("Fetching " + row.EpisodeCode + "…", true, false);
-            var proposal = await _ops.FetchEpisodeProposalAsync(_vm.SelectedSeries.SourceEntry, row.Season, row.Episode);
+            var proposal = await _ops.GetEpisodeProposalAsync(_vm.SelectedSeries.SourceEntry, row.Season, row.Episode);
             if (proposal == null) { HideStatus(); ThemedMessageDialog.Show(Window.GetWindow(this), "No metadata found for this episode.", "Fetch Episode", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             await _ops.SaveEpisodeAsync(row.DbId, proposal.Title, proposal.AirDate, proposal.Overview, proposal.Rating);
             HideStatus();
@@ -1270,9 +1265,9 @@ public partial class TvLibraryControl : UserControl
             ShowStatus("Identifying…", true, true);
             try
             {
-                await _ops.IdentifyAllAsync(_vm.Series.Select(s => s.SourceEntry).ToList(),
-                                            Window.GetWindow(this),
+                await _ops.IdentifyAsync(_vm.Series.Select(s => s.SourceEntry).ToList(),
                                             new Progress<string>(m => StatusText.Text = m),
+                                            Window.GetWindow(this),
                                             _batchCts.Token);
             }
             catch (OperationCanceledException) { }

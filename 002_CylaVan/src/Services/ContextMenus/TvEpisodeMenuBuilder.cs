@@ -81,7 +81,7 @@ public sealed class TvEpisodeMenuBuilder : ContextMenuBuilderBase<TvEpisodeRowVi
         yield return (MenuGroup.LibraryState, Item("✅ Include Episode in Scans",   () => _a.SetExcluded(target, false), true));
 
         // ── Destructive ──────────────────────────────────────────────────────
-        yield return (MenuGroup.Destructive, Item("🗑 Delete Episode…", () => _a.Delete(target), brush: System.Windows.Media.Brushes.OrangeRed));
+        yield return (MenuGroup.Destructive, Item("🗑 Delete Episode…", () => _a.Delete(target), foreground: System.Windows.Media.Brushes.OrangeRed));
     }
 
     /// <summary>Per-panel action delegates.</summary>

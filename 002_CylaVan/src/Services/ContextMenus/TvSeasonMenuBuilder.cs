@@ -63,7 +63,7 @@ public sealed class TvSeasonMenuBuilder : ContextMenuBuilderBase<TvSeasonCardVie
 
         if (_a.DeleteSeason != null)
             yield return (MenuGroup.Destructive,
-                Item("🗑 Delete Season…", async () => await _a.DeleteSeason(target), color: Brushes.OrangeRed));
+                Item("🗑 Delete Season…", async () => await _a.DeleteSeason(target), foreground: Brushes.OrangeRed));
     }
 
     /// <summary>
