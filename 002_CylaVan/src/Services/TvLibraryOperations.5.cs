@@ -21,12 +21,24 @@ namespace CylaVan.Services;
 public partial class TvLibraryOperations : IDisposable
 {
     /// <summary>
-    /// Returns how many shows were newly identified; zero when every entry already was.
+    /// Returns how many shows were newly identified; zero when every entry already was. Without an
+    /// owner window nobody is asked to pick among uncertain matches.
     /// </summary>
-    public async Task<int> IdentifyAsync(
+    public Task<int> IdentifyAsync(
         IEnumerable<TvLibraryEntry> entries,
         IProgress<string> status,
         Window? owner,
+        CancellationToken ct)
+        => IdentifyWithPromptAsync(entries, status, owner == null ? null : PickerPrompt(owner), ct);
+
+    /// <summary>
+    /// IdentifyAsync's work without a window: owner is the prompt that asks the user to pick a
+    /// series when no candidate is certain (null: nobody is asked).
+    /// </summary>
+    internal async Task<int> IdentifyWithPromptAsync(
+        IEnumerable<TvLibraryEntry> entries,
+        IProgress<string> status,
+        SeriesPrompt? owner,
         CancellationToken ct)
     {
         // Materialized once so the count in progress messages stays fixed while shows become

@@ -42,11 +42,11 @@ public partial class TvLibraryOperations : IDisposable
     private readonly CancellationTokenSource _disposeCts = new();
 
     /// <summary>
-    /// metaHandler and pathBuilder are accepted for the caller's wiring; the TV operations reach the
-    /// providers through tmdb and tvdb and lay files out with the naming convention directly.
+    /// pathBuilder is accepted for the caller's wiring; the TV operations lay files out inside the
+    /// series folder with the naming convention directly. artCache null: no art is downloaded.
     /// </summary>
     public TvLibraryOperations(AppSettings settings, TmdbClient tmdb, TvdbClient? tvdb, MediaParser parser,
-        UnifiedMetadataHandler metaHandler, ArtCacheService? artCache, NamingConventionService namingConvention,
+        ArtCacheService? artCache, NamingConventionService namingConvention,
         PathBuilderService pathBuilder, Action<string> log,
         RenameHistoryService? renameHistory = null, DownloadSearchService? downloadSearch = null,
         UsenetSearchService? usenet = null, WantListService? wantList = null, TranscodeQueueManager? encodeQueue = null,

@@ -20,14 +20,14 @@ public partial class TvLibraryOperations : IDisposable
 
     // ── Identification ────────────────────────────────────────────────────────
 
-    private async Task IdentifyTvViaTmdbAsync(TvLibraryEntry show, string name, int? year, Window? owner, IProgress<string> status)
+    private async Task IdentifyTvViaTmdbAsync(TvLibraryEntry show, string name, int? year, SeriesPrompt? prompt, IProgress<string> status)
     {
         // The year narrows the search first; without hits the plain title is searched.
         var results = year.HasValue ? (await _tmdb.SearchSeriesAsync(name, year))?.Results : null;
         if (results is not { Count: > 0 }) results = (await _tmdb.SearchSeriesAsync(name))?.Results;
         if (results is not { Count: > 0 }) { status.Report($"[TMDB] No match for {show.FolderName}"); return; }
 
-        var pick = PickSeries(show.FolderName, name, year, results, "TMDB", owner,
+        var pick = PickSeries(show.FolderName, name, year, results, "TMDB", prompt,
             async (q, y) => (await _tmdb.SearchSeriesAsync(q, y))?.Results ?? [],
             async id => await _tmdb.GetSeriesDetailsAsync(id) is { } d
                 ? new TmdbSeriesResult { Id = d.Id, Name = d.Name, FirstAirDate = d.FirstAirDate, Overview = d.Overview } : null);
@@ -38,7 +38,7 @@ public partial class TvLibraryOperations : IDisposable
         status.Report($"[TMDB] {show.FolderName} → {pick.Name}");
     }
 
-    private async Task IdentifyTvViaTvdbAsync(TvLibraryEntry show, string name, int? year, Window? owner, IProgress<string> status)
+    private async Task IdentifyTvViaTvdbAsync(TvLibraryEntry show, string name, int? year, SeriesPrompt? prompt, IProgress<string> status)
     {
         if (_tvdb?.IsConfigured != true) return;
         var matches = year.HasValue ? await _tvdb.SearchSeriesAsync($"{name} {year.Value}") : [];
@@ -47,7 +47,7 @@ public partial class TvLibraryOperations : IDisposable
         var results = matches.Where(m => m.NumericId.HasValue).Select(AsSeriesResult).ToList();
         if (results.Count == 0) { status.Report($"[TVDB] No match for {show.FolderName}"); return; }
 
-        var pick = PickSeries(show.FolderName, name, year, results, "TVDB", owner,
+        var pick = PickSeries(show.FolderName, name, year, results, "TVDB", prompt,
             async (q, _) => (await _tvdb.SearchSeriesAsync(q)).Where(m => m.NumericId.HasValue).Select(AsSeriesResult).ToList(),
             async id => await _tvdb.GetSeriesDetailsAsync(id) is { } d
                 ? new TmdbSeriesResult { Id = d.Id, Name = d.Name, FirstAirDate = d.FirstAired, Overview = d.Overview } : null);
@@ -62,13 +62,26 @@ public partial class TvLibraryOperations : IDisposable
         new() { Id = m.NumericId!.Value, Name = m.Name, FirstAirDate = m.FirstAirTime, Overview = m.Overview };
 
     /// <summary>
+    /// Asks the user to pick one of a folder's candidate series (folder name, provider label,
+    /// candidates, search by title and year, look-up by id); null when skipped.
+    /// </summary>
+    internal delegate TmdbSeriesResult? SeriesPrompt(string folderName, string providerLabel, List<TmdbSeriesResult> candidates,
+        Func<string, int?, Task<List<TmdbSeriesResult>>> searchByTitle, Func<int, Task<TmdbSeriesResult?>> searchById);
+
+    /// <summary>The prompt that shows SeriesPickerDialog over the owner window.</summary>
+    private static SeriesPrompt PickerPrompt(Window owner) => (folderName, providerLabel, candidates, searchByTitle, searchById) =>
+    {
+        var dlg = new SeriesPickerDialog(folderName, candidates, providerLabel, searchByTitle, searchById) { Owner = owner };
+        return dlg.ShowDialog() == true ? dlg.SelectedResult : null;
+    };
+
+    /// <summary>
     /// The one candidate with the folder's exact title and year; else the best Jaro-Winkler
     /// match when it scores at least 0.85, is a title match and leads the runner-up by 0.10;
-    /// else the user's choice in SeriesPickerDialog (null without an owner window, or when
-    /// skipped).
+    /// else the prompt's choice (null without a prompt, or when skipped).
     /// </summary>
     private static TmdbSeriesResult? PickSeries(string folderName, string query, int? year, List<TmdbSeriesResult> candidates,
-        string providerLabel, Window? owner,
+        string providerLabel, SeriesPrompt? prompt,
         Func<string, int?, Task<List<TmdbSeriesResult>>> searchByTitle, Func<int, Task<TmdbSeriesResult?>> searchById)
     {
         if (year.HasValue)
@@ -87,9 +100,7 @@ public partial class TvLibraryOperations : IDisposable
             && (scored.Count == 1 || scored[0].score - scored[1].score >= AutoPickMargin))
             return scored[0].result;
 
-        if (owner == null) return null;
-        var dlg = new SeriesPickerDialog(folderName, candidates, providerLabel, searchByTitle, searchById) { Owner = owner };
-        return dlg.ShowDialog() == true ? dlg.SelectedResult : null;
+        return prompt?.Invoke(folderName, providerLabel, candidates, searchByTitle, searchById);
     }
 
     /// <summary>Moves a trailing article to the front: "Office, The" becomes "The Office".</summary>

@@ -81,7 +81,6 @@ public partial class TvLibraryControl : UserControl
                             TmdbClient             tmdb,
                             TvdbClient             tvdb,
                             MediaParser            parser,
-                            MetadataService        metaService,
                             ArtCacheService        artCache,
                             NamingConventionService namingConvention,
                             PathBuilderService      pathBuilder,
@@ -106,8 +105,7 @@ public partial class TvLibraryControl : UserControl
         _log       = log;
         _wantList  = wantList!;
 
-        var metaHandler = new UnifiedMetadataHandler(tmdb, metaService, log, settings, tvdb);
-        _ops = new TvLibraryOperations(settings, tmdb, tvdb, parser, metaHandler, artCache,
+        _ops = new TvLibraryOperations(settings, tmdb, tvdb, parser, artCache,
                                        namingConvention, pathBuilder,
                                        log, renameHistory, downloadSearch, usenet, wantList,
                                        encodeQueue, wmcWriter, nfoWriter, copyTracker, toast);
