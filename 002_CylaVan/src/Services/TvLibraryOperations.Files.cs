@@ -212,7 +212,7 @@ public partial class TvLibraryOperations : IDisposable
         try
         {
             var count = await WriteNfoFilesAsync(entry, season);
-            ThemedMessageDialog.Show(owner, count == 0 ? "Nothing to export: identify the series first." : $"Wrote {count} NFO file(s).",
+            ThemedMessageDialog.Show(owner, count == 0 ? "Nothing was exported: the series has no stored metadata or no files yet." : $"Wrote {count} NFO file(s).",
                 "Export NFO", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)

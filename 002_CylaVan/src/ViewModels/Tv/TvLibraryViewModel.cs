@@ -169,11 +169,8 @@ public class TvLibraryViewModel : System.ComponentModel.INotifyPropertyChanged
             AvailableGenres.Add(genre);
         }
 
-        // The open series is looked up again by folder, so a reload keeps the drill-down on the
-        // new card of the same series.
-        if (_selectedSeries != null)
-            SelectedSeries = Series.FirstOrDefault(s => s.FolderPath == _selectedSeries.FolderPath) ?? _selectedSeries;
-
+        // The open series keeps its card (the control compares it by reference); its seasons and
+        // episodes are read by folder, so they stay current.
         RefreshQualityGlow();
         ApplyFilters();
         _log($"[TvLibrary] Loaded {Series.Count} series");
