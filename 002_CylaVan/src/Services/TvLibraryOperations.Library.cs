@@ -87,8 +87,8 @@ public partial class TvLibraryOperations : IDisposable
 
     /// <summary>
     /// Every six hours (first after two minutes) fills cast, crew and missing art for identified
-    /// series that have no cast or crew yet. Series managed manually are left alone. A run still
-    /// going when the next tick comes is not doubled.
+    /// series that have no cast yet (TVDB gives no crew, so crew alone does not count). Series
+    /// managed manually are left alone. A run still going when the next tick comes is not doubled.
     /// </summary>
     public void StartAutoBackfillTimer()
     {
@@ -105,7 +105,7 @@ public partial class TvLibraryOperations : IDisposable
             using (var db = App.DbFactory.Create())
                 shows = await db.TvShows
                     .Where(s => s.FolderPath != null && !s.IsManagedManually && (s.TmdbId != null || s.TvdbId != null)
-                                && (!db.CastMembers.Any(c => c.ShowId == s.Id) || !db.CrewMembers.Any(c => c.ShowId == s.Id)))
+                                && !db.CastMembers.Any(c => c.ShowId == s.Id))
                     .ToListAsync();
             foreach (var show in shows)
             {
