@@ -47,6 +47,9 @@ public partial class MainWindow : Window
     private readonly NamingConventionService _naming;
     private readonly MediaParser _parser;
     private readonly PathBuilderService _pathBuilder;
+    private readonly RenameHistoryService _renameHistory;
+    private readonly NfoWriterService _nfoWriter;
+    private readonly WmcMetadataWriter _wmcWriter;
 
     public MainWindow(AppSettings settings)
     {
@@ -94,8 +97,13 @@ public partial class MainWindow : Window
         _pathBuilder = new PathBuilderService(settings, _parser, new DirectoryCacheService(), _naming, Log);
 
         // The library tabs.
-        LibraryTabs.Items.Add(new TabItem { Header = "Movies",
-            Content = new MovieLibraryControl(settings, _tmdb, _tvdb, _pathBuilder, _artCache, Log, _artAggregator, _encodeQueue) });
+        _renameHistory = new RenameHistoryService(Log);
+        _nfoWriter = new NfoWriterService(Log);
+        _wmcWriter = new WmcMetadataWriter(Log);
+        AddTab("TV", new TvLibraryControl(settings, _tmdb, _tvdb, _parser, _artCache, _naming, _pathBuilder, Log,
+            _renameHistory, _downloadSearch, _usenet, _wantList, _encodeQueue, _wmcWriter,
+            settings.WriteEpisodeNfoDuringAutoRename ? _nfoWriter : null, new CopyOperationsTracker(), _toast));
+        AddTab("Movies", new MovieLibraryControl(settings, _tmdb, _tvdb, _pathBuilder, _artCache, Log, _artAggregator, _encodeQueue));
         // The background edition check: edition links follow the files on disk.
         Loaded += (_, _) => _ = Task.Run(() => MovieEditionLinks.ReconcileAll(App.DbFactory));
         // The LAN web player starts when the settings enable it.
@@ -113,6 +121,20 @@ public partial class MainWindow : Window
     }
 
     private void Log(string message) => _logging.Log(message);
+
+    private void AddTab(string header, UIElement view)
+    {
+        view.Visibility = LibraryTabs.Items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        LibraryHost.Children.Add(view);
+        LibraryTabs.Items.Add(new TabItem { Header = header, Tag = view });
+    }
+
+    private void LibraryTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (e.OriginalSource != LibraryTabs) return;
+        foreach (TabItem tab in LibraryTabs.Items)
+            ((UIElement)tab.Tag).Visibility = tab.IsSelected ? Visibility.Visible : Visibility.Collapsed;
+    }
 
     /// <summary>Adds a line to the log pane from any thread.</summary>
     private void AppendLog(string line) => Dispatcher.BeginInvoke(() =>
@@ -134,6 +156,9 @@ public partial class MainWindow : Window
 
     private void LibraryManager_Click(object sender, RoutedEventArgs e) =>
         new LibraryManagerWindow(_settings, _remover, _offlinePrompt) { Owner = this }.ShowDialog();
+
+    private void MissingEpisodes_Click(object sender, RoutedEventArgs e) =>
+        new MissingEpisodesWindow(_settings, _tmdb, _tvdb, _downloadSearch, _usenet, _wantList, _toast) { Owner = this }.Show();
 
     private void NamingTemplates_Click(object sender, RoutedEventArgs e) =>
         new NamingTemplateEditorWindow(_settings, _naming) { Owner = this }.ShowDialog();
