@@ -29,5 +29,7 @@ namespace CylaVan.Models
         private int _trackCount;
         public int TrackCount { get => _trackCount; set { _trackCount = value; Notify(nameof(TrackCount)); } }
         public string SizeDisplay { get => _sizeDisplay; set { _sizeDisplay = value; Notify(nameof(SizeDisplay)); } }
+        /// <summary>The bytes behind SizeDisplay, for sorting by size.</summary>
+        public long SizeBytes { get; set; }
     }
 }

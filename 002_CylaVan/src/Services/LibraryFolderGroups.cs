@@ -27,7 +27,7 @@ internal static class LibraryFolderGroups
             var root = LibraryPaths.Normalize(lib.Path);
             var rest = LibraryPaths.Normalize(folderPath).Substring(root.Length).Split('\\', StringSplitOptions.RemoveEmptyEntries);
             if (rest.Length < depth || (exactDepth.HasValue && rest.Length != depth)) continue;
-            var folder = root + "\\" + string.Join("\\", rest.Take(depth));
+            var folder = Path.Combine([lib.Path.Trim(), .. rest.Take(depth)]);
             var g = groups.TryGetValue(folder, out var seen) ? seen : (Folder: folder, Library: lib.Name, Items: 0, Bytes: 0L, Tracks: 0);
             groups[folder] = (g.Folder, g.Library, g.Items + 1, g.Bytes + bytes, g.Tracks + tracks);
         }

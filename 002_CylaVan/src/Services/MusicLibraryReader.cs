@@ -52,6 +52,7 @@ internal sealed class MusicLibraryReader
                         AlbumCount = g.Items,
                         TrackCount = g.Tracks,
                         SizeDisplay = ByteSize.FormatOrDash(g.Bytes),
+                        SizeBytes = g.Bytes,
                         DbArtistId = meta?.Id,
                         Bio = meta?.Bio,
                         Tags = meta?.Tags,

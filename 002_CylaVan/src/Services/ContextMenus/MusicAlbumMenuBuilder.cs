@@ -64,6 +64,6 @@ public sealed class MusicAlbumMenuBuilder : ContextMenuBuilderBase<MusicAlbumCar
         yield return (MenuGroup.Destructive,
             Item(DeleteLabel(target, "🗑 Delete Album…"),
                 async () => await _delete(target),
-                brush: System.Windows.Media.Brushes.OrangeRed));
+                foreground: System.Windows.Media.Brushes.OrangeRed));
     }
 }

@@ -44,6 +44,6 @@ public sealed class MusicArtistMenuBuilder : ContextMenuBuilderBase<MusicArtistC
         yield return (MenuGroup.Destructive,
             Item(DeleteLabel(target, "🗑 Delete Artist…"),
                 async () => await _delete(target),
-                brush: System.Windows.Media.Brushes.OrangeRed));
+                foreground: System.Windows.Media.Brushes.OrangeRed));
     }
 }

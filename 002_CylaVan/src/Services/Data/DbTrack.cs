@@ -14,4 +14,12 @@ public class DbTrack
     public int Id { get; set; }
     public string? FolderPath { get; set; }
     public string? FilePath { get; set; }
+    // Music library: the track's tags as last read from the file.
+    public int? AlbumId { get; set; }
+    public string Title { get; set; } = "";
+    public string? Artist { get; set; }
+    public int? TrackNumber { get; set; }
+    public int? DiscNumber { get; set; }
+    public int? DurationSeconds { get; set; }
+    public long FileSizeBytes { get; set; }
 }

@@ -269,7 +269,7 @@ public class MusicLibraryViewModel : System.ComponentModel.INotifyPropertyChange
         query = _sortMode switch
         {
             "Albums" => query.OrderByDescending(a => a.AlbumCount).ThenBy(a => a.Name),
-            "Size"   => query.OrderByDescending(a => a.SourceEntry.SizeDisplay),
+            "Size"   => query.OrderByDescending(a => a.SourceEntry.SizeBytes),
             _        => query.OrderBy(a => a.Name),
         };
 
