@@ -253,22 +253,6 @@ public sealed partial class MusicLibraryOperations
             .Select(p => (p.Key, p.Current ?? "", p.Fetched!.Trim())).ToList();
     }
 
-    /// <summary>
-    /// Applies a fetched match: the chosen fields go into the album's track tags and rows, and the
-    /// provider's album id is kept on the album (a MusicBrainz id is its release group).
-    /// </summary>
-    public async Task ApplyAlbumMatchAsync(AlbumEntry album, IReadOnlyList<(string FieldKey, string NewValue)> changes,
-        string providerKey, string providerId)
-    {
-        await WriteTrackTagsAsync(AlbumFiles(album), changes);
-        using var db = _factory.Create();
-        var row = db.Albums.FirstOrDefault(a => a.Id == album.DbAlbumId);
-        if (row is null) return;
-        if (providerKey.Equals("discogs", StringComparison.OrdinalIgnoreCase)) row.DiscogsAlbumId = providerId;
-        if (providerKey.Equals("musicbrainz", StringComparison.OrdinalIgnoreCase)) row.MusicBrainzReleaseGroupId = providerId;
-        await db.SaveChangesAsync();
-    }
-
     /// <summary>Where an album's cover is saved.</summary>
     public static string AlbumCoverPath(AlbumEntry album) => Path.Combine(album.FolderPath, "cover.jpg");
 

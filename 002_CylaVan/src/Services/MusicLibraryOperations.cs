@@ -235,7 +235,7 @@ public sealed partial class MusicLibraryOperations
                 TotalDiscs = tags.DiscCount,
                 Genres = tags.Genre is null ? [] : [tags.Genre],
             }, "Music");
-            if (!string.IsNullOrEmpty(target) && !string.Equals(Path.GetFullPath(target), Path.GetFullPath(file), StringComparison.Ordinal))
+            if (!string.IsNullOrEmpty(target) && !string.Equals(Path.GetFullPath(target), Path.GetFullPath(file), StringComparison.OrdinalIgnoreCase))
                 plan.Add((file, target));
         }
         return plan;

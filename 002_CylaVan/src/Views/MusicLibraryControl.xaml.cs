@@ -53,6 +53,7 @@ public partial class MusicLibraryControl : UserControl
         _ops = new MusicLibraryOperations(settings, App.DbFactory, log);
         _deleteHelper = new LibraryDeleteHelper(log);
         DiscographyButton.Visibility = discography is null ? Visibility.Collapsed : Visibility.Visible;
+        UpcomingButton.Visibility = discography is null || !settings.Music.UpcomingMusicEnabled ? Visibility.Collapsed : Visibility.Visible;
         ArtistsEmptyState.ActionClicked += (_, _) => _vm.SearchText = "";
 
         _artistMenu = new MusicArtistMenuBuilder(
@@ -217,6 +218,17 @@ public partial class MusicLibraryControl : UserControl
         finally { DiscographyButton.IsEnabled = true; }
         Status("");
         if (_vm.SelectedArtist is { } artist) await _vm.LoadMissingAlbumsAsync(artist);
+    }
+
+    /// <summary>Lists the releases not in the library that come out within MusicSettings.UpcomingLookaheadDays.</summary>
+    private async void UpcomingButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (_discography is null) return;
+        var today = DateTime.Today;
+        var releases = await _discography.GetUpcomingReleasesAsync(today, today.AddDays(_settings.Music.UpcomingLookaheadDays));
+        Info(releases.Count == 0
+            ? $"No releases of tracked artists are due in the next {_settings.Music.UpcomingLookaheadDays} days."
+            : string.Join("\n", releases.Select(r => $"{r.ReleaseDate}  {r.ArtistName} — {r.Title} ({r.AlbumType})")));
     }
 
     private void SortCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -401,8 +413,7 @@ public partial class MusicLibraryControl : UserControl
             if (ThemedMessageDialog.Show(Owner, $"Apply these changes to the album's tags?\n\n{text}", "Fetch & Compare",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
-            await _ops.ApplyAlbumMatchAsync(entry, changes.Select(c => (c.FieldKey, c.NewValue)).ToList(),
-                match.ProviderKey, match.ProviderId);
+            await _ops.WriteTrackTagsAsync(_ops.AlbumFiles(entry), changes.Select(c => (c.FieldKey, c.NewValue)).ToList());
             await _vm.RefreshAlbumsAsync();
         }
         catch (Exception ex)

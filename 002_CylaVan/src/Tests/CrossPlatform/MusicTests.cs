@@ -1,6 +1,7 @@
 using CylaVan.Models;
 using CylaVan.Services;
 using CylaVan.Services.Data;
+using CylaVan.Services.NamingConventions;
 using CylaVan.StandIn;
 using Xunit;
 
@@ -103,6 +104,30 @@ public class MusicTests : IDisposable
         Assert.Equal(("House", "1996", "Homework"), (fields["Genre"], fields["Year"], fields["Album"]));
         var row = Assert.Single(await _ops.GetAlbumsAsync(Assert.Single(await _ops.LoadArtistsAsync())));
         Assert.Equal((album.DbAlbumId, "House", "Virgin", 1996), (row.DbAlbumId, row.Genre, row.Label, row.Year));
+    }
+
+    [Fact]
+    public async Task Reorganize_moves_the_tracks_where_the_naming_convention_puts_them_and_the_cover_follows()
+    {
+        File.WriteAllBytes(Path.Combine(_album, "cover.jpg"), [0xFF, 0xD8, 0xFF]);
+        await _ops.SyncAsync();
+        var artist = Assert.Single(await _ops.LoadArtistsAsync());
+        var pathBuilder = new PathBuilderService(_settings, new MediaParser(_settings, [], _ => { }),
+            new DirectoryCacheService(), new NamingConventionService(_settings, _ => { }));
+
+        var plan = await _ops.PlanReorganizeAsync(artist.FolderPath, pathBuilder);
+        var target = Path.Combine(artist.FolderPath, "Homework");
+        Assert.Equal([Path.Combine(target, "01 - Daftendirekt.mp3"), Path.Combine(target, "02 - WDPK 83.7 FM.mp3")],
+            plan.Select(m => m.To).Order());
+
+        Assert.Equal(2, await _ops.ApplyReorganizeAsync(plan));
+        Assert.False(Directory.Exists(_album));
+        Assert.True(File.Exists(Path.Combine(target, "cover.jpg")));
+        await _ops.SyncAsync();
+        var album = Assert.Single(await _ops.GetAlbumsAsync(artist));
+        Assert.Equal((target, 2), (album.FolderPath, album.TrackCount));
+        Assert.All(await _ops.GetTracksAsync(album), t => Assert.StartsWith(target, t.FilePath));
+        Assert.Empty(await _ops.PlanReorganizeAsync(artist.FolderPath, pathBuilder));
     }
 
     [Fact]
