@@ -157,6 +157,46 @@ public class MusicTests : IDisposable
     }
 
     [Fact]
+    public async Task Artist_edited_to_a_Discogs_id_gets_its_discography_from_Discogs_on_a_manual_refresh()
+    {
+        await using var server = await StandInServer.StartAsync();
+        _settings.DiscogsBaseUrl = server.Url("discogs");
+        await _ops.SyncAsync();
+        var artist = Assert.Single(await _ops.LoadArtistsAsync());
+        _ops.SaveArtistFields(artist, [("DiscogsArtistId", "1289")]);
+
+        var discography = new MusicDiscographyService(_settings, new MusicBrainzClient(_ => { }, _settings),
+            new DiscogsClient(_settings, _ => { }), _ => { });
+        await discography.TriggerManualRefreshAsync();
+
+        // Homework is owned and the single is not an included type, so Discovery alone is missing.
+        var missing = Assert.Single(await discography.GetMissingAlbumsForArtistAsync(artist.DbArtistId!.Value));
+        Assert.Equal(("Discovery", "1866", "Discogs"), (missing.Title, missing.DiscogsId, missing.Source));
+    }
+
+    [Fact]
+    public async Task Fetched_album_details_differing_from_the_album_are_written_to_its_tags()
+    {
+        await using var server = await StandInServer.StartAsync();
+        _settings.DeezerBaseUrl = server.Url("deezer");
+        var folder = Path.Combine(Path.GetDirectoryName(_album)!, "Discovery");
+        Directory.CreateDirectory(folder);
+        WriteMp3(Path.Combine(folder, "01.mp3"), "One More Time", 1);
+        await _ops.SyncAsync();
+        var album = (await _ops.GetAlbumsAsync(Assert.Single(await _ops.LoadArtistsAsync()))).Single(a => a.FolderPath == folder);
+        using var deezer = new DeezerClient(_settings, _ => { });
+        var hit = (await deezer.SearchAlbumAsync("Discovery", "Daft Punk")).Single();
+
+        var changes = MusicLibraryOperations.AlbumChanges(album, (await deezer.GetAlbumDetailsAsync(hit.ProviderId))!);
+        await _ops.WriteTrackTagsAsync(_ops.AlbumFiles(album), changes.Select(c => (c.FieldKey, c.NewValue)).ToList());
+
+        // The album was tagged "Homework" (1997) with no genre or label; the artist already matches.
+        Assert.Equal(["Album", "Year", "Genre", "Label"], changes.Select(c => c.FieldKey));
+        using var f = TagLib.File.Create(Path.Combine(folder, "01.mp3"));
+        Assert.Equal(("Discovery", 2001u, "Electro", "Parlophone (France)"), (f.Tag.Album, f.Tag.Year, f.Tag.FirstGenre, f.Tag.Publisher));
+    }
+
+    [Fact]
     public async Task Missing_albums_leave_out_an_ignored_release_group_and_excluded_types()
     {
         var artist = new DbArtist { Name = "Daft Punk" };
