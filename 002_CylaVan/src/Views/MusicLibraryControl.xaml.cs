@@ -55,6 +55,9 @@ public partial class MusicLibraryControl : UserControl
         DiscographyButton.Visibility = discography is null ? Visibility.Collapsed : Visibility.Visible;
         UpcomingButton.Visibility = discography is null || !settings.Music.UpcomingMusicEnabled ? Visibility.Collapsed : Visibility.Visible;
         ArtistsEmptyState.ActionClicked += (_, _) => _vm.SearchText = "";
+        // Each list gets a placeholder menu so the opening event has one to replace with the built menu.
+        foreach (var list in new FrameworkElement[] { ArtistsGrid, ArtistsList, AlbumsList, MissingList, TracksList })
+            list.ContextMenu = new ContextMenu();
 
         _artistMenu = new MusicArtistMenuBuilder(
             EditArtist,
