@@ -100,6 +100,13 @@ public class AppSettings
         AtomicFile.WriteAllText(SettingsFilePath, JsonSerializer.Serialize(this, JsonOptions));
     }
 
+    // Web player
+    public bool WebServerEnabled { get; set; }
+    /// <summary>The address the web player listens on; 0.0.0.0 opens it to the LAN.</summary>
+    public string WebServerAddress { get; set; } = "127.0.0.1";
+    public int WebServerPort { get; set; } = 8484;
+    /// <summary>The old single web password's hash; imported as the "admin" account while no accounts exist.</summary>
+    public string? WebAdminPasswordHash { get; set; }
     // Core: update feed
     public string UpdateFeedUrl { get; set; } = "https://www.studio.example/cylavan/updates.json";
 
