@@ -235,14 +235,15 @@ public sealed partial class MusicLibraryOperations
                 TotalDiscs = tags.DiscCount,
                 Genres = tags.Genre is null ? [] : [tags.Genre],
             }, "Music");
-            if (!string.IsNullOrEmpty(target) && !string.Equals(Path.GetFullPath(target), Path.GetFullPath(file), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(target) && !string.Equals(Path.GetFullPath(target), Path.GetFullPath(file), StringComparison.Ordinal))
                 plan.Add((file, target));
         }
         return plan;
     });
 
     /// <summary>
-    /// Moves the planned tracks (a target that already exists is skipped) and moves the rows with them.
+    /// Moves the planned tracks (a target that already exists is skipped, unless only its letter case
+    /// differs) and moves the rows with them.
     /// An album whose tracks now share one folder takes that folder, and the files left in its old folder
     /// (cover, cue sheet) follow once no audio is left there; emptied folders are removed. Returns how many
     /// tracks moved.
@@ -256,13 +257,12 @@ public sealed partial class MusicLibraryOperations
         int moved = 0;
         foreach (var (from, to) in plan)
         {
-            if (!File.Exists(from) || File.Exists(to))
+            if (!File.Exists(from) || (File.Exists(to) && !LibraryFolderMover.IsCaseOnlyRename(from, to)))
             {
                 _log($"[MusicLibrary] Reorganize skipped (source gone or target exists): {from} → {to}");
                 continue;
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-            File.Move(from, to);
+            LibraryFolderMover.MoveFile(from, to);
             moved++;
             oldFolders.Add(Path.GetDirectoryName(from)!);
             var row = tracks.FirstOrDefault(t => string.Equals(t.FilePath, from, StringComparison.OrdinalIgnoreCase));
@@ -283,7 +283,7 @@ public sealed partial class MusicLibraryOperations
                 foreach (var leftover in Directory.EnumerateFiles(oldFolder).ToList())
                 {
                     var dest = Path.Combine(folders[0], Path.GetFileName(leftover));
-                    if (!File.Exists(dest)) File.Move(leftover, dest);
+                    if (!File.Exists(dest)) LibraryFolderMover.MoveFile(leftover, dest);
                 }
         }
         db.SaveChanges();
