@@ -45,6 +45,7 @@ public partial class MainWindow : Window
     private readonly ArtAggregatorService _artAggregator;
     private readonly MetadataEnrichmentService _enrichment;
     private readonly NamingConventionService _naming;
+    private readonly MusicDiscographyService _discography;
     private readonly MediaParser _parser;
     private readonly PathBuilderService _pathBuilder;
     private readonly RenameHistoryService _renameHistory;
@@ -89,6 +90,16 @@ public partial class MainWindow : Window
         _artAggregator = new ArtAggregatorService([_deezer], [_musicBrainz, _deezer], [_tmdb, fanart], [_tmdb, fanart],
             [_openLibrary], [audiobooks], [comicVine, metron], Log);
         _enrichment = new MetadataEnrichmentService(_tmdb, _tvdb, Log);
+
+        // Discography tracking: the artists due are refreshed at start, then on the settings' interval
+        // (System.Timers.Timer takes at most about 24.8 days).
+        _discography = new MusicDiscographyService(settings, _musicBrainz, _discogs, Log);
+        Closed += (_, _) => _discography.Dispose();
+        Loaded += (_, _) =>
+        {
+            _discography.StartPeriodicRefresh(TimeSpan.FromDays(Math.Clamp(settings.Music.DiscographyRefreshIntervalDays, 1, 24)));
+            _ = _discography.RefreshAllArtistsAsync(false, CancellationToken.None);
+        };
 
         // The renamer: naming templates.
         _naming = new NamingConventionService(settings, Log);
