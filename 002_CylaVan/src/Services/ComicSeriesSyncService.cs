@@ -106,7 +106,7 @@ public sealed class ComicSeriesSyncService
             if (forceIndicia || !hasIndiciaIssues)
             {
                 _log($"[SeriesSync] Pulling Indicia volume {indiciaId}…");
-                indicia = await _resolver.ApplyVolumeAsync(series, indiciaId, forceRefresh: false, ct);
+                indicia = await _resolver.ApplyVolumeAsync(series, indiciaId, overwrite: false, ct);
                 // Applying the volume may have filled in the partner provider IDs.
                 result.IndiciaFetched = indicia != null;
                 if (pinned) indicia = null;

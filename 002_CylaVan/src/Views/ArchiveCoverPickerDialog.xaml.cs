@@ -231,7 +231,7 @@ public partial class ArchiveCoverPickerDialog : Window
         {
             try
             {
-                using var rar      = RarArchive.OpenArchive(path, new ReaderOptions());
+                using var rar      = RarArchive.Open(path, new ReaderOptions());
                 // A null Key is treated as "", which has no extension and so never matches an
                 // image.
                 var allEntries     = rar.Entries.Where(e => !e.IsDirectory).ToList();

@@ -120,7 +120,7 @@ namespace CylaVan.Views
             }
 
             var confirm = ThemedMessageDialog.Show(
-                $"Permanently delete {ticked.Count} file(s)?\n\nThis cannot be undone.",
+                $"Send {ticked.Count} file(s) to the Recycle Bin?",
                 "Delete Duplicate Versions", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (confirm != MessageBoxResult.Yes) return;
 

@@ -543,7 +543,7 @@ namespace CylaVan.Views
                 PersistFields(f);   // commits this form's edits
 
                 // apply the Indicia series to the entry
-                var details = await indicia.ApplyVolumeAsync(_series, volumeId, true);
+                var details = await indicia.ApplyVolumeAsync(_series, volumeId, true, CancellationToken.None);
 
                 if (details is null)
                 {

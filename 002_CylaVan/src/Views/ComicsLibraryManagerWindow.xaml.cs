@@ -53,6 +53,8 @@ public partial class ComicsLibraryManagerWindow : UserControl
     // Coalesces a burst of search keystrokes into one re-render pass;
     // SearchDebounce_Tick dispatches on _vm.CurrentLevel.
     private DispatcherTimer? _searchDebounce;
+    // The running scan, which the status bar's ✕ cancels.
+    private ComicScanQueue? _scanQueue;
 
     // Property-changed subscriptions made by series cards, dropped on re-render.
     private readonly List<(INotifyPropertyChanged, PropertyChangedEventHandler)> _seriesCardSubs = new();
@@ -129,28 +131,28 @@ public partial class ComicsLibraryManagerWindow : UserControl
             onPublisherClearArt: ClearPublisherArt,
             onPublisherFindArt: FindPublisherArt,
             onDeletePublisher: DeletePublisherAsync,
-            onReorganizePublisher: p =>
+            onReorganizePublisher: async p =>
             {
                 if (ReorganizePublisherWithPreview(p))
                 {
-                    _vm!.LoadPublishersAsync();
+                    await _vm!.LoadPublishersAsync();
                     PopulatePublisherCards();
                     UpdateEmptyStates();
                 }
             });
 
         _seriesMenuBuilder = new ComicSeriesMenuBuilder(
-            onEditSeriesMetadata: OpenSeriesEditor,
-            onDeleteSeries: DeleteSeriesAsync,
-            onReorganizeSeries: s =>
+            editSeries: OpenSeriesEditor,
+            delete: DeleteSeriesAsync,
+            reorganize: async s =>
             {
                 if (ReorganizeSeriesWithPreview(s))
                 {
-                    _vm!.NavigateToAsync(_vm.SelectedPublisher!);
+                    await _vm!.NavigateToAsync(_vm.SelectedPublisher!);
                     PopulateSeriesCards();
                 }
             },
-            onToggleManagedManually: series =>
+            togglePin: series =>
             {
                 _ops!.ToggleManagedManually(series.SourceEntry);
                 PopulateSeriesCards();
@@ -161,20 +163,20 @@ public partial class ComicsLibraryManagerWindow : UserControl
         _pubMenuBuilder.IsOffline = p => _reach.IsOffline(p.FolderPath);
 
         _issueMenuBuilder = new ComicIssueMenuBuilder(
-            onEditIssueMetadata: row => { SelectIssueRow(row); EditMetadata_Click(null!, null!); },
-            onRefetchMetadata: async row => { SelectIssueRow(row); await RefetchIssueAsync(); },
-            onSaveToDb: row => { SelectIssueRow(row); SaveIssue_Click(null!, null!); },
-            onOpenFile: row =>
+            editMetadata: row => { SelectIssueRow(row); EditMetadata_Click(null!, null!); },
+            fetchMetadata: async row => { SelectIssueRow(row); await RefetchIssueAsync(); },
+            save: row => { SelectIssueRow(row); SaveIssue_Click(null!, null!); },
+            openFile: row =>
             {
                 var path = row.SourceEntry.FilePath;
                 if (!string.IsNullOrEmpty(path) && File.Exists(path))
                     Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
             },
-            onAddToWantList: row => { SelectIssueRow(row); AddToWantList_Click(null!, null!); },
-            onSearchIssue: row => { SelectIssueRow(row); SearchIssue_Click(null!, null!); },
-            onDeleteIssue: DeleteIssueAsync,
-            onBatchEdit: BatchEditIssuesAsync,
-            onReorganizeIssue: row => ReorganizeIssueWithPreview(row));
+            addToWantList: row => { SelectIssueRow(row); AddToWantList_Click(null!, null!); },
+            searchForIssue: row => { SelectIssueRow(row); SearchIssue_Click(null!, null!); },
+            delete: DeleteIssueAsync,
+            batchEdit: BatchEditIssuesAsync,
+            reorganize: row => ReorganizeIssueWithPreview(row));
     }
 
     private void SelectIssueRow(ComicIssueRowViewModel row)
@@ -797,14 +799,14 @@ public partial class ComicsLibraryManagerWindow : UserControl
         wrapper.Child = card;
 
         var grid = new Grid();
-        grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(SlideDurationMs) });
+        grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(240) });
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         // Cover area
         var coverGrid = new Grid();
         var placeholder = new Border
         {
-            Height = SlideDurationMs,
+            Height = 240,
         };
         placeholder.SetResourceReference(Border.BackgroundProperty, "CoverPlaceholderBg");
         var placeholderLabel = new TextBlock
@@ -841,7 +843,7 @@ public partial class ComicsLibraryManagerWindow : UserControl
         _seriesCardSubs.Add((series, coverHandler));
 
         // Status badge
-        if (series.Status != SeriesStatus.Clean)
+        if (series.Status != SeriesStatus.Healthy)
         {
             var statusBadge = new Border { Padding = new Thickness(4, 3, 4, 3) };
             statusBadge.HorizontalAlignment = HorizontalAlignment.Right;
@@ -1366,6 +1368,14 @@ public partial class ComicsLibraryManagerWindow : UserControl
             Owner = Window.GetWindow(this),
         };
         win.Show();
+
+        // The tab's status bar follows the scan too: the file in hand, then how many files parsed.
+        _scanQueue = queue;
+        string current = "";
+        int parsed = 0;
+        queue.FileScanned += r => { current = Path.GetFileName(r.FilePath); if (r.Parsed != null) parsed++; };
+        queue.ProgressChanged += (done, total) => ShowScanProgress(done, total, current);
+        queue.ScanCompleted += () => ShowScanComplete(parsed);
 
         // The scan task is not awaited. The handler returns at once, and progress is reported
         // through the results window.
@@ -1961,7 +1971,11 @@ public partial class ComicsLibraryManagerWindow : UserControl
         return d as T;
     }
 
-    private void ScanCancel_Click(object sender, RoutedEventArgs e) => HideScanBar();
+    private void ScanCancel_Click(object sender, RoutedEventArgs e)
+    {
+        _scanQueue?.Cancel();
+        HideScanBar();
+    }
 
     public void ShowScanProgress(int done, int total, string currentFile)
     {

@@ -252,15 +252,17 @@ namespace CylaVan.Views
                         string newPath = Path.Combine(dir, newName);
 
                         // Paths that differ only in case count as the same file, and an existing
-                        // file at the target is never overwritten.
-                        if (!string.Equals(workingPath, newPath, StringComparison.OrdinalIgnoreCase) &&
-                            !File.Exists(newPath))
+                        // file at the target is never overwritten: this file then keeps its name and
+                        // is recorded under it.
+                        bool taken = !string.Equals(workingPath, newPath, StringComparison.OrdinalIgnoreCase) &&
+                                     File.Exists(newPath);
+                        if (!string.Equals(workingPath, newPath, StringComparison.OrdinalIgnoreCase) && !taken)
                         {
                             File.Move(workingPath, newPath);
                         }
 
-                        finalPath = File.Exists(newPath) ? newPath : workingPath;
-                        row.Status = "Renamed";
+                        finalPath = !taken && File.Exists(newPath) ? newPath : workingPath;
+                        row.Status = taken ? "Kept name (target exists)" : "Renamed";
                         row.IsApplied = true;
                     }
                     else
