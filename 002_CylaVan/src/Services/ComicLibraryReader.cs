@@ -75,6 +75,66 @@ internal sealed class ComicLibraryReader
             .ToList();
     });
 
+    private static readonly string[] ArchiveExtensions = [".cbz", ".cbr", ".cb7", ".cbt"];
+
+    /// <summary>
+    /// A series' issue list in issue order: its rows (Complete with a provider id or a title, else
+    /// NeedsReview), the archives in its folder without a row (NotInDb), and the issues its providers
+    /// list that nothing owns (Missing; variants left out).
+    /// </summary>
+    public async Task<List<(ComicLibraryEntry Entry, ViewModels.Comics.IssueStatus Status)>> LoadIssueListAsync(ComicLibraryEntry series)
+    {
+        var owned = await LoadIssuesAsync(series.FolderPath);
+        var listed = await LoadProviderIssuesAsync(series);
+        var known = owned.Where(e => e.FilePath != null).Select(e => e.FilePath!).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var onDisk = Directory.Exists(series.FolderPath)
+            ? Directory.EnumerateFiles(series.FolderPath)
+                .Where(f => ArchiveExtensions.Contains(Path.GetExtension(f), StringComparer.OrdinalIgnoreCase) && !known.Contains(f))
+                .Select(f => SeriesChild(series, f, ComicIssueRowService.IssueNumberOf(Path.GetFileNameWithoutExtension(f))))
+                .ToList()
+            : [];
+        var ownedNumbers = owned.Concat(onDisk).Select(e => ComicSeriesIssueList.Normalise(e.IssueNumber)).ToHashSet();
+        var missing = listed
+            .Where(i => !i.IsVariant && !ownedNumbers.Contains(i.NormalisedNumber))
+            .Select(i =>
+            {
+                var e = SeriesChild(series, null, i.IssueNumber);
+                e.IssueTitle = i.IssueTitle;
+                e.CoverDate = i.CoverDate;
+                e.CoverMonthYear = MonthYear(i.CoverDate) ?? i.CoverDate;
+                e.Description = i.Description;
+                e.MetronId = i.MetronId;
+                e.ComicVineId = i.ComicVineId;
+                return e;
+            });
+
+        return owned.Select(e => (e, e.MetronId.HasValue || e.ComicVineId.HasValue || !Blank(e.IssueTitle)
+                                      ? ViewModels.Comics.IssueStatus.Complete : ViewModels.Comics.IssueStatus.NeedsReview))
+            .Concat(onDisk.Select(e => (e, ViewModels.Comics.IssueStatus.NotInDb)))
+            .Concat(missing.Select(e => (e, ViewModels.Comics.IssueStatus.Missing)))
+            .OrderBy(x => x.e.IssueNumber, IssueOrder.Instance)
+            .ToList();
+    }
+
+    /// <summary>An issue entry of the series that has no database row (a bare file, or a missing issue).</summary>
+    private static ComicLibraryEntry SeriesChild(ComicLibraryEntry s, string? file, string? issueNumber) => new()
+    {
+        ComicSeriesId = s.ComicSeriesId,
+        FolderPath = s.FolderPath,
+        FilePath = file,
+        SeriesName = s.SeriesName,
+        Publisher = s.Publisher,
+        Genre = s.Genre,
+        Volume = s.Volume,
+        SeriesStartYear = s.SeriesStartYear,
+        IsManagedManually = s.IsManagedManually,
+        IssueNumber = issueNumber,
+        SizeDisplay = file != null ? ByteSize.FormatOrDash(new FileInfo(file).Length) : "—",
+        MetronSeriesId = s.MetronSeriesId,
+        ComicVineSeriesId = s.ComicVineSeriesId,
+        IndiciaSeriesId = s.IndiciaSeriesId,
+    };
+
     /// <summary>Every issue the series' providers list (from the stored provider caches).</summary>
     public Task<List<SeriesIssue>> LoadProviderIssuesAsync(ComicLibraryEntry series) => Task.Run(() =>
     {

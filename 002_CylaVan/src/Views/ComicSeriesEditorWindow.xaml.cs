@@ -761,6 +761,8 @@ namespace CylaVan.Views
             var covers = new ComicCoverService(_log, App.Settings);
 
             var candidates = new List<ArtCandidate>();
+            // Each candidate's cover path → the archive it was taken from, for the page picker.
+            var archives = new Dictionary<string, string>();
             try
             {
                 // Phase 1: snapshot the file list with a short-lived DB context.
@@ -783,11 +785,12 @@ namespace CylaVan.Views
                     var coverPath = await covers.EnsureIssueCoverAsync(filePath, dbId);
                     if (!string.IsNullOrEmpty(coverPath) && File.Exists(coverPath))
                     {
-                        // The file URI is carried alongside the plain path. File.Copy below reads
-                        // the chosen candidate's Url as a path.
+                        // The file URI is carried alongside the plain path. The chosen candidate's
+                        // Url (the path) finds its archive for the page picker below.
                         var uri = new Uri(coverPath).AbsoluteUri;
                         var label = $"#{issueNum ?? "?"}";
                         candidates.Add(new ArtCandidate(coverPath, uri, "Library", label, 0, 0));
+                        archives[coverPath] = filePath;
                     }
                 }
             }
@@ -816,17 +819,27 @@ namespace CylaVan.Views
                 return;
             }
 
+            // Then the chosen issue's pages, so any page of it (not only the first) can be the cover.
+            var pagePicker = new ArchiveCoverPickerDialog(archives[picker.SelectedCandidate.Url]) { Owner = this };
+            if (pagePicker.ShowDialog() != true || pagePicker.SelectedImage is null)
+            {
+                StatusText.Text = "";
+                return;
+            }
+
             try
             {
                 var dest = Path.Combine(_series.FolderPath!, "cover.jpg");
-                // A read-only cover.jpg would make the overwriting copy throw, so the attribute is
+                // A read-only cover.jpg would make the overwriting write throw, so the attribute is
                 // cleared first.
                 if (File.Exists(dest))
                 {
                     var attr = new FileInfo(dest);
                     if (attr.IsReadOnly) attr.IsReadOnly = false;
                 }
-                File.Copy(picker.SelectedCandidate.Url, dest, overwrite: true);
+                var encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 90 };
+                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(pagePicker.SelectedImage));
+                using (var output = File.Create(dest)) encoder.Save(output);
                 SaveCoverToSeriesRow(dest);
                 StatusText.Text = "Cover assigned.";
             }

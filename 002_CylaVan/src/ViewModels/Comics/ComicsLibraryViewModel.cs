@@ -196,8 +196,6 @@ public class ComicSeriesCardViewModel : System.ComponentModel.INotifyPropertyCha
 /// </summary>
 public class ComicLibraryViewModel : System.ComponentModel.INotifyPropertyChanged
 {
-    private static readonly string[] ArchiveExtensions = [".cbz", ".cbr", ".cb7", ".cbt"];
-
     private readonly AppSettings _settings;
     private readonly Action<string> _log;
     private readonly Dispatcher _dispatcher;
@@ -386,44 +384,17 @@ public class ComicLibraryViewModel : System.ComponentModel.INotifyPropertyChange
         IsLoading = true;
         try
         {
-            var owned = await _reader.LoadIssuesAsync(series.FolderPath);
-            var listed = await _reader.LoadProviderIssuesAsync(series.SourceEntry);
-            var known = owned.Where(e => e.FilePath != null).Select(e => e.FilePath!).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var onDisk = Directory.Exists(series.FolderPath)
-                ? Directory.EnumerateFiles(series.FolderPath)
-                    .Where(f => ArchiveExtensions.Contains(Path.GetExtension(f), StringComparer.OrdinalIgnoreCase) && !known.Contains(f))
-                    .Select(f => SeriesChild(series.SourceEntry, f, ComicIssueRowService.IssueNumberOf(Path.GetFileNameWithoutExtension(f))))
-                    .ToList()
-                : new List<ComicLibraryEntry>();
-            var ownedNumbers = owned.Concat(onDisk).Select(e => ComicSeriesIssueList.Normalise(e.IssueNumber)).ToHashSet();
-            var missing = listed
-                .Where(i => !i.IsVariant && !ownedNumbers.Contains(i.NormalisedNumber))
-                .Select(i =>
-                {
-                    var e = SeriesChild(series.SourceEntry, null, i.IssueNumber);
-                    e.IssueTitle = i.IssueTitle;
-                    e.CoverDate = i.CoverDate;
-                    e.CoverMonthYear = ComicLibraryReader.MonthYear(i.CoverDate) ?? i.CoverDate;
-                    e.Description = i.Description;
-                    e.MetronId = i.MetronId;
-                    e.ComicVineId = i.ComicVineId;
-                    return e;
-                });
-
+            var rows = await _reader.LoadIssueListAsync(series.SourceEntry);
             Issues.Clear();
-            foreach (var e in owned.Select(e => (e, e.MetronId.HasValue || e.ComicVineId.HasValue || !string.IsNullOrWhiteSpace(e.IssueTitle)
-                                                        ? IssueStatus.Complete : IssueStatus.NeedsReview))
-                         .Concat(onDisk.Select(e => (e, IssueStatus.NotInDb)))
-                         .Concat(missing.Select(e => (e, IssueStatus.Missing)))
-                         .OrderBy(x => x.e.IssueNumber, ComicLibraryReader.IssueOrder.Instance))
+            foreach (var (e, status) in rows)
             {
                 Issues.Add(new ComicIssueRowViewModel
                 {
-                    IssueNumber = e.e.IssueNumber ?? "",
-                    IssueTitle = e.e.IssueTitle ?? "",
-                    CoverDateDisplay = e.e.CoverMonthYear ?? "—",
-                    Status = e.Item2,
-                    SourceEntry = e.e,
+                    IssueNumber = e.IssueNumber ?? "",
+                    IssueTitle = e.IssueTitle ?? "",
+                    CoverDateDisplay = e.CoverMonthYear ?? "—",
+                    Status = status,
+                    SourceEntry = e,
                     IsLoadingThumbnail = false,
                 });
             }
@@ -484,25 +455,6 @@ public class ComicLibraryViewModel : System.ComponentModel.INotifyPropertyChange
 
     private static IEnumerable<string> GenresOf(string? genre) =>
         (genre ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-
-    /// <summary>An issue entry of the series that has no database row (a bare file, or a missing issue).</summary>
-    private static ComicLibraryEntry SeriesChild(ComicLibraryEntry s, string? file, string? issueNumber) => new()
-    {
-        ComicSeriesId = s.ComicSeriesId,
-        FolderPath = s.FolderPath,
-        FilePath = file,
-        SeriesName = s.SeriesName,
-        Publisher = s.Publisher,
-        Genre = s.Genre,
-        Volume = s.Volume,
-        SeriesStartYear = s.SeriesStartYear,
-        IsManagedManually = s.IsManagedManually,
-        IssueNumber = issueNumber,
-        SizeDisplay = file != null ? ByteSize.FormatOrDash(new FileInfo(file).Length) : "—",
-        MetronSeriesId = s.MetronSeriesId,
-        ComicVineSeriesId = s.ComicVineSeriesId,
-        IndiciaSeriesId = s.IndiciaSeriesId,
-    };
 
     private async Task LoadCardCoverAsync(ComicSeriesCardViewModel card)
     {
