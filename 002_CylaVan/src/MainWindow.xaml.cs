@@ -5,9 +5,12 @@ using CylaVan.Models;
 using CylaVan.Providers;
 using CylaVan.Services;
 using CylaVan.Services.DownloadQueue;
+using CylaVan.Services.NamingConventions;
 using CylaVan.Services.Transcode;
 using CylaVan.Services.Usenet;
 using CylaVan.Views;
+using CylaVan.Web;
+using CylaVan.Web.Security;
 
 namespace CylaVan;
 
@@ -28,6 +31,7 @@ public partial class MainWindow : Window
     private readonly DownloadSearchService _downloadSearch;
     private readonly DownloadQueueService _downloadQueue;
     private readonly WantListService _wantList;
+    private readonly WebServer _webServer;
     private readonly TmdbClient _tmdb;
     private readonly TvdbClient _tvdb;
     private readonly DeezerClient _deezer;
@@ -38,6 +42,7 @@ public partial class MainWindow : Window
     private readonly ArtCacheService _artCache;
     private readonly ArtAggregatorService _artAggregator;
     private readonly MetadataEnrichmentService _enrichment;
+    private readonly NamingConventionService _naming;
 
     public MainWindow(AppSettings settings)
     {
@@ -77,6 +82,14 @@ public partial class MainWindow : Window
         _artAggregator = new ArtAggregatorService([_deezer], [_musicBrainz, _deezer], [_tmdb, fanart], [_tmdb, fanart],
             [_openLibrary], [audiobooks], [comicVine, metron], Log);
         _enrichment = new MetadataEnrichmentService(_tmdb, _tvdb, Log);
+
+        // The renamer: naming templates.
+        _naming = new NamingConventionService(settings, Log);
+        if (NamingConventionService.MigratePlexEditions(settings)) settings.Save();
+        // The LAN web player starts when the settings enable it.
+        _webServer = new WebServer(settings, App.DbFactory, Log, _downloadSearch, _usenet, _downloadQueue);
+        Loaded += async (_, _) => await _webServer.ApplySettingsAsync();
+        Closed += async (_, _) => await _webServer.DisposeAsync();
         // Loaded on the UI thread: an untrusted plugin DLL is asked about in a dialog.
         Loaded += (_, _) => _plugins.LoadAllPlugins(_settings);
 
@@ -98,15 +111,20 @@ public partial class MainWindow : Window
 
     private void Exit_Click(object sender, RoutedEventArgs e) => Close();
 
-    private void Settings_Click(object sender, RoutedEventArgs e)
+    private async void Settings_Click(object sender, RoutedEventArgs e)
     {
         var window = new SettingsWindow(_settings) { Owner = this };
         window.PluginsTab.Content = new PluginSettingsPanel(_plugins, _settings);
-        window.ShowDialog();
+        window.WebTab.Content = new WebSettingsPanel(_settings, new WebAccountService(App.DbFactory));
+        // The web player restarts on the new address and port.
+        if (window.ShowDialog() == true) await _webServer.ApplySettingsAsync();
     }
 
     private void LibraryManager_Click(object sender, RoutedEventArgs e) =>
         new LibraryManagerWindow(_settings, _remover, _offlinePrompt) { Owner = this }.ShowDialog();
+
+    private void NamingTemplates_Click(object sender, RoutedEventArgs e) =>
+        new NamingTemplateEditorWindow(_settings, _naming) { Owner = this }.ShowDialog();
 
     private void EncodeQueue_Click(object sender, RoutedEventArgs e) => EncodeQueueWindow.ShowShared(_encodeQueue, _settings);
 

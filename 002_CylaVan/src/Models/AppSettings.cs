@@ -100,8 +100,16 @@ public class AppSettings
         AtomicFile.WriteAllText(SettingsFilePath, JsonSerializer.Serialize(this, JsonOptions));
     }
 
+    // Web player
+    public bool WebServerEnabled { get; set; }
+    /// <summary>The address the web player listens on; 0.0.0.0 opens it to the LAN.</summary>
+    public string WebServerAddress { get; set; } = "127.0.0.1";
+    public int WebServerPort { get; set; } = 8484;
+    /// <summary>The old single web password's hash; imported as the "admin" account while no accounts exist.</summary>
+    public string? WebAdminPasswordHash { get; set; }
     // Core: update feed
     public string UpdateFeedUrl { get; set; } = "https://www.studio.example/cylavan/updates.json";
+
     // Metadata web APIs
     public string TvdbApiKey { get; set; } = "";
     public string ComicVineApiKey { get; set; } = "";
@@ -120,9 +128,12 @@ public class AppSettings
     public string ComicVineBaseUrl { get; set; } = "https://comicvine.gamespot.com/api";
     /// <summary>Indicia has no published address; it stays off until one is entered.</summary>
     public string IndiciaBaseUrl { get; set; } = "";
+
     // Renamer
     /// <summary>Folder names and sort keys put a leading article last: "Office, The".</summary>
     public bool MovePrefixesToEnd { get; set; }
+    /// <summary>The renamer copies files into the library and leaves the originals, instead of moving them.</summary>
+    public bool RenamerCopyFiles { get; set; }
 }
 
 /// <summary>How big the art downloaded for posters may be, and whether it is kept beside the media.</summary>
