@@ -9,9 +9,6 @@ using System.Windows;
 using TmdbClient = CylaVan.TmdbClient;
 
 // Aliases for types in the CylaVan.Models / Services.Data namespaces.
-using IdentifyTvResult = CylaVan.Models.IdentifyTvResult;
-using TvSearchResult   = CylaVan.Models.TvSearchResult;
-using TmdbTvShowDetails = CylaVan.Models.TmdbTvShowDetails;
 using TvLibraryEntry   = CylaVan.Models.TvLibraryEntry;
 using TvdbTvMatch      = CylaVan.Models.TvdbTvMatch;
 using TvdbTvDetails    = CylaVan.Models.TvdbTvDetails;
@@ -24,12 +21,24 @@ namespace CylaVan.Services;
 public partial class TvLibraryOperations : IDisposable
 {
     /// <summary>
-    /// Returns how many shows were newly identified; zero when every entry already was.
+    /// Returns how many shows were newly identified; zero when every entry already was. Without an
+    /// owner window nobody is asked to pick among uncertain matches.
     /// </summary>
-    public async Task<int> IdentifyAsync(
+    public Task<int> IdentifyAsync(
         IEnumerable<TvLibraryEntry> entries,
         IProgress<string> status,
         Window? owner,
+        CancellationToken ct)
+        => IdentifyWithPromptAsync(entries, status, owner == null ? null : PickerPrompt(owner), ct);
+
+    /// <summary>
+    /// IdentifyAsync's work without a window: owner is the prompt that asks the user to pick a
+    /// series when no candidate is certain (null: nobody is asked).
+    /// </summary>
+    internal async Task<int> IdentifyWithPromptAsync(
+        IEnumerable<TvLibraryEntry> entries,
+        IProgress<string> status,
+        SeriesPrompt? owner,
         CancellationToken ct)
     {
         // Materialized once so the count in progress messages stays fixed while shows become
@@ -81,7 +90,7 @@ public partial class TvLibraryOperations : IDisposable
             if (show.IsIdentified)
             {
                 await PersistTvShowToDbAsync(show);
-                await BackfillEpisodeDetailsAsync(show);
+                await BackfillEpisodeDetailAsync(show);
                 // Download all artwork for this show.
                 await DownloadAllArtAsync(show);
                 done++;
