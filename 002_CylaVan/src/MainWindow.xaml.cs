@@ -41,6 +41,7 @@ public partial class MainWindow : Window
     private readonly MusicBrainzClient _musicBrainz;
     private readonly DiscogsClient _discogs;
     private readonly MetadataProviderRegistry _registry;
+    private readonly MetadataService _metadata;
     private readonly ArtCacheService _artCache;
     private readonly ArtAggregatorService _artAggregator;
     private readonly MetadataEnrichmentService _enrichment;
@@ -89,6 +90,7 @@ public partial class MainWindow : Window
         var fanart = new FanartTvClient(settings.FanartTvApiKey, settings, Log);
         _artAggregator = new ArtAggregatorService([_deezer], [_musicBrainz, _deezer], [_tmdb, fanart], [_tmdb, fanart],
             [_openLibrary], [audiobooks], [comicVine, metron], Log);
+        _metadata = new MetadataService(_registry, Log, _plugins);
         _enrichment = new MetadataEnrichmentService(_tmdb, _tvdb, Log);
 
         // Discography tracking: the artists due are refreshed at start, then on the settings' interval
@@ -104,7 +106,11 @@ public partial class MainWindow : Window
         // The renamer: naming templates.
         _naming = new NamingConventionService(settings, Log);
         if (NamingConventionService.MigratePlexEditions(settings)) settings.Save();
-        _parser = new MediaParser(settings, [new ComicParser(settings, Log)], Log);
+        var ffprobe = new FfprobeService(settings.TranscodeSettings, Log);
+        _parser = new MediaParser(settings, [
+            new TvParser(settings, _metadata, Log, ffprobe), new MovieParser(settings, _metadata, Log, ffprobe),
+            new MusicParser(settings, _metadata, Log), new BookParser(settings, _metadata, Log, new EbookMetadataReader(Log)),
+            new AudiobookParser(settings, _metadata, Log), new ComicParser(settings, Log)], Log);
         _pathBuilder = new PathBuilderService(settings, _parser, new DirectoryCacheService(), _naming, Log);
 
         // The library tabs.
@@ -115,6 +121,21 @@ public partial class MainWindow : Window
             _renameHistory, _downloadSearch, _usenet, _wantList, _encodeQueue, _wmcWriter,
             settings.WriteEpisodeNfoDuringAutoRename ? _nfoWriter : null, new CopyOperationsTracker(), _toast));
         AddTab("Movies", new MovieLibraryControl(settings, _tmdb, _tvdb, _pathBuilder, _artCache, Log, _artAggregator, _encodeQueue));
+        AddTab("Music", new MusicLibraryControl(settings, _metadata, _musicBrainz, _artAggregator, Log, _discography, _pathBuilder));
+        var comics = new ComicsLibraryManagerWindow(settings, _metadata, _parser, _naming, Log,
+            _wantList, _downloadSearch, _usenet, _artAggregator, _toast);
+        AddTab("Comics", comics);
+
+        // The renamer: parse, build the destination, copy or move, finish, then bring the library up to date.
+        var comicOps = new ComicLibraryOperations(settings, _metadata, _naming, new ComicCoverService(Log, settings), Log);
+        var libraryUpdate = new LibraryCacheUpdateService(settings, Log, _enrichment, comicOps, _artCache, _nfoWriter, _wmcWriter);
+        libraryUpdate.SetShowMerge(new TvShowMergeService(Log));
+        var rescue = new SubtitleAndCoverRescueService(Log);
+        var finisher = new PostCopyFinisher(settings, rescue, new WatchFolderCleanupService(Log), Log);
+        var renamer = new RenameService(settings, _pathBuilder, new FileCopyService(), finisher, rescue, _renameHistory,
+            libraryUpdate.UpdateAfterRenameAsync, Log);
+        AddTab("Renamer", new RenamerControl(settings, _parser, renamer, new ParserTester(settings, _parser, _pathBuilder),
+            _metadata, _renameHistory, Log));
         // The background edition check: edition links follow the files on disk.
         Loaded += (_, _) => _ = Task.Run(() => MovieEditionLinks.ReconcileAll(App.DbFactory));
         // The LAN web player starts when the settings enable it.
@@ -170,6 +191,9 @@ public partial class MainWindow : Window
 
     private void MissingEpisodes_Click(object sender, RoutedEventArgs e) =>
         new MissingEpisodesWindow(_settings, _tmdb, _tvdb, _downloadSearch, _usenet, _wantList, _toast) { Owner = this }.Show();
+
+    private void MetadataSearch_Click(object sender, RoutedEventArgs e) =>
+        new MetadataSearchWindow(_tmdb, _tvdb, _settings, _wantList, _metadata, _artAggregator, _deezer, Log) { Owner = this }.Show();
 
     private void NamingTemplates_Click(object sender, RoutedEventArgs e) =>
         new NamingTemplateEditorWindow(_settings, _naming) { Owner = this }.ShowDialog();

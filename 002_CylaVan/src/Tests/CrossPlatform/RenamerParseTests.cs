@@ -63,7 +63,7 @@ public sealed class RenamerParseTests : IAsyncLifetime
         ], Log);
         var paths = new PathBuilderService(_settings, _parser, new DirectoryCacheService(), new NamingConventionService(_settings, Log), Log);
         var rescue = new SubtitleAndCoverRescueService(Log);
-        var cache = new LibraryCacheUpdateService(_settings, Log, new MetadataEnrichmentService(_tmdb, _tvdb, Log), new ComicLibraryOperations(_settings, Log),
+        var cache = new LibraryCacheUpdateService(_settings, Log, new MetadataEnrichmentService(_tmdb, _tvdb, Log), new ComicLibraryOperations(_settings, _metadata, new NamingConventionService(_settings, Log), new ComicCoverService(Log, _settings), Log),
                                                   nfoWriter: new NfoWriterService(Log));
         cache.SetShowMerge(new TvShowMergeService(Log));
         _renamer = new RenameService(_settings, paths, new FileCopyService(), new PostCopyFinisher(_settings, rescue, new WatchFolderCleanupService(Log), Log),
