@@ -41,12 +41,17 @@ public partial class MainWindow : Window
     private readonly MusicBrainzClient _musicBrainz;
     private readonly DiscogsClient _discogs;
     private readonly MetadataProviderRegistry _registry;
+    private readonly MetadataService _metadata;
     private readonly ArtCacheService _artCache;
     private readonly ArtAggregatorService _artAggregator;
     private readonly MetadataEnrichmentService _enrichment;
     private readonly NamingConventionService _naming;
+    private readonly MusicDiscographyService _discography;
     private readonly MediaParser _parser;
     private readonly PathBuilderService _pathBuilder;
+    private readonly RenameHistoryService _renameHistory;
+    private readonly NfoWriterService _nfoWriter;
+    private readonly WmcMetadataWriter _wmcWriter;
 
     public MainWindow(AppSettings settings)
     {
@@ -85,17 +90,52 @@ public partial class MainWindow : Window
         var fanart = new FanartTvClient(settings.FanartTvApiKey, settings, Log);
         _artAggregator = new ArtAggregatorService([_deezer], [_musicBrainz, _deezer], [_tmdb, fanart], [_tmdb, fanart],
             [_openLibrary], [audiobooks], [comicVine, metron], Log);
+        _metadata = new MetadataService(_registry, Log, _plugins);
         _enrichment = new MetadataEnrichmentService(_tmdb, _tvdb, Log);
+
+        // Discography tracking: the artists due are refreshed at start, then on the settings' interval
+        // (System.Timers.Timer takes at most about 24.8 days).
+        _discography = new MusicDiscographyService(settings, _musicBrainz, _discogs, Log);
+        Closed += (_, _) => _discography.Dispose();
+        Loaded += (_, _) =>
+        {
+            _discography.StartPeriodicRefresh(TimeSpan.FromDays(Math.Clamp(settings.Music.DiscographyRefreshIntervalDays, 1, 24)));
+            _ = _discography.RefreshAllArtistsAsync(false, CancellationToken.None);
+        };
 
         // The renamer: naming templates.
         _naming = new NamingConventionService(settings, Log);
         if (NamingConventionService.MigratePlexEditions(settings)) settings.Save();
-        _parser = new MediaParser(settings, [new ComicParser(settings, Log)], Log);
+        var ffprobe = new FfprobeService(settings.TranscodeSettings, Log);
+        _parser = new MediaParser(settings, [
+            new TvParser(settings, _metadata, Log, ffprobe), new MovieParser(settings, _metadata, Log, ffprobe),
+            new MusicParser(settings, _metadata, Log), new BookParser(settings, _metadata, Log, new EbookMetadataReader(Log)),
+            new AudiobookParser(settings, _metadata, Log), new ComicParser(settings, Log)], Log);
         _pathBuilder = new PathBuilderService(settings, _parser, new DirectoryCacheService(), _naming, Log);
 
         // The library tabs.
-        LibraryTabs.Items.Add(new TabItem { Header = "Movies",
-            Content = new MovieLibraryControl(settings, _tmdb, _tvdb, _pathBuilder, _artCache, Log, _artAggregator, _encodeQueue) });
+        _renameHistory = new RenameHistoryService(Log);
+        _nfoWriter = new NfoWriterService(Log);
+        _wmcWriter = new WmcMetadataWriter(Log);
+        AddTab("TV", new TvLibraryControl(settings, _tmdb, _tvdb, _parser, _artCache, _naming, _pathBuilder, Log,
+            _renameHistory, _downloadSearch, _usenet, _wantList, _encodeQueue, _wmcWriter,
+            settings.WriteEpisodeNfoDuringAutoRename ? _nfoWriter : null, new CopyOperationsTracker(), _toast));
+        AddTab("Movies", new MovieLibraryControl(settings, _tmdb, _tvdb, _pathBuilder, _artCache, Log, _artAggregator, _encodeQueue));
+        AddTab("Music", new MusicLibraryControl(settings, _metadata, _musicBrainz, _artAggregator, Log, _discography, _pathBuilder));
+        var comics = new ComicsLibraryManagerWindow(settings, _metadata, _parser, _naming, Log,
+            _wantList, _downloadSearch, _usenet, _artAggregator, _toast);
+        AddTab("Comics", comics);
+
+        // The renamer: parse, build the destination, copy or move, finish, then bring the library up to date.
+        var comicOps = new ComicLibraryOperations(settings, _metadata, _naming, new ComicCoverService(Log, settings), Log);
+        var libraryUpdate = new LibraryCacheUpdateService(settings, Log, _enrichment, comicOps, _artCache, _nfoWriter, _wmcWriter);
+        libraryUpdate.SetShowMerge(new TvShowMergeService(Log));
+        var rescue = new SubtitleAndCoverRescueService(Log);
+        var finisher = new PostCopyFinisher(settings, rescue, new WatchFolderCleanupService(Log), Log);
+        var renamer = new RenameService(settings, _pathBuilder, new FileCopyService(), finisher, rescue, _renameHistory,
+            libraryUpdate.UpdateAfterRenameAsync, Log);
+        AddTab("Renamer", new RenamerControl(settings, _parser, renamer, new ParserTester(settings, _parser, _pathBuilder),
+            _metadata, _renameHistory, Log));
         // The background edition check: edition links follow the files on disk.
         Loaded += (_, _) => _ = Task.Run(() => MovieEditionLinks.ReconcileAll(App.DbFactory));
         // The LAN web player starts when the settings enable it.
@@ -113,6 +153,20 @@ public partial class MainWindow : Window
     }
 
     private void Log(string message) => _logging.Log(message);
+
+    private void AddTab(string header, UIElement view)
+    {
+        view.Visibility = LibraryTabs.Items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        LibraryHost.Children.Add(view);
+        LibraryTabs.Items.Add(new TabItem { Header = header, Tag = view });
+    }
+
+    private void LibraryTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (e.OriginalSource != LibraryTabs) return;
+        foreach (TabItem tab in LibraryTabs.Items)
+            ((UIElement)tab.Tag).Visibility = tab.IsSelected ? Visibility.Visible : Visibility.Collapsed;
+    }
 
     /// <summary>Adds a line to the log pane from any thread.</summary>
     private void AppendLog(string line) => Dispatcher.BeginInvoke(() =>
@@ -134,6 +188,12 @@ public partial class MainWindow : Window
 
     private void LibraryManager_Click(object sender, RoutedEventArgs e) =>
         new LibraryManagerWindow(_settings, _remover, _offlinePrompt) { Owner = this }.ShowDialog();
+
+    private void MissingEpisodes_Click(object sender, RoutedEventArgs e) =>
+        new MissingEpisodesWindow(_settings, _tmdb, _tvdb, _downloadSearch, _usenet, _wantList, _toast) { Owner = this }.Show();
+
+    private void MetadataSearch_Click(object sender, RoutedEventArgs e) =>
+        new MetadataSearchWindow(_tmdb, _tvdb, _settings, _wantList, _metadata, _artAggregator, _deezer, Log) { Owner = this }.Show();
 
     private void NamingTemplates_Click(object sender, RoutedEventArgs e) =>
         new NamingTemplateEditorWindow(_settings, _naming) { Owner = this }.ShowDialog();
