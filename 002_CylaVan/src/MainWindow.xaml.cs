@@ -122,6 +122,8 @@ public partial class MainWindow : Window
             settings.WriteEpisodeNfoDuringAutoRename ? _nfoWriter : null, new CopyOperationsTracker(), _toast));
         AddTab("Movies", new MovieLibraryControl(settings, _tmdb, _tvdb, _pathBuilder, _artCache, Log, _artAggregator, _encodeQueue));
         AddTab("Music", new MusicLibraryControl(settings, _metadata, _musicBrainz, _artAggregator, Log, _discography, _pathBuilder));
+        AddTab("Books", new BooksLibraryControl(settings, _tmdb, _tvdb, _metadata, _naming, Log, _artAggregator));
+        AddTab("Audiobooks", new AudiobooksLibraryControl(settings, _tmdb, _tvdb, _metadata, _naming, Log, _artAggregator));
         var comics = new ComicsLibraryManagerWindow(settings, _metadata, _parser, _naming, Log,
             _wantList, _downloadSearch, _usenet, _artAggregator, _toast);
         AddTab("Comics", comics);
@@ -182,6 +184,7 @@ public partial class MainWindow : Window
         var window = new SettingsWindow(_settings) { Owner = this };
         window.PluginsTab.Content = new PluginSettingsPanel(_plugins, _settings);
         window.WebTab.Content = new WebSettingsPanel(_settings, new WebAccountService(App.DbFactory));
+        window.AudiobookshelfTab.Content = new AudiobookshelfSettingsPanel(_settings, Log);
         // The web player restarts on the new address and port.
         if (window.ShowDialog() == true) await _webServer.ApplySettingsAsync();
     }
