@@ -18,7 +18,7 @@ public class MetadataServiceTests : IClassFixture<MetadataTestBed>
     {
         _bed = bed;
         AppSettings.AppDataFolder = bed.Dir;
-        File.Delete(MetadataTestBed.ProvidersFile);
+        if (File.Exists(MetadataTestBed.ProvidersFile)) File.Delete(MetadataTestBed.ProvidersFile);
     }
 
     private MetadataService Service() => new(new MetadataProviderRegistry(_bed.Providers(), _bed.Logger), _bed.Logger);
