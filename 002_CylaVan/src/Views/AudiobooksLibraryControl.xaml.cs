@@ -116,7 +116,7 @@ namespace CylaVan.Views
                     Info(ok ? "metadata.json written." : "Failed to write metadata.json — check the log.");
                 },
                 onDelete: DeleteBookAsync,
-                onReorganize: b => { if (ReorganizeBookWithPreview(b.SourceEntry)) { _ = _vm!.RefreshBooksAsync(); PopulateBookCards(); } },
+                onReorganize: async b => { if (ReorganizeBookWithPreview(b.SourceEntry)) { await _vm!.RefreshBooksAsync(); PopulateBookCards(); } },
                 onToggleManaged: b =>
                 {
                     // Book cards are rebuilt so the managed state is visible right away.
@@ -1410,7 +1410,7 @@ namespace CylaVan.Views
                 var ok = _ops.ExportAudiobookshelf(book.SourceEntry);
                 Info(ok ? "metadata.json written." : "Failed to write metadata.json — check the log.");
             }));
-            menu.Items.Add(MenuItem("📁 Reorganize Files", () => { if (ReorganizeBookWithPreview(book.SourceEntry)) { _ = _vm!.RefreshBooksAsync(); PopulateBookCards(); } }));
+            menu.Items.Add(MenuItem("📁 Reorganize Files", async () => { if (ReorganizeBookWithPreview(book.SourceEntry)) { await _vm!.RefreshBooksAsync(); PopulateBookCards(); } }));
             menu.Items.Add(new Separator());
             menu.Items.Add(MenuItem("📂 Open in Explorer", () => ExplorerHelper.OpenFolder(book.FolderPath)));
             return menu;

@@ -1294,6 +1294,8 @@ public partial class ComicsLibraryManagerWindow : UserControl
     {
         _ = RefreshReachabilityAsync();
         SetLoadingOverlay(true);
+        // The rescan first (new or removed series and issue files), so the reload sees it.
+        if (App.LibrarySync != null) await App.LibrarySync.SyncAllAsync();
         // Refresh reloads the Publishers and Series levels only. At the Issues level only
         // reachability is refreshed.
         switch (_vm!.CurrentLevel)
@@ -1389,14 +1391,8 @@ public partial class ComicsLibraryManagerWindow : UserControl
     {
         _sidebarOpen = !_sidebarOpen;
 
-        var widthAnim = new DoubleAnimation(
-            _sidebarOpen ? SidebarWidth : 0,
-            TimeSpan.FromMilliseconds(180))
-        {
-            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
-        };
-
-        SidebarColumn.BeginAnimation(ColumnDefinition.WidthProperty, widthAnim);
+        // A column width is a GridLength, which a DoubleAnimation can't drive: it is set directly.
+        SidebarColumn.Width = new GridLength(_sidebarOpen ? SidebarWidth : 0);
     }
 
     // ── Filter event handlers ────────────────────────
@@ -2016,8 +2012,8 @@ public partial class ComicsLibraryManagerWindow : UserControl
 
     private void AnimateScanBar(bool show)
     {
-        var anim = new DoubleAnimation(show ? 38 : 0, TimeSpan.FromMilliseconds(180));
-        StatusBarRow.BeginAnimation(RowDefinition.HeightProperty, anim);
+        // A row height is a GridLength, which a DoubleAnimation can't drive: it is set directly.
+        StatusBarRow.Height = new GridLength(show ? 38 : 0);
     }
 
     // ── Helpers ──────────────────────────────────────
