@@ -65,6 +65,7 @@ public partial class SettingsWindow : Window
 
         var t = settings.TranscodeSettings;
         FfmpegPathBox.Text = t.FfmpegPath;
+        FfprobePathBox.Text = t.FfprobePath;
         MkvmergePathBox.Text = t.MkvmergePath;
         SeConvPathBox.Text = t.SeConvPath;
         TesseractPathBox.Text = t.TesseractPath;
@@ -185,6 +186,7 @@ public partial class SettingsWindow : Window
 
         var t = s.TranscodeSettings;
         t.FfmpegPath = FfmpegPathBox.Text.Trim();
+        t.FfprobePath = FfprobePathBox.Text.Trim();
         t.MkvmergePath = MkvmergePathBox.Text.Trim();
         t.SeConvPath = SeConvPathBox.Text.Trim();
         t.TesseractPath = TesseractPathBox.Text.Trim();

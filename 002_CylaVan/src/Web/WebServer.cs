@@ -138,8 +138,12 @@ public sealed class WebServer : IAsyncDisposable
         Api(app, "GET", "/api/folder", false, (ctx, _) => Task.FromResult(Folder(ctx.Request.Query["path"])));
         Api(app, "GET", "/api/file", false, (ctx, _) => Task.FromResult(LibraryFile(ctx.Request.Query["path"])));
         Api(app, "GET", "/api/upcoming", false, async (_, _) =>
-            Results.Json((await _calendar.GetUpcomingEpisodesAsync())
-                .Select(e => new { e.ShowTitle, e.Season, e.Episode, e.EpisodeTitle, e.AirDate })));
+        {
+            // The calendar index is built from the episode rows' air dates; nothing else fills it.
+            await _calendar.RebuildCalendarIndexAsync();
+            return Results.Json((await _calendar.GetUpcomingEpisodesAsync())
+                .Select(e => new { e.ShowTitle, e.Season, e.Episode, e.EpisodeTitle, e.AirDate }));
+        });
         Api(app, "GET", "/api/queue", false, async (ctx, _) => Results.Json(await _queue.GetQueueAsync(ctx.RequestAborted)));
         Api(app, "GET", "/api/search", true, SearchAsync);
         Api(app, "POST", "/api/nzb/queue", true, QueueNzbAsync);

@@ -118,6 +118,25 @@ public sealed class WebServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Upcoming_lists_the_episodes_airing_within_a_week()
+    {
+        string InDays(int days) => DateTime.Today.AddDays(days).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        using (var db = _factory.Create())
+        {
+            var show = db.TvShows.Single();
+            db.TvEpisodes.Add(new DbTvEpisode { ShowId = show.Id, Season = 1, Episode = 2, Title = "Next", AirDate = InDays(3) });
+            db.TvEpisodes.Add(new DbTvEpisode { ShowId = show.Id, Season = 1, Episode = 9, Title = "Later", AirDate = InDays(60) });
+            db.SaveChanges();
+        }
+        await _accounts.CreateAsync("bob", "battery-staple-2", WebRole.Admin);
+        await SignInAsync("bob", "battery-staple-2");
+
+        var next = Assert.Single((await GetJsonAsync("/api/upcoming")).EnumerateArray());
+        Assert.Equal(("Show", 2, "Next"), (next.GetProperty("showTitle").GetString(), next.GetProperty("episode").GetInt32(),
+            next.GetProperty("episodeTitle").GetString()));
+    }
+
+    [Fact]
     public async Task Wrong_password_and_disabled_account_are_refused_and_recorded()
     {
         await _accounts.CreateAsync("alice", "correct-horse-1", WebRole.Admin);
