@@ -326,12 +326,21 @@ public partial class TvLibraryOperations : IDisposable
     /// <summary>
     /// Stores edited series fields (keys Title, Year, Overview, Genres, Rating, Status, TmdbId,
     /// TvdbId) on the row and the entry. An empty id clears it; a Year or Rating that does not
-    /// parse is left as it was.
+    /// parse is left as it was. A stored id replaced by another (a new match) first drops what
+    /// was stored for the old match (seasons, episodes, cast, crew, descriptive fields).
     /// </summary>
     public async Task ApplySeriesFieldsAsync(TvLibraryEntry entry, IEnumerable<(string FieldKey, string NewValue)> fields)
     {
         using var db = App.DbFactory.Create();
         var row = await GetOrCreateShowAsync(db, entry);
+        int? Id(string v) => int.TryParse(v, out var id) ? id : null;
+        if (fields.Any(f => (f.FieldKey == "TmdbId" && row.TmdbId != null && row.TmdbId != Id(f.NewValue))
+                         || (f.FieldKey == "TvdbId" && row.TvdbId != null && row.TvdbId != Id(f.NewValue))))
+        {
+            await ClearStoredMetadataAsync(db, row);
+            entry.Overview = entry.Status = entry.Genres = null;
+            entry.Rating = null;
+        }
         foreach (var (key, value) in fields)
         {
             switch (key)

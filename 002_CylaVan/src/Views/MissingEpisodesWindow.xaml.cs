@@ -148,10 +148,10 @@ public partial class MissingEpisodesWindow : Window
 
     private async void Scan_Click(object sender, RoutedEventArgs e)
     {
-        if (string.IsNullOrWhiteSpace(_settings.TvRootFolder))
+        if (TvRoots().Count == 0)
         {
             ThemedMessageDialog.Show(this,
-                "TV Root Folder is not configured in Settings.",
+                "No TV library is set up in Settings (Libraries).",
                 "Missing Configuration",
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
@@ -362,12 +362,18 @@ public partial class MissingEpisodesWindow : Window
 
     // ── Library identification ────────────────────────────────────────────────
 
-    /// <summary>Scans TvRootFolder and identifies each series via TVDB/TMDB, writing results to DB.</summary>
+    /// <summary>The TV libraries' folders; the older single TvRootFolder when no TV library is set.</summary>
+    private List<string> TvRoots()
+    {
+        var roots = LibraryFolders.For(_settings.Libraries, "TV").Select(l => l.Path).ToList();
+        if (roots.Count == 0 && !string.IsNullOrWhiteSpace(_settings.TvRootFolder)) roots.Add(_settings.TvRootFolder);
+        return roots;
+    }
+
+    /// <summary>Scans the TV library folders and identifies each series via TVDB/TMDB, writing results to DB.</summary>
     private async Task IdentifyAllSeriesAsync(CancellationToken ct)
     {
-        if (!Directory.Exists(_settings.TvRootFolder)) return;
-
-        var folders = Directory.EnumerateDirectories(_settings.TvRootFolder).ToList();
+        var folders = TvRoots().Where(Directory.Exists).SelectMany(Directory.EnumerateDirectories).ToList();
         for (int i = 0; i < folders.Count; i++)
         {
             // Cancellation is checked only between folders. A search or picker dialog already in

@@ -29,6 +29,7 @@ public partial class SettingsWindow : Window
         LibrariesGrid.ItemsSource = _libraries;
 
         TmdbApiKeyBox.Text = settings.TmdbApiKey;
+        TvdbApiKeyBox.Text = settings.TvdbApiKey;
         FanartTvApiKeyBox.Text = settings.FanartTvApiKey;
         MetronUsernameBox.Text = settings.MetronUsername;
         MetronPasswordBox.Password = settings.MetronPassword;
@@ -39,6 +40,9 @@ public partial class SettingsWindow : Window
         PreferredComicsProviderBox.ItemsSource = new[] { "metron", "comicvine", "indicia" };
         PreferredComicsProviderBox.Text = settings.PreferredComicsProvider ?? "";
         PreferredLanguageBox.Text = settings.PreferredLanguageCode;
+        FetchEpisodeCastCrewBox.IsChecked = settings.FetchEpisodeCastCrew;
+        SaveEpisodeThumbnailsBox.IsChecked = settings.SaveEpisodeThumbnails;
+        WriteEpisodeNfoBox.IsChecked = settings.WriteEpisodeNfoDuringAutoRename;
 
         var d = settings.DownloaderSettings;
         TorrentClientBox.ItemsSource = Enum.GetValues<TorrentClientType>();
@@ -155,6 +159,7 @@ public partial class SettingsWindow : Window
         s.Libraries.AddRange(_libraries.Select(l => new LibrarySetting { Id = l.Id, Name = l.Name.Trim(), Path = l.Path.Trim(), Type = l.Type }));
 
         s.TmdbApiKey = TmdbApiKeyBox.Text.Trim();
+        s.TvdbApiKey = TvdbApiKeyBox.Text.Trim();
         s.FanartTvApiKey = FanartTvApiKeyBox.Text.Trim();
         s.MetronUsername = MetronUsernameBox.Text.Trim();
         s.MetronPassword = MetronPasswordBox.Password;
@@ -162,6 +167,9 @@ public partial class SettingsWindow : Window
         s.PreferredMovieProvider = (MetadataProvider)PreferredMovieProviderBox.SelectedItem;
         s.PreferredComicsProvider = NullIfEmpty(PreferredComicsProviderBox.Text);
         s.PreferredLanguageCode = PreferredLanguageBox.Text.Trim();
+        s.FetchEpisodeCastCrew = FetchEpisodeCastCrewBox.IsChecked == true;
+        s.SaveEpisodeThumbnails = SaveEpisodeThumbnailsBox.IsChecked == true;
+        s.WriteEpisodeNfoDuringAutoRename = WriteEpisodeNfoBox.IsChecked == true;
 
         var d = s.DownloaderSettings;
         d.ActiveClient = (TorrentClientType)TorrentClientBox.SelectedItem;

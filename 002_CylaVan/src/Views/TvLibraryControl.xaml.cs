@@ -170,7 +170,7 @@ public partial class TvLibraryControl : UserControl
             ExportPlexMatch:  async s => await _ops.ExportPlexMatchAsync(s.SourceEntry, Window.GetWindow(this)),
             NormalizeAudio:   s => _ops.NormalizeAllAudio(s.SourceEntry, Window.GetWindow(this)),
             TranscodeSeries:  s => _ops.TranscodeSeries(s.SourceEntry, Window.GetWindow(this)),
-            DownloadMissing:  async s => await _ops.DownloadMissingAsync(s.SourceEntry, Window.GetWindow(this), new Progress<string>(m => ShowStatus(m, true, false))),
+            DownloadMissing:  async s => { await _ops.DownloadMissingAsync(s.SourceEntry, Window.GetWindow(this), new Progress<string>(m => ShowStatus(m, true, false))); HideStatusDelayed(); },
             DownloadPack:     s => _ops.DownloadSeasonPack(s.SourceEntry, Window.GetWindow(this)),
             FlushMetadata:    async s => { await _ops.FlushMetadataAsync(s.SourceEntry, Window.GetWindow(this)); await ReloadSeriesAsync(); },
             ToggleLock:       async s => { await _ops.ToggleLockAsync(s.SourceEntry); PopulateSeriesCards(); },
@@ -218,7 +218,7 @@ public partial class TvLibraryControl : UserControl
                 if (r2 == MessageBoxResult.Yes) EncodeQueueWindow.ShowShared(_encodeQueue, _settings);
             },
             TranscodeSeason: s => _ops.TranscodeSeason(s.SeasonFolderPath, s.SeasonLabel, Window.GetWindow(this)),
-            DownloadMissingSeason: async s => { if (_vm.SelectedSeries != null) await _ops.DownloadMissingAsync(_vm.SelectedSeries.SourceEntry, Window.GetWindow(this), new Progress<string>(m => ShowStatus(m, true, false)), s.Season); },
+            DownloadMissingSeason: async s => { if (_vm.SelectedSeries != null) { await _ops.DownloadMissingAsync(_vm.SelectedSeries.SourceEntry, Window.GetWindow(this), new Progress<string>(m => ShowStatus(m, true, false)), s.Season); HideStatusDelayed(); } },
             DownloadSeasonPack: s => { if (_vm.SelectedSeries != null) _ops.DownloadSeasonPack(_vm.SelectedSeries.SourceEntry, Window.GetWindow(this), s.Season); },
             RenameSeason:    s => {
                 if (_vm.SelectedSeries == null) return;
@@ -720,8 +720,9 @@ public partial class TvLibraryControl : UserControl
         };
 
         private async void EnterSeries(TvSeriesCardViewModel series) {
-        ShowPanel(TvLevel.Seasons, TvNavDirection.Forward);
+        // Navigating first lets ShowPanel's breadcrumb show this series.
         _vm.NavigateToSeries(series);
+        ShowPanel(TvLevel.Seasons, TvNavDirection.Forward);
         PopulateSeasonCards();
         ReorganizeButton.Content = "📁 Reorganize '" + series.Title + "'";
         await Task.CompletedTask;
@@ -842,8 +843,8 @@ public partial class TvLibraryControl : UserControl
         }
 
     private void EnterSeason(TvSeasonCardViewModel season) {
-            ShowPanel(TvLevel.Episodes, TvNavDirection.Forward);
             _vm.NavigateToSeason(season);
+            ShowPanel(TvLevel.Episodes, TvNavDirection.Forward);
             PopulateEpisodePanel(season);
         }
 

@@ -128,6 +128,27 @@ public class TvTests : IClassFixture<TvStandIn>, IDisposable
     }
 
     [Fact]
+    public async Task Editing_saves_a_fetched_episode_and_a_new_match_in_the_full_editor_drops_the_old_episodes()
+    {
+        var file = MakeFile("Breaking Bad (2008)", "Season 01", "Breaking.Bad.S01E01.mkv");
+        StoreShow(Path.GetDirectoryName(Path.GetDirectoryName(file))!, new DbTvEpisode { Season = 1, Episode = 1, Title = "Episode 1" });
+        var ops = NewOps();
+        var entry = Assert.Single(await ops.LoadSeriesAsync());
+
+        // Auto fetch: the provider's episode details are saved on the row.
+        var proposal = (await ops.GetEpisodeProposalAsync(entry, 1, 1))!;
+        await ops.SaveEpisodeAsync(Assert.Single(ops.GetEpisodes(entry, 1)).DbId, proposal.Title, proposal.AirDate, proposal.Overview, proposal.Rating);
+        var row = Assert.Single(ops.GetEpisodes(entry, 1));
+        Assert.Equal(("Pilot", "Walter gets a diagnosis.", 8.3, file), (row.Title, row.Overview, row.Rating, row.FilePath));
+
+        // The full editor matched the folder to another series: the old match's episodes go.
+        await ops.ApplySeriesFieldsAsync(entry, [("TmdbId", "999"), ("Title", "Other")]);
+        using var db = App.DbFactory.Create();
+        Assert.Empty(db.TvEpisodes.ToList());
+        Assert.Equal((999, "Other", null), (db.TvShows.Single().TmdbId, entry.Title, entry.Overview));
+    }
+
+    [Fact]
     public void Reorganize_previews_then_moves_the_episode_and_its_subtitle_to_the_template()
     {
         var file = MakeFile("Breaking Bad (2008)", "Breaking.Bad.S01E01.720p.mkv");
