@@ -185,8 +185,10 @@ public partial class MainWindow : Window
         window.PluginsTab.Content = new PluginSettingsPanel(_plugins, _settings);
         window.WebTab.Content = new WebSettingsPanel(_settings, new WebAccountService(App.DbFactory));
         window.AudiobookshelfTab.Content = new AudiobookshelfSettingsPanel(_settings, Log);
-        // The web player restarts on the new address and port.
-        if (window.ShowDialog() == true) await _webServer.ApplySettingsAsync();
+        if (window.ShowDialog() != true) return;
+        // A provider key just entered makes its provider active; the web player restarts on the new address and port.
+        _registry.Reload();
+        await _webServer.ApplySettingsAsync();
     }
 
     private void LibraryManager_Click(object sender, RoutedEventArgs e) =>

@@ -42,6 +42,11 @@ public class PathBuilderService
 
         var lib  = SelectLibrary(parsed, "TV");
         var root = lib.Path;
+        if (string.IsNullOrEmpty(root))
+        {
+            _log("[PathBuilder] No library configured for TV — cannot build path");
+            return "";
+        }
 
         if (_namingConvention != null)
         {
@@ -142,6 +147,11 @@ public class PathBuilderService
     {
         var lib  = SelectLibrary(parsed, "Movie");
         var root = lib.Path;
+        if (string.IsNullOrEmpty(root))
+        {
+            _log("[PathBuilder] No library configured for Movies — cannot build path");
+            return "";
+        }
 
         if (_namingConvention != null)
         {
@@ -634,10 +644,10 @@ public class PathBuilderService
         {
             var builtIn = _settings.Libraries.FirstOrDefault(l => l.Id == defaultId);
             if (builtIn != null) return builtIn;
-            // Built-in not in storage yet (shouldn't happen after EnsureBuiltInLibraries runs) — transient
-            if (type == "TV")    return new LibrarySetting { Type = type, Path = _settings.TvRootFolder };
-            if (type == "Movie") return new LibrarySetting { Type = type, Path = _settings.MovieRootFolder };
-            return new LibrarySetting { Type = type, Path = "" };
+            // No built-in library (those added in the settings or the library manager get new ids): the
+            // root-folder setting when it is set, otherwise the first library of the type below.
+            var rootSetting = type == "TV" ? _settings.TvRootFolder : _settings.MovieRootFolder;
+            if (!string.IsNullOrEmpty(rootSetting)) return new LibrarySetting { Type = type, Path = rootSetting };
         }
 
         // First existing library of the type for extension extras (preserves old first-found behaviour)

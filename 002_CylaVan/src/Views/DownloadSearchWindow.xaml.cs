@@ -73,6 +73,7 @@ public partial class DownloadSearchWindow : Window
     private void UpdateFlareSolverrWarning()
     {
         var providers = _downloadSearch.GetProviders();
+        ProvidersControl.ItemsSource = providers.Select(p => p.DisplayName + "  ").ToList();
         var needsFlare = providers.Any(p => p.RequiresFlareSolverr);
         var hasUrl = !string.IsNullOrWhiteSpace(_appSettings.DownloaderSettings.FlareSolverrUrl);
         // Shown only when some provider needs FlareSolverr and no URL is set.

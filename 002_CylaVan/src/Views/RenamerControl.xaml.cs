@@ -38,7 +38,8 @@ public partial class RenamerControl : UserControl
         _history = history;
         _log = log;
         ItemsGrid.ItemsSource = _rows;
-        ModeText.Text = settings.RenamerCopyFiles ? "Files are copied (originals kept)" : "Files are moved";
+        // Set each time the tab shows, so a change made in the settings is seen.
+        IsVisibleChanged += (_, _) => ModeText.Text = settings.RenamerCopyFiles ? "Files are copied (originals kept)" : "Files are moved";
     }
 
     private async void AddFiles_Click(object sender, RoutedEventArgs e)

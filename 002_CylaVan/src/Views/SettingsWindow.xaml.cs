@@ -27,8 +27,12 @@ public partial class SettingsWindow : Window
         _libraries = new(settings.Libraries.Select(l => new LibrarySetting { Id = l.Id, Name = l.Name, Path = l.Path, Type = l.Type }));
         LibraryTypeColumn.ItemsSource = LibraryManagerWindow.LibraryTypes;
         LibrariesGrid.ItemsSource = _libraries;
+        RenamerCopyFilesBox.IsChecked = settings.RenamerCopyFiles;
 
         TmdbApiKeyBox.Text = settings.TmdbApiKey;
+        TvdbApiKeyBox.Text = settings.TvdbApiKey;
+        ComicVineApiKeyBox.Text = settings.ComicVineApiKey;
+        IndiciaBaseUrlBox.Text = settings.IndiciaBaseUrl;
         FanartTvApiKeyBox.Text = settings.FanartTvApiKey;
         MetronUsernameBox.Text = settings.MetronUsername;
         MetronPasswordBox.Password = settings.MetronPassword;
@@ -154,7 +158,12 @@ public partial class SettingsWindow : Window
         s.Libraries.Clear();
         s.Libraries.AddRange(_libraries.Select(l => new LibrarySetting { Id = l.Id, Name = l.Name.Trim(), Path = l.Path.Trim(), Type = l.Type }));
 
+        s.RenamerCopyFiles = RenamerCopyFilesBox.IsChecked == true;
+
         s.TmdbApiKey = TmdbApiKeyBox.Text.Trim();
+        s.TvdbApiKey = TvdbApiKeyBox.Text.Trim();
+        s.ComicVineApiKey = ComicVineApiKeyBox.Text.Trim();
+        s.IndiciaBaseUrl = IndiciaBaseUrlBox.Text.Trim();
         s.FanartTvApiKey = FanartTvApiKeyBox.Text.Trim();
         s.MetronUsername = MetronUsernameBox.Text.Trim();
         s.MetronPassword = MetronPasswordBox.Password;

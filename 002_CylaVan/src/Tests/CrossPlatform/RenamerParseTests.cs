@@ -25,6 +25,7 @@ public sealed class RenamerParseTests : IAsyncLifetime
     private AppSettings _settings = null!;
     private MediaParser _parser = null!;
     private RenameService _renamer = null!;
+    private PathBuilderService _paths = null!;
     private MetadataService _metadata = null!;
     private TmdbClient _tmdb = null!;
     private TvdbClient _tvdb = null!;
@@ -44,8 +45,8 @@ public sealed class RenamerParseTests : IAsyncLifetime
             TmdbBaseUrl = _server.Url("tmdb"),
             Libraries =
             [
-                new LibrarySetting { Id = "built-in-tv", Name = "TV", Type = "TV", Path = Lib("TV") },
-                new LibrarySetting { Id = "built-in-movies", Name = "Movies", Type = "Movie", Path = Lib("Movies") },
+                new LibrarySetting { Name = "TV", Type = "TV", Path = Lib("TV") },
+                new LibrarySetting { Name = "Movies", Type = "Movie", Path = Lib("Movies") },
                 new LibrarySetting { Name = "Music", Type = "Music", Path = Lib("Music") },
                 new LibrarySetting { Name = "Books", Type = "Book", Path = Lib("Books") },
             ],
@@ -61,7 +62,7 @@ public sealed class RenamerParseTests : IAsyncLifetime
             new MusicParser(_settings, _metadata, Log),
             new BookParser(_settings, _metadata, Log, new EbookMetadataReader(Log)),
         ], Log);
-        var paths = new PathBuilderService(_settings, _parser, new DirectoryCacheService(), new NamingConventionService(_settings, Log), Log);
+        var paths = _paths = new PathBuilderService(_settings, _parser, new DirectoryCacheService(), new NamingConventionService(_settings, Log), Log);
         var rescue = new SubtitleAndCoverRescueService(Log);
         var cache = new LibraryCacheUpdateService(_settings, Log, new MetadataEnrichmentService(_tmdb, _tvdb, Log), new ComicLibraryOperations(_settings, _metadata, new NamingConventionService(_settings, Log), new ComicCoverService(Log, _settings), Log),
                                                   nfoWriter: new NfoWriterService(Log));
@@ -145,6 +146,20 @@ public sealed class RenamerParseTests : IAsyncLifetime
         Assert.Equal(("The Matrix", 1999, 603, "Director's Cut"), (parsed.Title, parsed.Year, parsed.TmdbMovieId, parsed.Edition));
         Assert.True(parsed.Confidence >= 80, parsed.DebugInfo);
         Assert.Equal(Path.Combine(Lib("Movies"), "The Matrix (1999)", "The Matrix (1999).mkv"), _renamer.BuildDestination(parsed));
+    }
+
+    [Fact]
+    public async Task Parser_test_shows_the_cleanup_steps_the_match_and_the_destination_of_a_typed_name()
+    {
+        var tester = new ParserTester(_settings, _parser, _paths);
+        const string name = "The.Matrix.(1999).1080p.BluRay.x264-GRP.mkv";
+
+        var steps = tester.GetDebugSteps(name);
+        var parsed = Assert.IsType<ParsedMovieMedia>(await tester.ParseAndEnrichAsync(name));
+
+        Assert.Equal("Found parenthesized year -> result: The Matrix", steps[^1]);
+        Assert.Equal(("The Matrix", 1999, 603), (parsed.Title, parsed.Year, parsed.TmdbMovieId));
+        Assert.Equal(Path.Combine(Lib("Movies"), "The Matrix (1999)", "The Matrix (1999).mkv"), tester.BuildMovieDestination(parsed));
     }
 
     [Fact]

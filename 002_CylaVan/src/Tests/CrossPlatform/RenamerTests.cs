@@ -55,21 +55,6 @@ public sealed class RenamerTests : IDisposable
     }
 
     [Fact]
-    public async Task Comic_archive_is_parsed_from_its_ComicInfo_and_filed_by_the_comics_template()
-    {
-        var settings = new AppSettings { Libraries = [new LibrarySetting { Name = "Comics", Type = "Comic", Path = Lib("Comics") }] };
-        var (parser, renamer, _) = Build(settings, new ComicParser(settings, Log));
-        var file = MakeComic("saga_007.cbz", "<Series>Saga</Series><Number>7</Number><Year>2012</Year><Publisher>Image Comics</Publisher><Writer>Brian K. Vaughan</Writer>");
-
-        var parsed = Assert.IsType<ParsedComicMedia>(await parser.ParseAndEnrichAsync(file));
-
-        Assert.Equal(("Saga", "7", "Image Comics", 2012), (parsed.Title, parsed.IssueNumber, parsed.Publisher, parsed.Year));
-        // "{Publisher}/{Series} ({Year?})/#{IssuePadded}[ - {Variant}]"; the file level drops its
-        // leading '#' as a dangling separator.
-        Assert.Equal(Path.Combine(Lib("Comics"), "Image Comics", "Saga (2012)", "007.cbz"), renamer.BuildDestination(parsed));
-    }
-
-    [Fact]
     public async Task Comic_file_name_is_read_when_the_archive_has_no_ComicInfo()
     {
         var settings = new AppSettings();
@@ -104,30 +89,38 @@ public sealed class RenamerTests : IDisposable
     }
 
     [Fact]
-    public void Template_with_an_unknown_token_is_refused_and_not_stored()
+    public void Template_is_saved_previewed_and_reset_and_one_with_an_unknown_token_is_refused()
     {
         var settings = new AppSettings();
         var naming = new NamingConventionService(settings, Log);
 
         var ex = Assert.Throws<ArgumentException>(() => naming.SetTemplate("Movie", "{Title} ({Year})/{Titel}"));
-
         Assert.Contains("Unknown token: {Titel}", ex.Message);
         Assert.False(settings.NamingConventions.ContainsKey("Movie"));
+
+        naming.SetTemplate("Movie", "{Title}/{Title} ({Year})");
+        Assert.Equal("{Title}/{Title} ({Year})", AppSettings.Load().NamingConventions["Movie"].Template);
+        Assert.Matches(@"^[^/(]+/[^/]+ \(\d{4}\)$", naming.GetPreview("Movie", naming.GetTemplate("Movie").Template));
+        naming.ResetTemplate("Movie");
         Assert.Equal("{Title} ({Year?})/{Title} ({Year?})", naming.GetTemplate("Movie").Template);
     }
 
     [Fact]
-    public async Task Rename_moves_the_file_with_its_cover_records_history_and_rolls_back()
+    public async Task Comic_archive_is_parsed_from_its_ComicInfo_filed_by_the_template_with_its_cover_recorded_and_rolled_back()
     {
         var settings = new AppSettings { Libraries = [new LibrarySetting { Name = "Comics", Type = "Comic", Path = Lib("Comics") }] };
         var (parser, renamer, history) = Build(settings, new ComicParser(settings, Log));
         var file = MakeComic("saga_007.cbz", "<Series>Saga</Series><Number>7</Number><Year>2012</Year><Publisher>Image Comics</Publisher>");
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(file)!, "cover.jpg"), "jpg");
-        var parsed = await parser.ParseAndEnrichAsync(file);
+        var parsed = Assert.IsType<ParsedComicMedia>(await parser.ParseAndEnrichAsync(file));
         var dest = renamer.BuildDestination(parsed);
 
         var outcome = await renamer.RenameAsync(parsed, file, dest, _ => MkvConflictChoice.Skip, false, null, CancellationToken.None);
 
+        Assert.Equal(("Saga", "7", "Image Comics", 2012), (parsed.Title, parsed.IssueNumber, parsed.Publisher, parsed.Year));
+        // "{Publisher}/{Series} ({Year?})/#{IssuePadded}[ - {Variant}]"; the file level drops its
+        // leading '#' as a dangling separator.
+        Assert.Equal(Path.Combine(Lib("Comics"), "Image Comics", "Saga (2012)", "007.cbz"), dest);
         Assert.True(outcome.Success, outcome.Message);
         Assert.False(File.Exists(file));
         Assert.True(File.Exists(dest));
