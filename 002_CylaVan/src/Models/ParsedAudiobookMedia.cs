@@ -15,6 +15,9 @@ namespace CylaVan.Models
         /// </summary>
         public double? SeriesPosition { get; set; }
         public string? TrackTitle { get; set; }
+        /// <summary>The part's track number and the book's track count from the tags; null when not tagged.</summary>
+        public int? TrackNumber { get; set; }
+        public int? TrackCount { get; set; }
         public string? Asin { get; set; }
     }
 }

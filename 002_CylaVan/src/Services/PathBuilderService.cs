@@ -291,7 +291,9 @@ public class PathBuilderService
             var subPath = _namingConvention.BuildSubfolderStructure(contentType, meta);
             // An empty convention result falls through to the title-based path below.
             if (!string.IsNullOrEmpty(subPath))
-                return ResolveConventionPath(root, subPath, parsed.OriginalName, fuzzyMatchFirst: false);
+                return contentType is "Book" or "Books" or "Audiobook" or "Audiobooks"
+                    ? BookConventionPath(root, subPath, parsed)
+                    : ResolveConventionPath(root, subPath, parsed.OriginalName, fuzzyMatchFirst: false);
         }
 
         // Fallback: title-based path
@@ -321,6 +323,21 @@ public class PathBuilderService
 
         // Every other content type is filed flat in the library root.
         return Path.Combine(root, title + ext);
+    }
+
+    /// <summary>
+    /// A book's convention path in the layout Reorganize gives: the rendered template is the book's folder;
+    /// an e-book is named after its last level, and an audiobook part "NN - last level" when it is a numbered
+    /// part of several (the last level alone for a single part).
+    /// </summary>
+    private static string BookConventionPath(string root, string convention, ParsedMediaBase parsed)
+    {
+        var folder = BookFolderFiles.FolderFor(root, convention);
+        if (folder == null) return "";
+        var leaf = Path.GetFileName(folder);
+        var part = parsed as ParsedAudiobookMedia;
+        var name = part?.TrackNumber > 0 && part.TrackCount != 1 ? $"{part.TrackNumber:00} - {leaf}" : leaf;
+        return Path.Combine(folder, name + Path.GetExtension(parsed.OriginalName));
     }
 
     /// <summary>

@@ -159,7 +159,7 @@ public partial class RenamerControl : UserControl
                 var folder = Path.GetDirectoryName(row.SourcePath);
                 bool cleanup = row.Root != null && folder != null
                                && !string.Equals(folder.TrimEnd('\\', '/'), row.Root.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
-                var outcome = await _renamer.RenameAsync(row.Parsed!, row.SourcePath, row.Destination, MkvConflictPrompt.Ask, cleanup, progress, _cts.Token);
+                var outcome = await _renamer.RenameAsync(row.Parsed!, row.SourcePath, row.Destination, MkvConflictPrompt.AskRename, cleanup, progress, _cts.Token);
                 row.Status = outcome.Message;
                 if (outcome.Success) { done++; row.Destination = outcome.FinalPath ?? row.Destination; }
                 else failed++;

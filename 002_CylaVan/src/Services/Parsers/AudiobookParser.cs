@@ -29,7 +29,7 @@ public sealed class AudiobookParser : IContentTypeParser
     {
         var fileName = Path.GetFileName(filePath);
         string? book = null, part = null, author = null, narrator = null;
-        int? year = null;
+        int? year = null, track = null, trackCount = null;
         try
         {
             using var tfile = TagLib.File.Create(filePath);
@@ -39,6 +39,8 @@ public sealed class AudiobookParser : IContentTypeParser
             author = t.AlbumArtists.Length > 0 ? Blank(t.AlbumArtists[0]) : t.Performers.Length > 0 ? Blank(t.Performers[0]) : null;
             narrator = t.Composers.Length > 0 ? Blank(t.Composers[0]) : null;
             year = t.Year > 0 ? (int)t.Year : null;
+            track = t.Track > 0 ? (int)t.Track : null;
+            trackCount = t.TrackCount > 0 ? (int)t.TrackCount : null;
         }
         catch (Exception ex)
         {
@@ -51,6 +53,8 @@ public sealed class AudiobookParser : IContentTypeParser
             OriginalName = filePath,
             Title = book ?? folderBook,
             TrackTitle = part,
+            TrackNumber = track,
+            TrackCount = trackCount,
             Author = author ?? folderAuthor,
             Narrator = narrator,
             Year = year,

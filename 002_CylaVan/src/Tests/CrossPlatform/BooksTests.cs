@@ -6,6 +6,7 @@ using CylaVan.Providers;
 using CylaVan.Services;
 using CylaVan.Services.Data;
 using CylaVan.Services.NamingConventions;
+using CylaVan.Services.Parsers;
 using CylaVan.StandIn;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
@@ -152,6 +153,40 @@ public class BooksTests : IAsyncLifetime
         // Play order follows the track tags, not the file names.
         Assert.Equal(["Part 1|Chapter One|a.mp3", "Part 2|Chapter Two|b.mp3"],
             book.Parts.Select(p => $"{p.PartLabel}|{p.Title}|{Path.GetFileName(p.FilePath)}"));
+    }
+
+    [Fact]
+    public async Task Renamer_files_a_book_and_a_two_part_audiobook_where_Refresh_finds_them()
+    {
+        var incoming = Path.Combine(_dir, "incoming");
+        var files = new[]
+        {
+            Epub(incoming, "Dune.epub", "Dune", "Frank Herbert", 1965),
+            Mp3(Path.Combine(incoming, "audiobooks"), "martian1.mp3", 1, "Part One", "The Martian", "Andy Weir", "R. C. Bray"),
+            Mp3(Path.Combine(incoming, "audiobooks"), "martian2.mp3", 2, "Part Two", "The Martian", "Andy Weir", "R. C. Bray"),
+        };
+        var meta = Metadata();
+        var parser = new MediaParser(_settings, [new BookParser(_settings, meta, Log, new EbookMetadataReader(Log)), new AudiobookParser(_settings, meta, Log)], Log);
+        var paths = new PathBuilderService(_settings, parser, new DirectoryCacheService(), new NamingConventionService(_settings, Log), Log);
+        var rescue = new SubtitleAndCoverRescueService(Log);
+        var renamer = new RenameService(_settings, paths, new FileCopyService(), new PostCopyFinisher(_settings, rescue, new WatchFolderCleanupService(Log), Log),
+                                        rescue, new RenameHistoryService(Log), null, Log);
+        foreach (var file in files)
+        {
+            var parsed = await parser.ParseAndEnrichAsync(file);
+            var outcome = await renamer.RenameAsync(parsed, file, renamer.BuildDestination(parsed), _ => MkvConflictChoice.Skip, false, null, CancellationToken.None);
+            Assert.True(outcome.Success, outcome.Message);
+        }
+        await SyncAsync();
+
+        var books = BookOps();
+        var dune = Assert.Single(await books.GetBooksAsync(Assert.Single(await books.LoadAuthorsAsync())));
+        Assert.Equal(("Dune", 1965), (dune.Title, dune.Year));
+        Assert.Equal("Dune (1965).epub", Assert.Single((await books.LoadBookAsync(dune)).Files).FileName);
+        var audio = AudiobookOps();
+        var martian = Assert.Single(await audio.GetBooksAsync(Assert.Single(await audio.LoadAuthorsAsync())));
+        Assert.Equal(["01 - The Martian.mp3", "02 - The Martian.mp3"],
+            (await audio.LoadBookAsync(martian)).Parts.Select(p => Path.GetFileName(p.FilePath)));
     }
 
     [Fact]

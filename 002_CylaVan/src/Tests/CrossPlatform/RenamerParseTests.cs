@@ -201,6 +201,6 @@ public sealed class RenamerParseTests : IAsyncLifetime
         var parsed = Assert.IsType<ParsedBookMedia>(await _parser.ParseAndEnrichAsync(file));
 
         Assert.Equal(("Nineteen Eighty-Four", "George Orwell", 1949), (parsed.Title, parsed.Author, parsed.Year));
-        Assert.Equal(Path.Combine(Lib("Books"), "George Orwell", "Nineteen Eighty-Four (1949).epub"), _renamer.BuildDestination(parsed));
+        Assert.Equal(Path.Combine(Lib("Books"), "George Orwell", "Nineteen Eighty-Four (1949)", "Nineteen Eighty-Four (1949).epub"), _renamer.BuildDestination(parsed));
     }
 }
