@@ -315,6 +315,13 @@ public sealed class MovieLibraryOperations
             parsed.Genres.AddRange(entry.Genres.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         var path = _pathBuilder.BuildMoviePath(parsed);
         if (string.IsNullOrEmpty(path)) return "";
+        // A Movie template without {Edition} gives an edition the path of no edition: its file name then
+        // takes the edition tag the way PathBuilderService's own fallback names it.
+        var tag = PathBuilderService.MovieEditionTag(edition);
+        parsed.Edition = null;
+        if (tag.Length > 0 && _pathBuilder.BuildMoviePath(parsed) == path)
+            path = Path.Combine(Path.GetDirectoryName(path)!,
+                PathHelper.SanitizeFileName(Path.GetFileNameWithoutExtension(path) + " " + tag) + Path.GetExtension(path));
         var roots = LibraryFolders.For(_settings.Libraries, "Movie").Select(l => l.Path).ToList();
         var own = roots.FirstOrDefault(r => LibraryPaths.IsUnderRoot(entry.FolderPath, r));
         if (own != null && !LibraryPaths.IsUnderRoot(path, own))

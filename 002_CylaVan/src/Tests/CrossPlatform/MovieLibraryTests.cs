@@ -1,6 +1,7 @@
 using CylaVan.Models;
 using CylaVan.Services;
 using CylaVan.Services.Data;
+using CylaVan.Services.NamingConventions;
 using CylaVan.StandIn;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
@@ -39,7 +40,7 @@ public class MovieLibraryTests : IDisposable
     {
         void Log(string line) { lock (_log) _log.Add(line); }
         var tmdb = new TmdbClient(_settings, Log);
-        var pathBuilder = new PathBuilderService(_settings, new MediaParser(_settings, [], Log), new DirectoryCacheService(), null, Log);
+        var pathBuilder = new PathBuilderService(_settings, new MediaParser(_settings, [], Log), new DirectoryCacheService(), new NamingConventionService(_settings, Log), Log);
         return new MovieLibraryOperations(_settings, tmdb, new TvdbClient(_settings, Log), pathBuilder, new ArtCacheService(tmdb, _settings, Log), Log);
     }
 
