@@ -3,8 +3,8 @@ using System.Text.RegularExpressions;
 namespace CylaVan.Services;
 
 /// <summary>
-/// Finds copies of the same comic issue under the comics roots: archives whose names agree once the
-/// release tags are left out, such as a c2c (cover to cover) and a no-ads scan of one issue.
+/// Finds copies of the same comic issue under the comics roots: archives in one series folder whose names
+/// agree once the release tags are left out, such as a c2c (cover to cover) and a no-ads scan of one issue.
 /// </summary>
 public sealed class ComicDuplicateFinderService
 {
@@ -41,9 +41,9 @@ public sealed class ComicDuplicateFinderService
 
         return files
             .Select(f => new FileInfo(f))
-            .GroupBy(f => IssueKey(f.Name))
-            .Where(g => g.Key.Length > 0 && g.Count() > 1)
-            .OrderBy(g => g.Key, StringComparer.Ordinal)
+            .GroupBy(f => (Folder: f.DirectoryName ?? "", Key: IssueKey(f.Name)))
+            .Where(g => g.Key.Key.Length > 0 && g.Count() > 1)
+            .OrderBy(g => g.Key.Key, StringComparer.Ordinal).ThenBy(g => g.Key.Folder, StringComparer.Ordinal)
             .Select(g => new DupGroup
             {
                 Files = g.OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)

@@ -418,6 +418,7 @@ public class PathBuilderService
         if (_namingConvention != null)
         {
             var meta   = BuildGenericMetadata(parsed, "Comics");
+            if (string.IsNullOrWhiteSpace(comic?.Publisher)) meta["Publisher"] = publisher;
             var convSub = _namingConvention.BuildSubfolderStructure("Comics", meta);
             if (!string.IsNullOrEmpty(convSub))
             {

@@ -13,8 +13,8 @@ public class DbComic
     public string SeriesName { get; set; } = "";
 
     /// <summary>
-    /// This is nullable and has no foreign key, so an issue can exist without a series row.
-    /// SeriesName is still required in that case.
+    /// This is nullable, so an issue can exist without a series row; SeriesName is still required
+    /// in that case. Removing the series row removes its issues (MediaDbContext).
     /// </summary>
     public int? ComicSeriesId { get; set; }
     public string? Publisher { get; set; }

@@ -51,6 +51,8 @@ public class MediaDbContext : DbContext
         modelBuilder.Entity<DbTvShow>().HasMany(s => s.Cast).WithOne(c => c.Show).OnDelete(DeleteBehavior.Cascade);
         modelBuilder.Entity<DbTvShow>().HasMany(s => s.Crew).WithOne(c => c.Show).OnDelete(DeleteBehavior.Cascade);
         modelBuilder.Entity<DbTvShow>().HasMany(s => s.Episodes).WithOne(e => e.Show).OnDelete(DeleteBehavior.Cascade);
+        // A comic issue belongs to its series row, when it has one.
+        modelBuilder.Entity<DbComic>().HasOne<DbComicSeries>().WithMany().HasForeignKey(c => c.ComicSeriesId).OnDelete(DeleteBehavior.Cascade);
     }
 }
 
