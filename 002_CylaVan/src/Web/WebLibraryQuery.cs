@@ -110,9 +110,9 @@ internal sealed class WebLibraryQuery
                 var eps = g.Select(e => new WebTvEpisode(Path.GetFileName(e.FilePath!), e.FileSizeBytes ?? 0L))
                     .OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase)
                     .ToList();
-                // The season path is built from the label, so it only matches a real folder when
-                // seasons are stored as "Specials" or "Season NN".
-                return new WebTvSeason(label, Path.Combine(show.FolderPath!, label), eps);
+                // The season path is the folder its episodes' files are in ("Season 00", "Season 1", ...),
+                // which the page joins with an episode's name to play it.
+                return new WebTvSeason(label, Path.GetDirectoryName(g.First().FilePath!)!, eps);
             })
             .ToList();
         return seasons as IReadOnlyList<WebTvSeason>;

@@ -164,15 +164,25 @@ public sealed class WebServerTests : IAsyncLifetime
         var refused = await _http.GetAsync("/api/file?path=" + Uri.EscapeDataString(escape));
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
 
-        var episode = Path.Combine(Library, "TV", "Show", "Season 01", "Show S01E01.mkv");
+        var special = Path.Combine(Library, "TV", "Show", "Season 00", "Show S00E01.mkv");
+        Directory.CreateDirectory(Path.GetDirectoryName(special)!);
+        File.WriteAllBytes(special, [0, 1, 2, 3, 4, 5, 6, 7, 8, 9]);
+        using (var db = _factory.Create())
+        {
+            db.TvEpisodes.Add(new DbTvEpisode { ShowId = db.TvShows.Single().Id, Season = 0, Episode = 1, Title = "Special", FilePath = special, FileSizeBytes = 10 });
+            db.SaveChanges();
+        }
+        // The page's play() joins the season's path with the episode's name.
+        var specials = (await GetJsonAsync("/api/tv/seasons?name=Show")).EnumerateArray().Single(s => s.GetProperty("name").GetString() == "Specials");
+        var episode = Path.Combine(specials.GetProperty("path").GetString()!, specials.GetProperty("episodes")[0].GetProperty("name").GetString()!);
         var request = new HttpRequestMessage(HttpMethod.Get, "/api/file?path=" + Uri.EscapeDataString(episode));
         request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(2, 5);
         var served = await _http.SendAsync(request);
         Assert.Equal(HttpStatusCode.PartialContent, served.StatusCode);
         Assert.Equal([2, 3, 4, 5], await served.Content.ReadAsByteArrayAsync());
 
-        using var db = _factory.Create();
-        var files = db.WebActivity.Where(a => a.Action == "GET /api/file").OrderBy(a => a.Id).ToList();
+        using var activity = _factory.Create();
+        var files = activity.WebActivity.Where(a => a.Action == "GET /api/file").OrderBy(a => a.Id).ToList();
         Assert.Equal([false, true], files.Select(a => a.Allowed));
     }
 
