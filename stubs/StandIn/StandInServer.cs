@@ -62,6 +62,7 @@ public sealed class StandInServer : IAsyncDisposable
         var app = builder.Build();
         var state = new StandInState();
         dataFolder ??= Path.Combine(AppContext.BaseDirectory, "data");
+        var loaded = new List<JsonNode>();
 
         foreach (var type in typeof(StandInServer).Assembly.GetTypes()
                      .Where(t => typeof(IStandInService).IsAssignableFrom(t) && t is { IsClass: true, IsAbstract: false }))
@@ -70,11 +71,28 @@ public sealed class StandInServer : IAsyncDisposable
             var file = Path.Combine(dataFolder, service.Prefix + ".json");
             var data = File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file))! : new JsonObject();
             service.Map(app.MapGroup("/" + service.Prefix), data, state);
+            loaded.Add(data);
         }
 
         await app.StartAsync();
         var address = app.Urls.First().TrimEnd('/');
+        // Before any request, the image addresses of the data ("/images/...") get this server's address.
+        foreach (var data in loaded) MakeImagesAbsolute(data, address);
         return new StandInServer(app, address, state);
+    }
+
+    private static void MakeImagesAbsolute(JsonNode? node, string address)
+    {
+        static string? Relative(JsonNode? n) =>
+            n is JsonValue v && v.TryGetValue<string>(out var s) && s.StartsWith("/images/", StringComparison.Ordinal) ? s : null;
+        if (node is JsonObject o)
+            foreach (var key in o.Select(p => p.Key).ToList())
+                if (Relative(o[key]) is { } path) o[key] = address + path;
+                else MakeImagesAbsolute(o[key], address);
+        else if (node is JsonArray a)
+            for (int i = 0; i < a.Count; i++)
+                if (Relative(a[i]) is { } path) a[i] = address + path;
+                else MakeImagesAbsolute(a[i], address);
     }
 
     public async ValueTask DisposeAsync()

@@ -114,6 +114,8 @@ public class AppSettings
     public string TvdbApiKey { get; set; } = "";
     public string ComicVineApiKey { get; set; } = "";
     public string TmdbBaseUrl { get; set; } = "https://api.themoviedb.org/3";
+    /// <summary>TMDB's image server; the art downloads add the size ("w780", "original") and the image's path.</summary>
+    public string TmdbImageBaseUrl { get; set; } = "https://image.tmdb.org/t/p";
     public string TvdbBaseUrl { get; set; } = "https://api4.thetvdb.com/v4";
     public string FanartTvBaseUrl { get; set; } = "https://webservice.fanart.tv/v3";
     public string DeezerBaseUrl { get; set; } = "https://api.deezer.com";

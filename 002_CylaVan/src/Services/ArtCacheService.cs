@@ -18,8 +18,10 @@ public sealed class ArtCacheService
     private readonly AppSettings _settings;
     private readonly Action<string> _log;
     private readonly ToastService? _toast;
-    private const string TmdbThumbBase = "https://image.tmdb.org/t/p/w300";
-    private const string TmdbOriginalBase = "https://image.tmdb.org/t/p/original";
+    // TMDB image sizes under the base address from the settings (AppSettings.TmdbImageBaseUrl).
+    private string TmdbImageBase => _settings.TmdbImageBaseUrl.TrimEnd('/');
+    private string TmdbThumbBase => TmdbImageBase + "/w300";
+    private string TmdbOriginalBase => TmdbImageBase + "/original";
 
     // ── Construction ──────────────────────────────────────────────────────────
 
@@ -814,9 +816,9 @@ public sealed class ArtCacheService
     /// </summary>
     private string GetPosterImageBase() => _settings.ArtExport.MaxResolution switch
     {
-        ImageResolutionLimit.Resolution720p  => "https://image.tmdb.org/t/p/w500",
+        ImageResolutionLimit.Resolution720p  => TmdbImageBase + "/w500",
         ImageResolutionLimit.Resolution2160p => TmdbOriginalBase,
-        _                                    => "https://image.tmdb.org/t/p/w780"
+        _                                    => TmdbImageBase + "/w780"
     };
 
     private static async Task RecordArtAsync(int ownerId, string ownerType, string artType,

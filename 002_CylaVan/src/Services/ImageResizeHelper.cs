@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+using System.Runtime.CompilerServices;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
@@ -16,7 +18,8 @@ public static class ImageResizeHelper
     /// <summary>
     /// Scales the image down to <paramref name="maxHeight"/> pixels high (keeping its shape; a
     /// smaller image keeps its size) and writes it to <paramref name="destPath"/>, as PNG for a
-    /// ".png" name and as JPEG otherwise. Content that is not an image throws InvalidDataException
+    /// ".png" name and as JPEG otherwise. A PNG or JPEG that already fits, in the format the name
+    /// asks for, is written as it is. Content that is not an image throws InvalidDataException
     /// before anything is written.
     /// </summary>
     public static void SaveResized(byte[] bytes, string destPath, int maxHeight)
@@ -24,6 +27,29 @@ public static class ImageResizeHelper
         if (!IsValidImage(bytes))
             throw new InvalidDataException($"Content for {destPath} is not a valid image ({bytes.Length:N0} bytes)");
 
+        bool png = string.Equals(Path.GetExtension(destPath), ".png", StringComparison.OrdinalIgnoreCase);
+        if ((png ? bytes[0] == 0x89 : bytes[0] == 0xFF) && HeaderHeight(bytes, png) <= maxHeight)
+            WriteAllBytesAtomic(destPath, bytes);
+        else
+            Reencode(bytes, destPath, maxHeight, png);
+    }
+
+    /// <summary>The pixel height in a PNG's or JPEG's header, or null when no frame header is found.</summary>
+    private static int? HeaderHeight(ReadOnlySpan<byte> b, bool png)
+    {
+        if (png) return b.Length >= 24 ? BinaryPrimitives.ReadInt32BigEndian(b[20..]) : null;
+        // The JPEG segments ("FF type length ...") after the start marker, up to a start of frame
+        // (C0-CF, which also holds the table markers C4, C8 and CC).
+        for (int i = 2; i + 8 < b.Length && b[i] == 0xFF; i += 2 + BinaryPrimitives.ReadUInt16BigEndian(b[(i + 2)..]))
+            if (b[i + 1] is >= 0xC0 and <= 0xCF and not 0xC4 and not 0xC8 and not 0xCC)
+                return BinaryPrimitives.ReadUInt16BigEndian(b[(i + 5)..]);
+        return null;
+    }
+
+    /// <summary>Decodes, scales and encodes with WPF imaging; kept apart so the rest runs where WPF does not.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void Reencode(byte[] bytes, string destPath, int maxHeight, bool png)
+    {
         BitmapSource image;
         using (var input = new MemoryStream(bytes))
             image = BitmapDecoder.Create(input, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
@@ -33,7 +59,7 @@ public static class ImageResizeHelper
             image = new TransformedBitmap(image, new ScaleTransform(scale, scale));
         }
 
-        BitmapEncoder encoder = string.Equals(Path.GetExtension(destPath), ".png", StringComparison.OrdinalIgnoreCase)
+        BitmapEncoder encoder = png
             ? new PngBitmapEncoder()
             : new JpegBitmapEncoder { QualityLevel = 90 };
         encoder.Frames.Add(BitmapFrame.Create(image));

@@ -13,8 +13,8 @@ namespace CylaVan;
 /// </summary>
 public sealed class TmdbClient : ITvMetadataProvider, IMovieMetadataProvider, ICanProvideMovieArt, ICanProvideTvArt, IDisposable
 {
-    private const string ImageOriginal = "https://image.tmdb.org/t/p/original";
-    private const string ImageThumb = "https://image.tmdb.org/t/p/w300";
+    private string ImageOriginal => _settings.TmdbImageBaseUrl.TrimEnd('/') + "/original";
+    private string ImageThumb => _settings.TmdbImageBaseUrl.TrimEnd('/') + "/w300";
 
     private readonly AppSettings _settings;
     private readonly Action<string> _log;
@@ -148,7 +148,7 @@ public sealed class TmdbClient : ITvMetadataProvider, IMovieMetadataProvider, IC
     /// Images in the wanted language come first, then English, then those without language text,
     /// then the rest; each group by vote.
     /// </summary>
-    private static List<ArtCandidate> Candidates(List<TmdbImageItem>? images, string? lang)
+    private List<ArtCandidate> Candidates(List<TmdbImageItem>? images, string? lang)
         => (images ?? [])
             .Where(i => !string.IsNullOrEmpty(i.FilePath))
             .OrderBy(i => lang is not null && string.Equals(i.Iso6391, lang, StringComparison.OrdinalIgnoreCase) ? 0

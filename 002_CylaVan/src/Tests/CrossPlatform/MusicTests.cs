@@ -148,7 +148,7 @@ public class MusicTests : IDisposable
 
         var missing = Assert.Single(await discography.GetMissingAlbumsForArtistAsync(artist.DbArtistId!.Value));
         Assert.Equal(("Discovery", 2001, DiscoveryGroup), (missing.Title, missing.ReleaseYear, missing.MusicBrainzReleaseGroupId));
-        Assert.Equal("https://caa.example/discovery-s.jpg", missing.CoverUrl);
+        Assert.Equal(server.Url("images") + "/coverartarchive/discovery-s.jpg", missing.CoverUrl);
         using var db = App.DbFactory.Create();
         var owned = db.MusicReleases.Single(r => r.Title == "Homework");
         Assert.True(owned.IsInLibrary);
@@ -194,6 +194,24 @@ public class MusicTests : IDisposable
         Assert.Equal(["Album", "Year", "Genre", "Label"], changes.Select(c => c.FieldKey));
         using var f = TagLib.File.Create(Path.Combine(folder, "01.mp3"));
         Assert.Equal(("Discovery", 2001u, "Electro", "Parlophone (France)"), (f.Tag.Album, f.Tag.Year, f.Tag.FirstGenre, f.Tag.Publisher));
+    }
+
+    [Fact]
+    public async Task Download_Art_saves_the_album_cover_from_the_providers()
+    {
+        await using var server = await StandInServer.StartAsync();
+        _settings.DeezerBaseUrl = server.Url("deezer");
+        _settings.MusicBrainzBaseUrl = server.Url("musicbrainz");
+        _settings.CoverArtArchiveBaseUrl = server.Url("coverartarchive");
+        using var deezer = new DeezerClient(_settings, _ => { });
+        using var mb = new MusicBrainzClient(_ => { }, _settings);
+        await _ops.SyncAsync();
+        var album = Assert.Single(await _ops.GetAlbumsAsync(Assert.Single(await _ops.LoadArtistsAsync())));
+
+        Assert.True(await _ops.DownloadAlbumArtAsync(album, new ArtAggregatorService([deezer], [mb, deezer], [], [], [], [], [], _ => { })));
+
+        Assert.True(ImageResizeHelper.IsValidImage(File.ReadAllBytes(MusicLibraryOperations.AlbumCoverPath(album))));
+        Assert.NotEmpty(server.State.Recorded("images"));
     }
 
     [Fact]

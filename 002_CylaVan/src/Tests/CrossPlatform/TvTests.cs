@@ -29,9 +29,11 @@ public class TvTests : IClassFixture<TvStandIn>, IDisposable
     private readonly string _library;
     private readonly AppSettings _settings;
     private readonly List<string> _log = [];
+    private readonly StandInServer _server;
 
     public TvTests(TvStandIn standIn)
     {
+        _server = standIn.Server;
         AppSettings.AppDataFolder = _dir;
         App.Initialize();
         _library = Directory.CreateDirectory(Path.Combine(_dir, "TV")).FullName;
@@ -86,6 +88,26 @@ public class TvTests : IClassFixture<TvStandIn>, IDisposable
     {
         using var db = App.DbFactory.Create();
         return db.TvShows.Include(s => s.Episodes).ToList();
+    }
+
+    [Fact]
+    public async Task Download_Art_saves_the_series_poster_from_the_TMDB_image_server_in_the_series_folder()
+    {
+        var folder = Path.Combine(_library, "Breaking Bad (2008)");
+        MakeFile("Breaking Bad (2008)", "Season 01", "Breaking.Bad.S01E01.mkv");
+        StoreShow(folder);
+        _settings.TmdbImageBaseUrl = _server.Url("images") + "/tmdb";
+        var parser = new MediaParser(_settings, [], Log);
+        var naming = new NamingConventionService(_settings, Log);
+        var tmdb = new TmdbClient(_settings, Log);
+        var ops = new TvLibraryOperations(_settings, tmdb, new TvdbClient(_settings, Log), parser,
+            new ArtCacheService(tmdb, _settings, Log), naming, new PathBuilderService(_settings, parser, new DirectoryCacheService(), naming, Log), Log);
+
+        var poster = await ops.DownloadPosterAsync(Assert.Single(await ops.LoadSeriesAsync()));
+
+        Assert.Equal(ArtFileNames.VideoPosterPath(folder), poster);
+        Assert.True(ImageResizeHelper.IsValidImage(File.ReadAllBytes(poster!)));
+        Assert.Contains("tmdb/w780/bb-en.jpg", _server.State.Recorded("images"));
     }
 
     [Fact]
