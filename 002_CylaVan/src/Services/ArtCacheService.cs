@@ -258,7 +258,15 @@ public sealed class ArtCacheService
                 // original-size file is fetched and then resized to 300 high.
                 var ext = Path.GetExtension(logoPath).ToLowerInvariant();
                 var destPath = Path.Combine(folderPath, $"clearlogo{ext}");
-                return await DownloadImageAsync(logoPath, destPath, "logo", useOriginalSize: true, resizeHeight: 300);
+                var result = await DownloadImageAsync(logoPath, destPath, "logo", useOriginalSize: true, resizeHeight: 300);
+                // Copy the logo under any extra names configured in settings.
+                if (result is not null)
+                    foreach (var name in _settings.ExtraLogoFileNames())
+                    {
+                        try { File.Copy(destPath, Path.Combine(folderPath, name), overwrite: true); _log($"[Art] {name} written in {Path.GetFileName(folderPath)}"); }
+                        catch (Exception extraEx) { _log($"[WARN][Art] {name} copy failed: {extraEx.Message}"); }
+                    }
+                return result;
             }
 
             // Step 2: fanart.tv fallback — prefer HD logos
