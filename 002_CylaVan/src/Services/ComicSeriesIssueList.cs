@@ -78,6 +78,7 @@ public static class ComicSeriesIssueList
                                     "Metron")
                 {
                     Variant = ComicVariantText.Clean(i.Variant),
+                    IsVariant = ComicVariantText.Clean(i.Variant) != null,
                     MetronCoverUrl = Clean(i.CoverUrl),
                     IssueTitleSource  = Clean(i.IssueTitle) != null ? "Metron" : null,
                     CoverDateSource   = Clean(i.CoverDate)  != null ? "Metron" : null,
