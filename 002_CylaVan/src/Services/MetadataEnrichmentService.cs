@@ -69,8 +69,8 @@ namespace CylaVan.Services
                     if (!await db.Movies.AnyAsync(m => m.Id == movieDbId)) return;
                 }
 
-                // When the key is not "tvdb" or TVDB is not configured, control continues to the
-                // TMDB path with the same providerId.
+                // When the key is not "tvdb", control continues to the TMDB path with the same
+                // providerId.
                 if (providerKey == "tvdb" && _tvdb?.IsConfigured == true)
                 {
                     var full = await _tvdb.GetMovieDetailsAsync(providerId);
@@ -94,6 +94,7 @@ namespace CylaVan.Services
                     return;
                 }
 
+                if (providerKey == "tvdb") return;
                 var details = await _tmdb.GetMovieDetailsAsync(providerId);
                 if (details == null) return;
 
@@ -263,6 +264,7 @@ namespace CylaVan.Services
                     return;
                 }
 
+                if (providerKey == "tvdb") return;
                 var details = await _tmdb.GetSeriesDetailsAsync(providerId);
                 if (details == null) return;
 
