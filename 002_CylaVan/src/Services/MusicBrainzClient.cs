@@ -268,8 +268,10 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
 
             // Year stays unset when the date is missing or does not parse.
             if (root.TryGetProperty("first-release-date", out var rd) &&
-                DateTime.TryParse(rd.GetString(), out var date))
-                details.Year = date.Year;
+                rd.GetString() is { Length: >= 4 } rds &&
+                int.TryParse(rds.AsSpan(0, 4), System.Globalization.NumberStyles.None,
+                    System.Globalization.CultureInfo.InvariantCulture, out var year))
+                details.Year = year;
 
             // Genres without a name are dropped.
             if (root.TryGetProperty("genres", out var genres))
@@ -566,7 +568,7 @@ public sealed class MusicBrainzClient : ICanProvideAlbumArt, IDisposable
                 }
             }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { }
         return null;
     }
