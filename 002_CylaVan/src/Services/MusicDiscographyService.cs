@@ -157,11 +157,12 @@ public sealed class MusicDiscographyService : IDisposable
             // Deduplication: prefer MB Release Group ID as the unique key.
             DbMusicRelease? existing = null;
 
-            // The release-group lookup is not limited to this artist, but the Discogs fallback
-            // below is.
+            // The release-group lookup is limited to this artist, like the Discogs fallback
+            // below.
             if (!string.IsNullOrEmpty(release.MusicBrainzReleaseGroupId))
                 existing = db2.MusicReleases.FirstOrDefault(r =>
-                    r.MusicBrainzReleaseGroupId == release.MusicBrainzReleaseGroupId);
+                    r.MusicBrainzReleaseGroupId == release.MusicBrainzReleaseGroupId
+                    && r.ArtistId == artistId);
 
             // Fall back to the Discogs ID for this artist
             if (existing is null && !string.IsNullOrEmpty(release.DiscogsId))

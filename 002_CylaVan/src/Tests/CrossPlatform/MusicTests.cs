@@ -157,6 +157,29 @@ public class MusicTests : IDisposable
     }
 
     [Fact]
+    public async Task A_release_group_shared_by_two_tracked_artists_is_listed_for_each()
+    {
+        await using var server = await StandInServer.StartAsync();
+        _settings.MusicBrainzBaseUrl = server.Url("musicbrainz");
+        _settings.CoverArtArchiveBaseUrl = server.Url("coverartarchive");
+        using var mb = new MusicBrainzClient(_ => { }, _settings);
+        DbArtist[] artists = [new() { Name = "Daft Punk", MusicBrainzArtistId = DaftPunkMbid },
+                              new() { Name = "Daft Punk (duo)", MusicBrainzArtistId = DaftPunkMbid }];
+        using (var db = App.DbFactory.Create())
+        {
+            db.Artists.AddRange(artists);
+            db.SaveChanges();
+        }
+        var discography = new MusicDiscographyService(_settings, mb, new DiscogsClient(_settings, _ => { }), _ => { });
+
+        foreach (var a in artists)
+            await discography.RefreshDiscographyForArtistAsync(a.Id, CancellationToken.None);
+
+        foreach (var a in artists)
+            Assert.Contains(await discography.GetMissingAlbumsForArtistAsync(a.Id), r => r.MusicBrainzReleaseGroupId == DiscoveryGroup);
+    }
+
+    [Fact]
     public async Task Artist_edited_to_a_Discogs_id_gets_its_discography_from_Discogs_on_a_manual_refresh()
     {
         await using var server = await StandInServer.StartAsync();
