@@ -233,7 +233,7 @@ public class NamingConventionService : INamingConventionService
             segment = Regex.Replace(segment, @"(\s*[-–—_#:]\s*)+$", "");
             // Example: Music "{TrackPadded} - {TrackTitle}" with no track number gives " - Come
             // Together", trimmed to "Come Together".
-            segment = Regex.Replace(segment, @"^(\s*[-–—_#:]\s*)+", "");
+            segment = Regex.Replace(segment, @"^(\s*[-–—_:]\s*)+", "");
             segment = Regex.Replace(segment, @"\s{2,}", " ").Trim();
 
             // A segment that cleans down to nothing is skipped. Audiobooks "{SeriesName?}
@@ -360,7 +360,7 @@ public class NamingConventionService : INamingConventionService
             segment = Regex.Replace(segment, @"\(\s*\)", "");
             segment = Regex.Replace(segment, @"\[\s*\]", "");
             segment = Regex.Replace(segment, @"(\s*[-–—_#:]\s*)+$", "");
-            segment = Regex.Replace(segment, @"^(\s*[-–—_#:]\s*)+", "");
+            segment = Regex.Replace(segment, @"^(\s*[-–—_:]\s*)+", "");
             segment = Regex.Replace(segment, @"\s{2,}", " ").Trim();
 
             if (segment.Length > 0)

@@ -120,7 +120,7 @@ public sealed class RenamerTests : IDisposable
         Assert.Equal(("Saga", "7", "Image Comics", 2012), (parsed.Title, parsed.IssueNumber, parsed.Publisher, parsed.Year));
         // "{Publisher}/{Series} ({Year?})/#{IssuePadded}[ - {Variant}]"; the file level drops its
         // leading '#' as a dangling separator.
-        Assert.Equal(Path.Combine(Lib("Comics"), "Image Comics", "Saga (2012)", "007.cbz"), dest);
+        Assert.Equal(Path.Combine(Lib("Comics"), "Image Comics", "Saga (2012)", "#007.cbz"), dest);
         Assert.True(outcome.Success, outcome.Message);
         Assert.False(File.Exists(file));
         Assert.True(File.Exists(dest));
