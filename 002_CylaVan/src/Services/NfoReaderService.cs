@@ -72,7 +72,8 @@ public static class NfoReaderService
             // .xml files are listed before .nfo files. Because the grouping below keeps the first
             // entry, an episode that has both an .xml and an .nfo file takes the .xml one.
             files = Directory.EnumerateFiles(seriesFolderPath, "*.xml", SearchOption.AllDirectories)
-                .Concat(Directory.EnumerateFiles(seriesFolderPath, "*.nfo", SearchOption.AllDirectories));
+                .Concat(Directory.EnumerateFiles(seriesFolderPath, "*.nfo", SearchOption.AllDirectories))
+                .ToList();
         }
         catch { return result; }
 
