@@ -53,14 +53,14 @@ public sealed class FolderContextParser
     /// the first " v&lt;digits&gt;", and the year is optional.
     /// </summary>
     private static readonly Regex SeriesInlinePattern = new(
-        @"^(?<series>.+?)\s+v(?<vol>\d+)\b[^(]*(?:\((?<year>(?:19|20)\d{2}))?",
+        @"^(?<series>.+?)\s+v(?<vol>\d+)\b(?:[^(]*\((?<year>(?:19|20)\d{2}))?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
     /// Sub-series text follows " - " and ends at '(' or end of name.
     /// </summary>
     private static readonly Regex SubSeriesPattern = new(
-        @"(?:^|[\s\d])\s+-\s+(?<sub>[A-Z][^(]+?)(?:\s*\(|$)",
+        @"(?:^|[\s\d)])\s+-\s+(?<sub>[A-Z][^(]+?)(?:\s*\(|$)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private readonly Action<string> _log;
