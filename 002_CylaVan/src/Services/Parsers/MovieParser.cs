@@ -234,8 +234,10 @@ public sealed class MovieParser : IContentTypeParser
         parsed.TmdbPopularity = best.Popularity;
         var newTitle = best.Title ?? parsed.Title;
         // Strip trailing year that TVDB appends to titles (e.g. "Who Killed Bambi 1972")
-        newTitle = Regex.Replace(newTitle, @"\s*[\(\[]?(19\d{2}|20\d{2})[\)\]]?\s*$", "",
-                                 RegexOptions.IgnoreCase).Trim();
+        if (best.ProviderKey == "tvdb" && best.Year is not null
+            && Regex.IsMatch(newTitle, $@"\S\s*[\(\[]?{best.Year}[\)\]]?\s*$"))
+            newTitle = Regex.Replace(newTitle, @"\s*[\(\[]?(19\d{2}|20\d{2})[\)\]]?\s*$", "",
+                                     RegexOptions.IgnoreCase).Trim();
         parsed.Title = newTitle;
         // A provider year replaces the one parsed from the filename.
         if (best.Year is not null) parsed.Year = best.Year;

@@ -74,7 +74,8 @@ public sealed class RenamerParseTests : IAsyncLifetime
     private const string TmdbData = """
         { "api_key": "k",
           "movies": [ { "id": 603, "title": "The Matrix", "release_date": "1999-03-31", "popularity": 80.5,
-                        "genres": [ { "id": 28, "name": "Action" }, { "id": 878, "name": "Science Fiction" } ] } ],
+                        "genres": [ { "id": 28, "name": "Action" }, { "id": 878, "name": "Science Fiction" } ] },
+                      { "id": 335984, "title": "Blade Runner 2049", "release_date": "2017-10-04", "popularity": 60.2 } ],
           "series": [ { "id": 1396, "name": "Breaking Bad", "first_air_date": "2008-01-20", "popularity": 60.1,
                         "seasons": [ { "season_number": 5, "episodes": [
                           { "episode_number": 15, "name": "Granite State", "air_date": "2013-09-22" },
@@ -146,6 +147,14 @@ public sealed class RenamerParseTests : IAsyncLifetime
         Assert.Equal(("The Matrix", 1999, 603, "Director's Cut"), (parsed.Title, parsed.Year, parsed.TmdbMovieId, parsed.Edition));
         Assert.True(parsed.Confidence >= 80, parsed.DebugInfo);
         Assert.Equal(Path.Combine(Lib("Movies"), "The Matrix (1999)", "The Matrix (1999).mkv"), _renamer.BuildDestination(parsed));
+    }
+
+    [Fact]
+    public async Task Movie_whose_title_ends_in_a_number_like_a_year_keeps_it()
+    {
+        var parsed = Assert.IsType<ParsedMovieMedia>(await _parser.ParseAndEnrichAsync(Incoming("Blade.Runner.2049.2017.1080p.BluRay.x264-GRP.mkv")));
+
+        Assert.Equal(("Blade Runner 2049", 2017, 335984), (parsed.Title, parsed.Year, parsed.TmdbMovieId));
     }
 
     [Fact]
