@@ -192,8 +192,8 @@ public class PathBuilderService
     /// Builds a relative subfolder + final filename from a convention string and prepends
     /// the library root. Used by the movie, TV and generic convention paths.
     /// fuzzyMatchFirst=true: try fuzzy directory match for the first folder before falling
-    /// back to raw name (desirable for TV where typos in folder names should resolve to existing shows).
-    /// fuzzyMatchFirst=false: raw name is used as-is
+    /// back to the sanitized name (desirable for TV where typos in folder names should resolve to existing shows).
+    /// fuzzyMatchFirst=false: sanitized name is used as-is
     /// (desirable for movies where edition tags like {edition-4K} should be preserved).
     /// </summary>
     private string ResolveConventionPath(string root, string convention, string originalName, bool fuzzyMatchFirst)
@@ -209,8 +209,8 @@ public class PathBuilderService
             return Path.Combine(root, PathHelper.SanitizeFileName(parts[0] + ext));
 
         var folder = fuzzyMatchFirst
-            ? _dirCache.FindBestMatchingDirectory(root, parts[0]) ?? parts[0]
-            : parts[0];
+            ? _dirCache.FindBestMatchingDirectory(root, parts[0]) ?? PathHelper.SanitizeFileName(parts[0])
+            : PathHelper.SanitizeFileName(parts[0]);
 
         var filename = PathHelper.SanitizeFileName(parts[^1]);
 
@@ -394,10 +394,10 @@ public class PathBuilderService
                 var meta  = BuildGenericMetadata(parsed, "Comics");
                 var convSub = _namingConvention.BuildSubfolderStructure("Comics", meta);
                 // Split always returns at least one element, so whenever the convention returns a
-                // string only its last segment is used here. The fallback filename below runs only
-                // when the convention returns null.
+                // string with a non-empty last segment only that segment is used here. Otherwise
+                // the fallback filename below runs.
                 var parts = convSub?.Split('/');
-                if (parts != null && parts.Length > 0)
+                if (parts != null && parts.Length > 0 && !string.IsNullOrEmpty(parts[^1]))
                 {
                     // Only the convention's last segment (filename) is kept — the matched
                     // publisher and series folders replace its folder segments.
