@@ -190,6 +190,8 @@ public class BookLibraryViewModel : System.ComponentModel.INotifyPropertyChanged
         CurrentLevel        = BookLevel.Books;
         Books.Clear();
         var entries = await _ops.GetBooksAsync(author.SourceEntry);
+        if (_selectedAuthor != author) return;
+        Books.Clear();
         foreach (var e in entries)
             Books.Add(new BookCardViewModel { SourceEntry = e });
         _log($"[BookLibrary] Author → Books: \"{author.Name}\" ({Books.Count} books)");
