@@ -51,6 +51,7 @@ public class MusicLibraryViewModel : System.ComponentModel.INotifyPropertyChange
     private MusicNavDirection  _navDirection = MusicNavDirection.Forward;
     private MusicArtistCardViewModel? _selectedArtist;
     private MusicAlbumCardViewModel?  _selectedAlbum;
+    private int                       _albumLoadVersion;
 
     public MusicLevel CurrentLevel
     {
@@ -144,7 +145,9 @@ public class MusicLibraryViewModel : System.ComponentModel.INotifyPropertyChange
         // Cleared before awaiting, so the previous artist's albums never show under the new one.
         Albums.Clear();
 
+        var version = ++_albumLoadVersion;
         var albums = await _ops.GetAlbumsAsync(artist.SourceEntry);
+        if (version != _albumLoadVersion || !ReferenceEquals(_selectedArtist, artist)) return;
         foreach (var a in albums)
             Albums.Add(new MusicAlbumCardViewModel { SourceEntry = a });
 
