@@ -529,6 +529,7 @@ namespace CylaVan.Views
             ShowPanel(BookLevel.Books, BookNavDirection.Forward);
             ShowStatus("Loading " + author.Name + "…", true, false);
             await _vm.NavigateToAuthorAsync(author);
+            BreadcrumbAuthorBtn.Content = _vm.BreadcrumbAuthor;
             HideStatus();
             PopulateBookCards();
         }
@@ -870,6 +871,7 @@ namespace CylaVan.Views
         {
             ShowPanel(BookLevel.Detail, BookNavDirection.Forward);
             _vm.NavigateToBook(book);
+            BreadcrumbBookText.Text = _vm.BreadcrumbBook;
             ShowStatus("Loading " + book.DisplayName + "…", true, false);
             _currentBook = await _ops.LoadBookAsync(book.SourceEntry);
             HideStatus();
