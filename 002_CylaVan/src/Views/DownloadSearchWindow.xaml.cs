@@ -132,6 +132,7 @@ public partial class DownloadSearchWindow : Window
         // Progress<T> captures the UI synchronization context here, so ProcessBatch runs on the UI
         // thread and may touch the bound collections.
         var progress = new Progress<List<DownloadResult>>(ProcessBatch);
+        string? error = null;
 
         try
         {
@@ -140,6 +141,7 @@ public partial class DownloadSearchWindow : Window
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
+            error = ex.Message;
             TorrentFooterText.Text = $"Error: {ex.Message}";
             NzbFooterText.Text = $"Error: {ex.Message}";
         }
@@ -148,8 +150,11 @@ public partial class DownloadSearchWindow : Window
             SearchButton.IsEnabled = true;
             // Footers are built from the displayed list, so hidden Strict-mode results are not
             // counted.
-            UpdateTorrentFooter(_torrentResults.ToList(), []);
-            UpdateNzbFooter(_nzbResults.ToList(), []);
+            if (error is null)
+            {
+                UpdateTorrentFooter(_torrentResults.ToList(), []);
+                UpdateNzbFooter(_nzbResults.ToList(), []);
+            }
         }
     }
 
@@ -353,8 +358,15 @@ public partial class DownloadSearchWindow : Window
 
     private async Task SendTorrentAsync(DownloadResultViewModel vm)
     {
-        var client = await _downloadSearch.GetClientWithFallbackAsync();
-        await client.AddMagnetAsync(vm.MagnetUri);
+        try
+        {
+            var client = await _downloadSearch.GetClientWithFallbackAsync();
+            await client.AddMagnetAsync(vm.MagnetUri);
+        }
+        catch (Exception ex)
+        {
+            Notify("Send to client", $"Could not send to torrent client: {ex.Message}");
+        }
     }
 
     private void OpenNzb_Click(object sender, RoutedEventArgs e)
