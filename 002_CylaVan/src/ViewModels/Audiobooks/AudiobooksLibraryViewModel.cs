@@ -187,6 +187,8 @@ public class AudiobookLibraryViewModel : System.ComponentModel.INotifyPropertyCh
         CurrentLevel        = AudiobookLevel.Books;
         Books.Clear();
         var entries = await _ops.GetBooksAsync(author.SourceEntry);
+        if (_selectedAuthor != author) return;
+        Books.Clear();
         foreach (var e in entries)
             Books.Add(new AudiobookCardViewModel { SourceEntry = e });
         _log($"[AudiobookLibrary] Author → Books: \"{author.Name}\" ({Books.Count} books)");
