@@ -696,6 +696,7 @@ namespace CylaVan.Views
             ShowPanel(AudiobookLevel.Books, AudiobookNavDirection.Forward, animate: true);
             ShowStatus("Loading " + author.Name + "…", true, false);
             await _vm!.NavigateToAuthorAsync(author);
+            BreadcrumbAuthorBtn.Content = _vm.BreadcrumbAuthor;
             HideStatus();
             PopulateBookCards();
         }
@@ -1032,6 +1033,7 @@ namespace CylaVan.Views
             // await, and the detail is filled in afterwards.
             ShowPanel(AudiobookLevel.Detail, AudiobookNavDirection.Forward, animate: true);
             _vm!.NavigateToBook(book);
+            BreadcrumbBookText.Text = _vm.BreadcrumbBook;
             ShowStatus("Loading " + book.DisplayName + "…", true, false);
             _currentBook = await _ops.LoadBookAsync(book.SourceEntry);
             HideStatus();
