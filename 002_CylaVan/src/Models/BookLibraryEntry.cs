@@ -16,6 +16,8 @@ public class BookAuthorEntry
     public string FolderPath { get; init; } = "";
     public int BookCount { get; init; }
     public string SizeDisplay { get; init; } = "";
+    /// <summary>The bytes behind SizeDisplay, for sorting by size.</summary>
+    public long SizeBytes { get; init; }
 
     public int? DbAuthorId { get; set; }
     public string? Bio { get; set; }

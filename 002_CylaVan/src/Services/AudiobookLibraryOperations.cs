@@ -63,6 +63,7 @@ public sealed class AudiobookLibraryOperations
                     FolderPath = group.Key,
                     BookCount = group.Count(),
                     SizeDisplay = ByteSize.FormatOrDash(group.Sum(x => x.Book.SizeBytes ?? 0)),
+                    SizeBytes = group.Sum(x => x.Book.SizeBytes ?? 0),
                     DbAuthorId = row?.Id,
                     Bio = row?.Bio,
                     BirthDate = row?.BirthDate,

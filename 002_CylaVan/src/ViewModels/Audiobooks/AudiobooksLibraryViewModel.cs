@@ -277,7 +277,7 @@ public class AudiobookLibraryViewModel : System.ComponentModel.INotifyPropertyCh
         query = _sortMode switch
         {
             "Books" => query.OrderByDescending(a => a.BookCount).ThenBy(a => a.Name),
-            "Size"  => query.OrderByDescending(a => a.SourceEntry.SizeDisplay),
+            "Size"  => query.OrderByDescending(a => a.SourceEntry.SizeBytes),
             _       => query.OrderBy(a => a.Name),
         };
 
