@@ -39,7 +39,7 @@ public partial class TvLibraryOperations : IDisposable
 
     private Timer? _backfillTimer;
     private int _backfillRunning;
-    private readonly CancellationTokenSource _disposeCts = new();
+    private CancellationTokenSource _disposeCts = new();
 
     /// <summary>
     /// pathBuilder is accepted for the caller's wiring; the TV operations lay files out inside the
@@ -93,6 +93,7 @@ public partial class TvLibraryOperations : IDisposable
     public void StartAutoBackfillTimer()
     {
         _backfillTimer?.Dispose();
+        if (_disposeCts.IsCancellationRequested) _disposeCts = new();
         _backfillTimer = new Timer(_ => _ = AutoBackfillAsync(), null, TimeSpan.FromMinutes(2), TimeSpan.FromHours(6));
     }
 

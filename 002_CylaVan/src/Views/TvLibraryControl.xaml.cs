@@ -116,8 +116,8 @@ public partial class TvLibraryControl : UserControl
         _seriesMenuBuilder.IsOffline = s => _reach.IsOffline(s.FolderPath);
 
         _ops.StartAutoBackfillTimer();
-        // _ops is disposed on every Unloaded. The auto-backfill timer started above runs until
-        // then.
+        // _ops is disposed on every Unloaded (a tab switch), which stops the auto-backfill timer
+        // started above; Window_Loaded starts it again.
         Unloaded += (_, _) => _ops.Dispose();
 
         Services.LibraryReportIssueIndex.Changed += OnQualityIndexChanged;
@@ -400,6 +400,10 @@ public partial class TvLibraryControl : UserControl
         private async void Window_Loaded(object sender, RoutedEventArgs e) {
             // Loaded fires again every time the control re-enters the visual tree, for example on
             // a tab switch. The guard keeps the existing view model and navigation state.
+            // Unloaded unsubscribes and stops the backfill timer, so both start again here.
+            Services.LibraryReportIssueIndex.Changed -= OnQualityIndexChanged;
+            Services.LibraryReportIssueIndex.Changed += OnQualityIndexChanged;
+            _ops.StartAutoBackfillTimer();
             if (_vm != null) return;
             _vm = new TvLibraryViewModel(_ops, _log, Dispatcher);
             HideStatus();
