@@ -86,7 +86,7 @@ namespace CylaVan.Views
         private readonly bool _updateComicInfo;
         private readonly bool _moveToLibrary;
         private readonly bool _convertCbr;
-        private readonly CancellationTokenSource _cts = new();
+        private CancellationTokenSource _cts = new();
         private readonly ObservableCollection<ScanResultRow> _rows = new();
         private int _total;
         private int _completed;
@@ -287,9 +287,11 @@ namespace CylaVan.Views
 
         private void CancelScan_Click(object sender, RoutedEventArgs e)
         {
-            // Stops both the scan and any library copy in flight.
+            // Stops both the scan and any library copy in flight. Rows applied later copy with a
+            // fresh token.
             _queue.Cancel();
             _cts.Cancel();
+            _cts = new();
         }
 
         protected override void OnClosed(EventArgs e)
