@@ -85,7 +85,8 @@ public partial class MissingEpisodesWindow : Window
         // The groups are per series key, so the group count below is the number of series shown.
         view.GroupDescriptions.Add(new PropertyGroupDescription("GroupKey"));
         ResultsList.ItemsSource = view;
-        DownloadAllButton.IsEnabled = _downloadSearch is not null && results.Count > 0;
+        // Left off while a Download All run is going (Cancel Download is on); its finally turns it back on.
+        DownloadAllButton.IsEnabled = _downloadSearch is not null && results.Count > 0 && !CancelDownloadButton.IsEnabled;
     }
 
     // ── Quick Rescan ──────────────────────────────────────────────────────────
