@@ -728,7 +728,7 @@ public partial class ComicsLibraryManagerWindow : UserControl
         if (string.IsNullOrEmpty(folderPath)) return null;
         // The first existing name in this order wins, so folder.jpg takes precedence over
         // cover.jpg.
-        foreach (var name in new[] { "folder.jpg", "folder.jpeg", "folder.png", "poster.jpg", "logo.png", "cover.jpg" })
+        foreach (var name in new[] { "folder.jpg", "folder.jpeg", "folder.png", "folder.webp", "folder.bmp", "poster.jpg", "logo.png", "cover.jpg" })
         {
             var path = System.IO.Path.Combine(folderPath, name);
             if (File.Exists(path)) return path;
@@ -1139,10 +1139,11 @@ public partial class ComicsLibraryManagerWindow : UserControl
         DetailCoverImage.Source = detail.CoverImage;
         DetailCoverPlaceholder.Visibility = detail.HasCover ? Visibility.Collapsed : Visibility.Visible;
 
-        // Re-wire cover image on detail change
+        // Re-wire cover image on detail change. A cover that arrives after another issue was
+        // chosen belongs to a detail no longer shown, so it is not put up.
         detail.PropertyChanged += (_, ev) =>
         {
-            if (ev.PropertyName == nameof(ComicIssueDetailViewModel.CoverImage))
+            if (ev.PropertyName == nameof(ComicIssueDetailViewModel.CoverImage) && detail == _vm?.IssueDetail)
             {
                 DetailCoverImage.Source = detail.CoverImage;
                 if (detail.HasCover) AnimateOpacity(DetailCoverImage, 0, 1, SlideDurationMs);
